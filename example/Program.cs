@@ -1,0 +1,30 @@
+// The start: plays the plug-in loader's part in the stand-in host. It lays the plug-in DLLs in a plug-in
+// folder, lets the Chainloader load them, boots the game's first scene and steps some frames.
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+public static class Program
+{
+    public static int Main()
+    {
+        string root = Path.Combine(AppContext.BaseDirectory, "BepInEx");
+        Paths.PluginPath = Path.Combine(root, "plugins");
+        Paths.ConfigPath = Path.Combine(root, "config");
+        Directory.CreateDirectory(Paths.PluginPath);
+        foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
+        {
+            string name = Path.GetFileName(file);
+            if (name.StartsWith("00") && name.EndsWith(".dll") || name.EndsWith(".png"))
+                File.Copy(file, Path.Combine(Paths.PluginPath, name), true);
+        }
+        Chainloader.Start(Paths.PluginPath);
+
+        new GameObject("CoopManager").AddComponent<CoopManager>();
+        EngineLoop.Run(1f);
+        Console.WriteLine("Plug-ins loaded: " + string.Join(", ", Chainloader.PluginInfos.Keys));
+        return 0;
+    }
+}

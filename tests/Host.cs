@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>Loads the plug-ins once through the Chainloader, as the loader does, and resets the world.</summary>
+public static class Host
+{
+    private static bool _loaded;
+
+    public static string PluginFolder(string name, params string[] dllPrefixes)
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "cotlmp-tests-" + Environment.ProcessId, name);
+        Directory.CreateDirectory(folder);
+        foreach (string file in Directory.GetFiles(AppContext.BaseDirectory).Where(f => dllPrefixes.Any(p => Path.GetFileName(f).StartsWith(p))))
+            File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
+        return folder;
+    }
+
+    /// <summary>Loads every plug-in once, then gives a fresh scene.</summary>
+    public static void Start()
+    {
+        if (!_loaded)
+        {
+            _loaded = true;
+            Paths.ConfigPath = PluginFolder("config");
+            Chainloader.Start(PluginFolder("plugins", "00"));
+        }
+        EngineLoop.Reset();
+        PlayerFarming.players.Clear();
+        PlayerFarming.Location = FollowerLocation.Base;
+    }
+}
