@@ -13,6 +13,9 @@ public static class Host
 {
     private static bool _loaded;
 
+    /// <summary>What the loader and the plug-ins printed while loading.</summary>
+    public static string LoadLog { get; private set; }
+
     public static string PluginFolder(string name, params string[] dllPrefixes)
     {
         string folder = Path.Combine(Path.GetTempPath(), "cotlmp-tests-" + Environment.ProcessId, name);
@@ -29,7 +32,12 @@ public static class Host
         {
             _loaded = true;
             Paths.ConfigPath = PluginFolder("config");
-            Chainloader.Start(PluginFolder("plugins", "00"));
+            TextWriter console = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            try { Chainloader.Start(PluginFolder("plugins", "00")); }
+            finally { Console.SetOut(console); }
+            LoadLog = log.ToString();
         }
         EngineLoop.Reset();
         PlayerFarming.players.Clear();

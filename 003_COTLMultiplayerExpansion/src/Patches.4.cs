@@ -410,7 +410,7 @@ namespace COTLMultiplayerExpansion
 
             if (localHearts != null)
             {
-                SyncFaithAmmoForOwner(__instance, localHearts, "PlayerUpdateSync", forceFullSync: false);
+                SyncFaithAmmoForOwner(__instance, localHearts, "PlayerUpdateSync", forceReinit: false);
             }
 
             ApplyIndicator(__instance, pid);

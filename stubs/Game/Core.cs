@@ -18,7 +18,7 @@ public partial class PlayerFarming : MonoBehaviour
     public static PlayerFarming Instance;
     public static FollowerLocation Location;
 
-    public static int playersCount => players.Count;
+    public static int playersCount;
 }
 
 public partial class CoopManager : MonoBehaviour
@@ -31,6 +31,8 @@ public partial class CoopManager : MonoBehaviour
     {
         Instance = this;
         AllPlayerGameObjects = new GameObject[2];
+        Unify.UserHelper.OnPlayerUserChanged += OnPlayerUserChanged;
+        Unify.UserHelper.OnPlayerGamePadChanged += OnPlayerGamePadChanged;
     }
 }
 

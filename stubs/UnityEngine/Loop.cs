@@ -14,6 +14,9 @@ namespace UnityEngine
 
         internal static void Register(Behaviour b) => Behaviours.Add(b);
 
+        /// <summary>Runs at the start of every frame, after the clocks moved (tweens hook in here).</summary>
+        public static event Action BeforeUpdate;
+
         /// <summary>Runs one frame of dt seconds (unscaled); scaled clocks move by dt * Time.timeScale.</summary>
         public static void Step(float dt = 1f / 60f)
         {
@@ -23,6 +26,7 @@ namespace UnityEngine
             Time.realtimeSinceStartup += dt;
             Time.time += Time.deltaTime;
             Time.frameCount++;
+            BeforeUpdate?.Invoke();
             Behaviours.RemoveAll(b => b._destroyed);
             Behaviour[] live = Behaviours.Where(b => b._live).ToArray();
             foreach (Behaviour b in live)

@@ -91,16 +91,15 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
 
-        public GameObject(string name)
+        public GameObject(string name) : this(name, Type.EmptyTypes) { }
+
+        // A RectTransform among the components takes the place of the Transform, as in a UI object.
+        public GameObject(string name, params Type[] components)
         {
             this.name = name;
             All.Add(this);
-            transform = AddComponentInternal(typeof(Transform), false) as Transform;
-        }
-
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components) AddComponent(t);
+            transform = AddComponentInternal(components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform), false) as Transform;
+            foreach (Type t in components) if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
         }
 
         public Transform transform { get; }
@@ -128,8 +127,8 @@ namespace UnityEngine
             foreach (Component c in Components.ToArray())
             {
                 if (!(c is Behaviour b) || b._destroyed) continue;
-                if (nowActive) b.Activate();
-                else b.Deactivate();
+                if (nowActive) b.EngineActivate();
+                else b.EngineDeactivate();
             }
             foreach (Transform child in transform.Children.ToArray())
             {
@@ -147,13 +146,13 @@ namespace UnityEngine
             c.name = name;
             c.gameObject = this;
             Components.Add(c);
-            if (wake && c is Behaviour b && activeInHierarchy) b.Activate();
+            if (wake && c is Behaviour b && activeInHierarchy) b.EngineActivate();
             return c;
         }
 
         internal void RemoveComponent(Component c)
         {
-            if (c is Behaviour b) b.Deactivate();
+            if (c is Behaviour b) b.EngineDeactivate();
             if (c is MonoBehaviour m) m.StopAllCoroutines();
             Components.Remove(c);
             c._destroyed = true;
@@ -229,13 +228,13 @@ namespace UnityEngine
             }
             root.transform.position = original.transform.position;
             foreach (Object copy in map.Values)
-                if (copy is Behaviour b && b.gameObject.activeInHierarchy) b.Activate();
+                if (copy is Behaviour b && b.gameObject.activeInHierarchy) b.EngineActivate();
             return root;
         }
 
         private static GameObject CloneTree(GameObject source, Transform parent, Dictionary<Object, Object> map, string name)
         {
-            var go = new GameObject(name) { _activeSelf = source._activeSelf, tag = source.tag, layer = source.layer };
+            var go = new GameObject(name, source.transform.GetType()) { _activeSelf = source._activeSelf, tag = source.tag, layer = source.layer };
             map[source] = go;
             map[source.transform] = go.transform;
             go.transform.SetParent(parent);
@@ -290,6 +289,8 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
+
+        public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>();
 
         public bool CompareTag(string value) => gameObject.CompareTag(value);
     }
@@ -368,8 +369,8 @@ namespace UnityEngine
                 if (_enabled == value) return;
                 _enabled = value;
                 if (!gameObject.activeInHierarchy) return;
-                if (value) Activate();
-                else Deactivate();
+                if (value) EngineActivate();
+                else EngineDeactivate();
             }
         }
 
@@ -382,7 +383,7 @@ namespace UnityEngine
             _live = false;
         }
 
-        internal virtual void Activate()
+        internal virtual void EngineActivate()
         {
             if (!_awoken)
             {
@@ -397,7 +398,7 @@ namespace UnityEngine
             }
         }
 
-        internal virtual void Deactivate()
+        internal virtual void EngineDeactivate()
         {
             if (!_live) return;
             _live = false;
@@ -433,9 +434,9 @@ namespace UnityEngine
 
         public void StopAllCoroutines() => EngineLoop.StopCoroutines(this, null);
 
-        internal override void Deactivate()
+        internal override void EngineDeactivate()
         {
-            base.Deactivate();
+            base.EngineDeactivate();
             if (!gameObject.activeInHierarchy || _destroyed) StopAllCoroutines();
         }
     }

@@ -1,5 +1,6 @@
-// Stand-in for the Unity engine's value types and math helpers (Vector2/3, Quaternion, Color, Rect, Mathf).
+// Stand-in for the Unity engine's value types and math helpers (Vector2/3, Quaternion, Color, Rect, Mathf, Random).
 using System;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -108,6 +109,7 @@ namespace UnityEngine
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
+        public static int Max(params int[] values) => values.Max();
         public static float Abs(float f) => Math.Abs(f);
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
@@ -117,5 +119,14 @@ namespace UnityEngine
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
         public static bool Approximately(float a, float b) => Math.Abs(a - b) < 1e-6f;
+    }
+
+    public static partial class Random
+    {
+        private static readonly System.Random Rng = new System.Random();
+
+        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)Rng.NextDouble() * (maxInclusive - minInclusive);
+
+        public static int Range(int minInclusive, int maxExclusive) => Rng.Next(minInclusive, maxExclusive);
     }
 }
