@@ -41,6 +41,10 @@ public static class Host
         }
         EngineLoop.Reset();
         PlayerFarming.players.Clear();
+        PlayerFarming.playersCount = 0;
+        PlayerFarming.Instance = null;
         PlayerFarming.Location = FollowerLocation.Base;
+        CoopManager.CoopActive = false;
+        Rewired.ReInput.Reset();
     }
 }

@@ -10,3 +10,4 @@ namespace FMODUnity { internal static class NamespaceMarker { } }
 namespace FMOD.Studio { internal static class NamespaceMarker { } }
 namespace Rewired.UI.ControlMapper { internal static class NamespaceMarker { } }
 namespace Rewired.Integration.UnityUI { internal static class NamespaceMarker { } }
+namespace I2.Loc { internal static class NamespaceMarker { } }
