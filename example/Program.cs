@@ -1,5 +1,6 @@
-// The start: plays the plug-in loader's part in the stand-in host. It lays the plug-in DLLs in a plug-in
-// folder, lets the Chainloader load them, boots the game's first scene and steps some frames.
+// The start: plays the plug-in loader's part in the stand-in host. It lays the plug-in DLLs (ours and the
+// two skin plug-in stand-ins) in a plug-in folder, lets the Chainloader load them, boots the game's first
+// scene and steps some frames.
 using System;
 using System.IO;
 using BepInEx;
@@ -17,12 +18,14 @@ public static class Program
         foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
         {
             string name = Path.GetFileName(file);
-            if (name.StartsWith("00") && name.EndsWith(".dll") || name.EndsWith(".png"))
+            bool plugin = name.StartsWith("00") || name.StartsWith("COTL_API") || name.StartsWith("CustomSpineLoader");
+            if (plugin && name.EndsWith(".dll") || name.EndsWith(".png"))
                 File.Copy(file, Path.Combine(Paths.PluginPath, name), true);
         }
         Chainloader.Start(Paths.PluginPath);
 
-        new GameObject("CoopManager").AddComponent<CoopManager>();
+        // The first scene: the co-op manager and the Lamb in slot 0.
+        new GameObject("CoopManager").AddComponent<CoopManager>().SpawnCoopPlayer(0);
         EngineLoop.Run(1f);
         Console.WriteLine("Plug-ins loaded: " + string.Join(", ", Chainloader.PluginInfos.Keys));
         return 0;

@@ -35,7 +35,7 @@ public static class Host
             TextWriter console = Console.Out;
             var log = new StringWriter();
             Console.SetOut(log);
-            try { Chainloader.Start(PluginFolder("plugins", "00")); }
+            try { Chainloader.Start(PluginFolder("plugins", "00", "COTL_API", "CustomSpineLoader")); }
             finally { Console.SetOut(console); }
             LoadLog = log.ToString();
         }

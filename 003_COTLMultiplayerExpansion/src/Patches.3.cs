@@ -441,7 +441,7 @@ namespace COTLMultiplayerExpansion
                     if (usedJoystickIds.Contains(js.id)) continue;
 
                     int owner = FindJoystickOwnerSlot(js);
-                    if (owner < 0 || !IsSlotExpectedToKeepJoystick(owner, activeGoatSlots))
+                    if (owner < 0 || (owner > 0 && !IsSlotExpectedToKeepJoystick(owner, activeGoatSlots)))
                     {
                         // Unclaimed, or owned by a slot that shouldn't keep a controller. Prefer this joystick.
                         chosen = js;

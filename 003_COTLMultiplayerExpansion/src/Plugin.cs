@@ -14,6 +14,9 @@ using UnityEngine;
 namespace COTLMultiplayerExpansion;
 
 [BepInPlugin("com.cotlmp.multiplayerexpansion", "Multiplayer Expansion", "1.0.0")]
+// Soft: loaded first when present, so CustomSpineCompatibility.Initialize finds them.
+[BepInDependency("io.github.xhayper.COTL_API", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency("InfernoDragon0.cotl.CustomSpineLoader", BepInDependency.DependencyFlags.SoftDependency)]
 public class Plugin : BaseUnityPlugin
 {
 	internal static ManualLogSource Log;
@@ -122,10 +125,12 @@ public class Plugin : BaseUnityPlugin
 			}
 		}
 
-		// Work interactions: the DoBuild coroutines and the bounds finalizers.
+		// Work interactions: the DoBuild coroutines and the bounds finalizers. DoBuild is an iterator:
+		// its IndexOf calls live in MoveNext, so the index transpiler goes there too.
 		MethodInfo clearRubbleMoveNext = Patches.FindNestedMoveNext(typeof(Interaction_PlayerClearRubble), "DoBuild");
 		PatchIfFound(clearRubbleMoveNext, "Interaction_PlayerClearRubble.DoBuild MoveNext",
-			prefix: nameof(Patches.PlayerClearRubble_DoBuildMoveNext_Prefix), finalizer: nameof(Patches.PlayerClearRubble_Finalizer));
+			prefix: nameof(Patches.PlayerClearRubble_DoBuildMoveNext_Prefix), transpiler: nameof(Patches.PlayerClearRubblePlayerIndex_Transpiler),
+			finalizer: nameof(Patches.PlayerClearRubble_Finalizer));
 		PatchIfFound(AccessTools.Method(typeof(Interaction_PlayerClearRubble), "Update", Type.EmptyTypes), "Interaction_PlayerClearRubble.Update()",
 			finalizer: nameof(Patches.PlayerClearRubble_Finalizer));
 		PatchIfFound(AccessTools.Method(typeof(Interaction_PlayerClearRubble), "OnInteract", new[] { typeof(StateMachine) }), "Interaction_PlayerClearRubble.OnInteract(StateMachine)",

@@ -34,6 +34,12 @@ public partial class CoopManager : MonoBehaviour
         Unify.UserHelper.OnPlayerUserChanged += OnPlayerUserChanged;
         Unify.UserHelper.OnPlayerGamePadChanged += OnPlayerGamePadChanged;
     }
+
+    private void OnDestroy()
+    {
+        Unify.UserHelper.OnPlayerUserChanged -= OnPlayerUserChanged;
+        Unify.UserHelper.OnPlayerGamePadChanged -= OnPlayerGamePadChanged;
+    }
 }
 
 public partial class GameManager : MonoBehaviour

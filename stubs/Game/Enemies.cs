@@ -92,7 +92,7 @@ public class EnemyRoundsRandom : EnemyRoundsBase
     /// <summary>Picks the round's enemies from the pool, one for each point of the smallest set.</summary>
     public List<AssetReferenceGameObject> GetEnemyRound(int round)
     {
-        int count = int.MaxValue;
+        int count = spawnPointSets.Length == 0 ? 0 : int.MaxValue;
         foreach (SpawnPointSet set in spawnPointSets) count = Mathf.Min(count, set.Positions.Length);
         var result = new List<AssetReferenceGameObject>();
         for (int i = 0; i < count && EnemyPool.Count > 0; i++) result.Add(EnemyPool[(round + i) % EnemyPool.Count]);
@@ -100,8 +100,11 @@ public class EnemyRoundsRandom : EnemyRoundsBase
     }
 }
 
+/// <summary>A room's static enemies; the room sets up their shields and groups when it starts.</summary>
 public class EnemyEncounterChanceEvents : MonoBehaviour
 {
+    private void Start() => AssignShieldsAndGroups();
+
     public void AssignShieldsAndGroups() { }
 }
 

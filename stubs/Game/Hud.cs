@@ -1,6 +1,8 @@
-// Stand-in for the game's HUD (hearts, trinkets, faith ammo, co-op markers): plain state.
+// Stand-in for the game's HUD (hearts, trinkets, faith ammo, co-op markers): plain state. The game's
+// HUD is built for two players: one marker for player 2, and co-op bounces shared by every icon.
 using System;
 using System.Collections.Generic;
+using DG.Tweening;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -18,20 +20,42 @@ public partial class HUD_Manager : MonoBehaviour
     public static HUD_Manager Instance;
 
     public HUD_Hearts healthManager;
+    // The player-2 marker the HUD prefab carries: its icon and its arrow.
     private Image _playerTwoWidget;
     private RectTransform _playerTwoArrow;
 
-    private void Awake() => Instance = this;
+    private void Awake()
+    {
+        Instance = this;
+        _playerTwoWidget = new GameObject("PlayerTwoWidget", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
+        _playerTwoWidget.transform.SetParent(transform);
+        _playerTwoWidget.gameObject.SetActive(false);
+        _playerTwoArrow = (RectTransform)new GameObject("PlayerTwoArrow", typeof(RectTransform)).transform;
+        _playerTwoArrow.SetParent(transform);
+    }
 
-    private void Update() { }
+    // Player 2 off-screen: the marker is pinned to the screen edge on its side.
+    private void Update()
+    {
+        PlayerFarming two = PlayerFarming.players.Find(p => p != null && p.playerID == 1);
+        if (two == null || CameraManager.instance == null || CameraManager.instance.CameraRef == null) return;
+        Vector3 screen = CameraManager.instance.CameraRef.WorldToScreenPoint(two.transform.position);
+        bool offscreen = screen.x < 0f || screen.x > Screen.width || screen.y < 0f || screen.y > Screen.height;
+        _playerTwoWidget.gameObject.SetActive(offscreen);
+        if (offscreen)
+            _playerTwoWidget.transform.position = new Vector3(Mathf.Clamp(screen.x, 0f, Screen.width), Mathf.Clamp(screen.y, 0f, Screen.height), 0f);
+    }
 }
 
-// One player's hearts panel: its owner, the co-op icon and the faith ammo bar.
+// One player's hearts panel: its owner, the co-op icon, the faith ammo bar and the weapon and curse
+// icons (built when the HUD is set up).
 public partial class HUD_Hearts : MonoBehaviour
 {
     public PlayerFarming playerFarming;
     public CoopIndicatorIcon coopIndicatorIcon;
     public FaithAmmo faithAmmo;
+    public Image currentWeapon;
+    public Image currentCurse;
 
     public void Init(PlayerFarming owner)
     {
@@ -40,44 +64,54 @@ public partial class HUD_Hearts : MonoBehaviour
 
     public void ClearHealthEvents() { }
 
-    private EquipmentType currentWeapon;
-    private EquipmentType currentCurse;
-
+    // The icon takes the owner's weapon; the owner's kind picks the icon's frame.
     public void SetWeapon(EquipmentType weapon, int level, PlayerFarming playerfarming)
     {
-        currentWeapon = weapon;
+        playerFarming = playerfarming;
+        currentWeapon.name = (playerfarming.isLamb ? "Lamb " : "Goat ") + weapon + " " + level;
     }
 
     public void SetCurse(EquipmentType curse, int level, PlayerFarming playerfarming)
     {
-        currentCurse = curse;
+        playerFarming = playerfarming;
+        currentCurse.name = (playerfarming.isLamb ? "Lamb " : "Goat ") + curse + " " + level;
     }
 }
 
+// One heart of a hearts panel; its effects (flash, pop, sound) play when asked.
 public partial class HUD_Heart : MonoBehaviour
 {
-    public bool EffectsPlayed;
+    public int EffectsPlayed;
 
     public void SetSprite(int type, bool DoEffects = true)
     {
-        EffectsPlayed |= DoEffects;
+        if (DoEffects) EffectsPlayed++;
     }
 
     public void Activate(bool active, bool DoEffects = true)
     {
         gameObject.SetActive(active);
-        EffectsPlayed |= DoEffects;
+        if (DoEffects) EffectsPlayed++;
     }
 }
 
+// A co-op player's trinket card: it shows how many trinkets the player it is given holds.
 public partial class HUD_ActiveTrinketsCoOp : MonoBehaviour
 {
     public PlayerFarming playerFarming;
     public TrinketCard CardPrefab;
 
-    private void OnTrinketsChanged(PlayerFarming playerFarming) { }
+    private void OnTrinketsChanged(PlayerFarming playerFarming)
+    {
+        CardPrefab.gameObject.SetActive(playerFarming.RunTrinkets.Count > 0);
+        CardPrefab.CardQuantity.text = playerFarming.RunTrinkets.Count.ToString();
+    }
 
-    private void OnRomanNumeralSettingChanged(bool state) { }
+    private void OnRomanNumeralSettingChanged(bool state)
+    {
+        int count = playerFarming.RunTrinkets.Count;
+        CardPrefab.CardQuantity.text = state ? new string('I', count) : count.ToString();
+    }
 }
 
 public partial class TrinketCard : MonoBehaviour
@@ -85,6 +119,7 @@ public partial class TrinketCard : MonoBehaviour
     public TextMeshProUGUI CardQuantity;
 }
 
+// The faith ammo bar: on enable it registers with its owner's spells, which then fill it.
 public partial class FaithAmmo : MonoBehaviour
 {
     public PlayerFarming playerFarming;
@@ -98,10 +133,14 @@ public partial class FaithAmmo : MonoBehaviour
         playerFarming = owner;
     }
 
-    private void OnEnable() { }
+    private void OnEnable()
+    {
+        if (playerFarming != null && playerFarming.playerSpells != null) playerFarming.playerSpells.faithAmmo = this;
+        UpdateBar();
+    }
 }
 
-// The co-op marker above a player: Lamb and goat icons and the player number.
+// The co-op marker above a player: Lamb and goat icons and the player's name.
 public partial class CoopIndicatorIcon : MonoBehaviour
 {
     public bool isLambIcon;
@@ -115,7 +154,16 @@ public partial class CoopIndicatorIcon : MonoBehaviour
         if (UserName != null) UserName.text = "P" + playernumber;
     }
 
-    public static void AnimateDamageOnIcons(PlayerFarming playerFarming) { }
+    // A hurt player makes every co-op icon on screen pop.
+    public static void AnimateDamageOnIcons(PlayerFarming playerFarming)
+    {
+        foreach (CoopIndicatorIcon icon in FindObjectsOfType<CoopIndicatorIcon>())
+        {
+            if (!icon.animateOnDamaged) continue;
+            icon.transform.localScale = Vector3.one * 1.5f;
+            icon.transform.DOScale(Vector3.one, 0.25f);
+        }
+    }
 }
 
 public partial class AnimalAdorationUI : MonoBehaviour

@@ -27,20 +27,23 @@ namespace DG.Tweening
         private float _elapsed;
         private readonly Action<float> _apply;
 
+        static Tween() => EngineLoop.BeforeUpdate += Step;
+
         internal Tween(object target, float duration, Action<float> apply)
         {
             Target = target;
             _duration = duration;
             _apply = apply;
             Active.Add(this);
-            if (Active.Count == 1) EngineLoop.BeforeUpdate += Step;
         }
 
+        // A tween set to independent update runs on unscaled time, so it plays while the game is paused.
         private static void Step()
         {
             foreach (Tween t in Active.ToArray())
             {
-                t._elapsed += Time.deltaTime;
+                if (!Active.Contains(t)) continue;
+                t._elapsed += t.IsIndependentUpdate ? Time.unscaledDeltaTime : Time.deltaTime;
                 t._apply(t._duration <= 0f ? 1f : Mathf.Clamp01(t._elapsed / t._duration));
                 if (t._elapsed >= t._duration) t.Kill();
             }

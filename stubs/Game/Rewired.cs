@@ -28,13 +28,29 @@ namespace Rewired
             return Player.All[id];
         }
 
-        // A pad plugged in: it joins the joystick list and the connected event fires.
-        public static Joystick ConnectJoystick()
+        // Rewired gives a pad plugged back in to the player it had when unplugged.
+        private static readonly Dictionary<Joystick, Player> _previousOwners = new Dictionary<Joystick, Player>();
+
+        // A pad plugged in (a new one, or one unplugged before): it joins the joystick list, goes back to
+        // its previous player, and the connected event fires.
+        public static Joystick ConnectJoystick(Joystick joystick = null)
         {
-            Joystick joystick = new Joystick();
+            joystick = joystick ?? new Joystick();
             controllers.Joysticks.Add(joystick);
+            if (_previousOwners.TryGetValue(joystick, out Player owner)) owner.controllers.AddController(joystick, true);
             ControllerConnectedEvent?.Invoke(new ControllerStatusChangedEventArgs(joystick.id));
             return joystick;
+        }
+
+        // A pad unplugged: it leaves the joystick list and its player.
+        public static void DisconnectJoystick(Joystick joystick)
+        {
+            controllers.Joysticks.Remove(joystick);
+            foreach (Player player in Player.All.Where(p => p.controllers.ContainsController(joystick)))
+            {
+                _previousOwners[joystick] = player;
+                player.controllers.RemoveController(joystick);
+            }
         }
 
         // Unplugs every controller and forgets the players; subscribers stay.
@@ -42,6 +58,7 @@ namespace Rewired
         {
             controllers = new ControllerHelper();
             Player.All.Clear();
+            _previousOwners.Clear();
         }
 
         public partial class ControllerHelper

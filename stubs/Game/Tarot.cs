@@ -1,6 +1,8 @@
 // Stand-in for the game's tarot interactions (tarot room, single tarot card, random-tarot shrine), the
 // chest and its reward drop, inventory pickups and the UI navigator's input lock: plain state, and each
-// routine draws a card and gives it to its player through DelayEffectsRoutine.
+// routine draws a card and gives it to its player through DelayEffectsRoutine. Two-player game rules: in
+// co-op the room and the shrine also grant the card not chosen (the discard) to the chooser's partner,
+// the other of players[0] and players[1].
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,7 +13,7 @@ public partial class PlayerFarming
     public static PlayerFarming GetPlayerFarmingComponent(GameObject gameObject) => gameObject.GetComponent<PlayerFarming>();
 }
 
-// The tarot room: a player draws a card, and its effects go to the player the routine is given.
+// The tarot room: the chooser's partner gets the discard, then the chooser gets the chosen card.
 public partial class Interaction_Tarot : Interaction
 {
     public bool Activated;
@@ -26,6 +28,8 @@ public partial class Interaction_Tarot : Interaction
 
     private IEnumerator DoRoutine()
     {
+        if (PlayerFarming.playersCount > 1)
+            yield return DelayEffectsRoutine(new TarotCards.TarotCard(), 1f, PlayerFarming.players[PlayerFarming.players[0] == playerFarming ? 1 : 0]);
         yield return DelayEffectsRoutine(new TarotCards.TarotCard(), 1f, playerFarming);
     }
 
@@ -39,7 +43,8 @@ public partial class Interaction_Tarot : Interaction
     private void OnDisable() { }
 }
 
-// A single card lying in the room: the player who picks it up gets it.
+// A single card lying in the room: the game hands it to the main player (PlayerFarming.Instance) rather
+// than to the one who picked it up (001 rebinds it "even when the game passes another player").
 public partial class Interaction_TarotCard : Interaction
 {
     public bool Activated;
@@ -55,7 +60,7 @@ public partial class Interaction_TarotCard : Interaction
 
     private IEnumerator DoRoutine()
     {
-        yield return DelayEffectsRoutine(Card, 0.5f, playerFarming);
+        yield return DelayEffectsRoutine(Card, 0.5f, PlayerFarming.Instance);
     }
 
     public IEnumerator DelayEffectsRoutine(TarotCards.TarotCard card, float delay, PlayerFarming playerFarming)
@@ -83,8 +88,11 @@ public partial class Shrines : Interaction
         if (TypeOfShrine == ShrineType.RANDOM_TAROT_CARD) StartCoroutine(DrawCardRoutine(playerFarming));
     }
 
+    // As the room: the partner's discard, then the drawn card.
     private IEnumerator DrawCardRoutine(PlayerFarming playerFarming)
     {
+        if (PlayerFarming.playersCount > 1)
+            yield return DelayEffectsRoutine(new TarotCards.TarotCard(), 1f, PlayerFarming.players[PlayerFarming.players[0] == playerFarming ? 1 : 0]);
         yield return DelayEffectsRoutine(new TarotCards.TarotCard(), 1f, playerFarming);
     }
 

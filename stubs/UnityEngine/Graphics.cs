@@ -85,7 +85,8 @@ namespace UnityEngine
 
     public partial class Collider2D : Behaviour { }
 
-    // Projects world positions onto the screen: one world unit is pixelsPerUnit pixels from the centre.
+    // Projects world positions onto the screen: one world unit is pixelsPerUnit pixels from the centre;
+    // z is the depth in front of the camera (it looks along +z).
     public partial class Camera : Behaviour
     {
         public float pixelsPerUnit = 40f;
@@ -93,7 +94,7 @@ namespace UnityEngine
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
             Vector3 local = position - transform.position;
-            return new Vector3(Screen.width / 2f + local.x * pixelsPerUnit, Screen.height / 2f + local.y * pixelsPerUnit, 10f);
+            return new Vector3(Screen.width / 2f + local.x * pixelsPerUnit, Screen.height / 2f + local.y * pixelsPerUnit, local.z);
         }
     }
 

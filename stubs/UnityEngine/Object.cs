@@ -15,7 +15,18 @@ namespace UnityEngine
         internal bool _destroyed;
         private readonly int _id = ++_nextId;
 
-        public string name { get; set; }
+        private string _name;
+
+        // A component's name is its GameObject's.
+        public string name
+        {
+            get => this is Component c && c.gameObject != null ? c.gameObject.name : _name;
+            set
+            {
+                if (this is Component c && c.gameObject != null) c.gameObject.name = value;
+                else _name = value;
+            }
+        }
 
         public int GetInstanceID() => _id;
 
@@ -143,7 +154,6 @@ namespace UnityEngine
         private Component AddComponentInternal(Type type, bool wake)
         {
             Component c = (Component)Activator.CreateInstance(type, true);
-            c.name = name;
             c.gameObject = this;
             Components.Add(c);
             if (wake && c is Behaviour b && activeInHierarchy) b.EngineActivate();
