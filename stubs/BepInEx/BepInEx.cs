@@ -144,7 +144,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        public void LogDebug(object data) => Write("Debug", data);
 
         private void Write(string level, object data) => Console.WriteLine($"[{level}:{SourceName}] {data}");
     }

@@ -72,7 +72,6 @@ namespace UnityEngine
 
     public partial class RectTransform : Transform
     {
-        public Vector2 anchoredPosition;
         public Vector2 sizeDelta;
     }
 

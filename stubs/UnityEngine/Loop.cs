@@ -168,6 +168,5 @@ namespace UnityEngine
 
         public static void LogError(object message) => Console.WriteLine(message);
 
-        public static void LogException(Exception exception) => Console.WriteLine(exception);
     }
 }

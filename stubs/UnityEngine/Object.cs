@@ -79,8 +79,6 @@ namespace UnityEngine
 
         public static void Destroy(Object obj, float delay) => Destroy(obj);
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
         public static void DontDestroyOnLoad(Object obj) => (obj as GameObject ?? (obj as Component)?.gameObject).Persistent = true;
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
@@ -316,12 +314,6 @@ namespace UnityEngine
 
         public Quaternion rotation { get; set; } = Quaternion.identity;
 
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
-
-        public Vector3 eulerAngles { get; set; }
-
-        public Vector3 localEulerAngles { get; set; }
-
         public Vector3 position
         {
             get => _parent == null ? localPosition : _parent.position + localPosition;
@@ -333,10 +325,6 @@ namespace UnityEngine
             get => _parent == null || _parent._destroyed ? null : _parent;
             set => SetParent(value);
         }
-
-        public int childCount => Children.Count;
-
-        public Transform GetChild(int index) => Children[index];
 
         public Transform Find(string name) => Children.FirstOrDefault(c => c.gameObject.name == name);
 
@@ -352,13 +340,6 @@ namespace UnityEngine
             newParent?.Children.Add(this);
             if (worldPositionStays) position = world;
             if (!gameObject._destroyed && wasActive != gameObject.activeInHierarchy) gameObject.OnHierarchyActiveChanged(!wasActive);
-        }
-
-        public void SetAsLastSibling()
-        {
-            if (_parent == null) return;
-            _parent.Children.Remove(this);
-            _parent.Children.Add(this);
         }
 
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
@@ -437,10 +418,6 @@ namespace UnityEngine
             co.Resume();
             return co;
         }
-
-        public void StopCoroutine(Coroutine routine) => routine?.Stop();
-
-        public void StopCoroutine(IEnumerator routine) => EngineLoop.StopCoroutines(this, routine);
 
         public void StopAllCoroutines() => EngineLoop.StopCoroutines(this, null);
 
