@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -85,16 +84,6 @@ public class CustomSpineTests : IDisposable
 
     private static Color Tint(PlayerFarming p) => new Color(p.Spine.skeleton.R, p.Spine.skeleton.G, p.Spine.skeleton.B, p.Spine.skeleton.A);
 
-    private static string Capture(Action act)
-    {
-        TextWriter console = Console.Out;
-        var log = new StringWriter();
-        Console.SetOut(log);
-        try { act(); }
-        finally { Console.SetOut(console); }
-        return log.ToString();
-    }
-
     [Fact]
     public void M22_P3AndP4WearTheSpinesOfP1AndP2UntintedAndP3sOwnChoiceReachesOnlyP3()
     {
@@ -135,7 +124,7 @@ public class CustomSpineTests : IDisposable
         try
         {
             Chainloader.PluginInfos.Remove(missing);
-            string log = Capture(() => Initialize(Expansion, harmony));
+            string log = Host.Capture(() => Initialize(Expansion, harmony));
             Assert.Contains("[MP][CustomSpine] Optional COTL_API/CustomSpineLoader integration inactive", log);
             Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains("tests.customspine"));
         }
@@ -167,7 +156,7 @@ public class CustomSpineTests : IDisposable
         Register("Cat/Black");
         CustomSkinManager.ChangeSelectedPlayerSpine("Fox/Red", 0);
         CustomSkinManager.ChangeSelectedPlayerSpine("Cat/Black", 2);
-        string log = Capture(() => CustomSkinManager.ChangeSelectedPlayerSpine("Ghost/None", 3));
+        string log = Host.Capture(() => CustomSkinManager.ChangeSelectedPlayerSpine("Ghost/None", 3));
 
         Assert.Equal(("Fox/Red", ""), (CustomSkinManager.SelectedSpine, CustomSkinManager.SelectedSpine2));
         Assert.Equal(("Cat/Black", "Match Player 2"), (Dropdown(3).Value, Dropdown(4).Value));

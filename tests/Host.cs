@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using HarmonyLib;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -32,12 +34,7 @@ public static class Host
         {
             _loaded = true;
             Paths.ConfigPath = PluginFolder("config");
-            TextWriter console = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { Chainloader.Start(PluginFolder("plugins", "00", "COTL_API", "CustomSpineLoader")); }
-            finally { Console.SetOut(console); }
-            LoadLog = log.ToString();
+            LoadLog = Capture(() => Chainloader.Start(PluginFolder("plugins", "00", "COTL_API", "CustomSpineLoader")));
         }
         EngineLoop.Reset();
         PlayerFarming.players.Clear();
@@ -47,4 +44,20 @@ public static class Host
         CoopManager.CoopActive = false;
         Rewired.ReInput.Reset();
     }
+
+    /// <summary>What the act printed to the console (the plug-ins' log).</summary>
+    public static string Capture(Action act)
+    {
+        TextWriter console = Console.Out;
+        var log = new StringWriter();
+        Console.SetOut(log);
+        try { act(); }
+        finally { Console.SetOut(console); }
+        return log.ToString();
+    }
+
+    public static int Count(string log, string text) => Regex.Matches(log, Regex.Escape(text)).Count;
+
+    /// <summary>Calls a method the game itself would call (Spine events, physics triggers, menu callbacks).</summary>
+    public static void Call(object target, string method, params object[] args) => AccessTools.Method(target.GetType(), method).Invoke(target, args);
 }

@@ -99,18 +99,6 @@ public class HudTests
 
     private static SpriteRenderer Halo(PlayerFarming p) => p.GetComponentsInChildren<SpriteRenderer>(true).Single(r => r.gameObject.name == "Halo");
 
-    private static void Call(object target, string method, params object[] args) => AccessTools.Method(target.GetType(), method).Invoke(target, args);
-
-    private static string Capture(Action act)
-    {
-        TextWriter console = Console.Out;
-        var log = new StringWriter();
-        Console.SetOut(log);
-        try { act(); }
-        finally { Console.SetOut(console); }
-        return log.ToString();
-    }
-
     [Fact]
     public void M8_ASpawnedExtraIsPlacedTintedNumberedAndHaloed()
     {
@@ -268,7 +256,7 @@ public class HudTests
             else File.WriteAllText(path, content);
             CoopManager coop = World();
             PlayerFarming p4 = Spawn(coop, 3);
-            string log = Capture(() => EngineLoop.Run(0.5f));
+            string log = Host.Capture(() => EngineLoop.Run(0.5f));
             Assert.Contains(warning + path, log);
             Assert.Null(Halo(p4).sprite);
         }
@@ -317,7 +305,7 @@ public class HudTests
         trinkets.CardPrefab = new GameObject("Card").AddComponent<TrinketCard>();
         trinkets.CardPrefab.CardQuantity = new GameObject("Quantity").AddComponent<TextMeshProUGUI>();
         p3.RunTrinkets.Add(new TarotCards.TarotCard());
-        Call(trinkets, "OnTrinketsChanged", p3);
+        Host.Call(trinkets, "OnTrinketsChanged", p3);
         Assert.Null(trinkets.CardPrefab.CardQuantity.text);
     }
 
@@ -344,11 +332,11 @@ public class HudTests
         hud.CardPrefab.CardQuantity = new GameObject("Quantity").AddComponent<TextMeshProUGUI>();
         Lamb.RunTrinkets.Add(new TarotCards.TarotCard());
 
-        Call(hud, "OnTrinketsChanged", new object[] { null });
+        Host.Call(hud, "OnTrinketsChanged", new object[] { null });
         Assert.Equal("1", hud.CardPrefab.CardQuantity.text);
         hud.playerFarming = null;
-        Call(hud, "OnRomanNumeralSettingChanged", true);
-        Call(hud, "OnTrinketsChanged", Lamb);
+        Host.Call(hud, "OnRomanNumeralSettingChanged", true);
+        Host.Call(hud, "OnTrinketsChanged", Lamb);
         Assert.False(hud.CardPrefab.gameObject.activeSelf);
         Assert.Equal("1", hud.CardPrefab.CardQuantity.text);
     }

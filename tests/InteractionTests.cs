@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using HarmonyLib;
 using Lamb.UI;
 using MMBiomeGeneration;
@@ -44,21 +42,6 @@ public class InteractionTests
         go.transform.position = position;
         return go.AddComponent<T>();
     }
-
-    private static string Capture(Action act)
-    {
-        TextWriter console = Console.Out;
-        var log = new StringWriter();
-        Console.SetOut(log);
-        try { act(); }
-        finally { Console.SetOut(console); }
-        return log.ToString();
-    }
-
-    private static int Count(string log, string text) => Regex.Matches(log, Regex.Escape(text)).Count;
-
-    // The game calls these itself (Spine events, physics triggers, menu callbacks); the test stands in for the caller.
-    private static void Call(object target, string method, params object[] args) => AccessTools.Method(target.GetType(), method).Invoke(target, args);
 
     private static T Field<T>(object target, string field) => (T)AccessTools.Field(target.GetType(), field).GetValue(target);
 
@@ -134,7 +117,7 @@ public class InteractionTests
         Assert.Equal(new[] { new Vector3(9.25f, 0f, 0f), new Vector3(10.75f, 0f, 0f), new Vector3(9.25f, -0.75f, 0f), new Vector3(10.75f, -0.75f, 0f) },
             p.Select(x => x.transform.position));
 
-        string log = Capture(() => Call(teleporter, "HandleAnimationStateEvent", new Spine.TrackEntry(), new Spine.Event(new Spine.EventData("hide"))));
+        string log = Host.Capture(() => Host.Call(teleporter, "HandleAnimationStateEvent", new Spine.TrackEntry(), new Spine.Event(new Spine.EventData("hide"))));
         Assert.Contains("Expanded PlayerStencilRT to 4", log);
         Assert.All(p, x => Assert.True(x.state.LockStateChanges && !x.GetComponent<MeshRenderer>().enabled));
         Assert.Equal(4, Field<Material[]>(teleporter, "PlayerStencilRT").Length);
@@ -147,7 +130,7 @@ public class InteractionTests
         var teleporter = Make<Interaction_BaseTeleporter>("Teleporter");
         // A teleporter whose stencil targets were never made: nothing to widen from.
         AccessTools.Field(typeof(Interaction_BaseTeleporter), "PlayerStencilRT").SetValue(teleporter, new Material[0]);
-        string log = Capture(() => Call(teleporter, "HandleAnimationStateEvent", new Spine.TrackEntry(), new Spine.Event(new Spine.EventData("hide"))));
+        string log = Host.Capture(() => Host.Call(teleporter, "HandleAnimationStateEvent", new Spine.TrackEntry(), new Spine.Event(new Spine.EventData("hide"))));
         Assert.Contains("Recovered teleporter player state after stencil bounds exception", log);
         Assert.All(p, x => Assert.True(!x.state.LockStateChanges && x.GetComponent<MeshRenderer>().enabled && x.Spine.CustomMaterialOverride.Count == 0));
     }
@@ -158,7 +141,7 @@ public class InteractionTests
         PlayerFarming[] p = World(4);
         SetStatic("_loggedFishingBoundsSuppressed", false);
         var fishing = Make<Interaction_Fishing>();
-        string log = Capture(() =>
+        string log = Host.Capture(() =>
         {
             fishing.OnInteract(p[3].state);
             Assert.Equal(0, fishing.PlayersFishing);
@@ -182,12 +165,12 @@ public class InteractionTests
         p[1].gameObject.SetActive(false);
         var fishing = Make<Interaction_Fishing>();
         // With P2 gone, P3 sits second in the list (P4 is hidden for the call); P3's line is past the two the game has.
-        string log = Capture(() =>
+        string log = Host.Capture(() =>
         {
             fishing.OnInteract(p[0].state);
             EngineLoop.Run(0.1f);
         });
-        Assert.Equal(1, Count(log, "Suppressed fishing two-slot bounds exception"));
+        Assert.Equal(1, Host.Count(log, "Suppressed fishing two-slot bounds exception"));
         Assert.Equal(new[] { p[0], p[2], p[3] }, PlayerFarming.players);
         Assert.Equal(3, PlayerFarming.playersCount);
     }
@@ -198,7 +181,7 @@ public class InteractionTests
         PlayerFarming[] p = World(4);
         var altar = Make<Interaction_TempleAltar>("Altar", new Vector3(0f, 5f, 0f));
         altar.Menu = new GameObject("Menu");
-        string log = Capture(() =>
+        string log = Host.Capture(() =>
         {
             altar.OnInteract(p[0].state);
             Assert.Equal(p, PlayerFarming.players);
@@ -230,7 +213,7 @@ public class InteractionTests
         UpgradeSystem.Cooldowns[UpgradeSystem.Type.Ritual_TheBrokenSilkCowl] = 60f;
         var altar = Make<Interaction_TempleAltar>("Altar");
 
-        string log = Capture(() =>
+        string log = Host.Capture(() =>
         {
             altar.DoSermon();
             EngineLoop.Step();
@@ -251,13 +234,13 @@ public class InteractionTests
         var altar = Make<Interaction_TempleAltar>("Altar");
         altar.Menu = new GameObject("Menu");
         altar.Collider = altar.gameObject.AddComponent<Collider2D>();
-        string log = Capture(() =>
+        string log = Host.Capture(() =>
         {
             altar.OnInteract(p[0].state);
             EngineLoop.Run(1f);
             // The forced ritual's menu block, left on when the player backs out of the altar.
             UIManager.Instance.ForceBlockMenus = true;
-            Call(altar, "DoCancel");
+            Host.Call(altar, "DoCancel");
             EngineLoop.Run(3f);
         });
         Assert.Contains("Temple altar exit recovery applied (" + recovery + ")", log);
@@ -277,7 +260,7 @@ public class InteractionTests
     {
         PlayerFarming[] p = World(3);
         var work = (Interaction)new GameObject("Work").AddComponent(type);
-        string log = Capture(() =>
+        string log = Host.Capture(() =>
         {
             work.OnInteract(p[2].state);
             EngineLoop.Step();
@@ -291,7 +274,7 @@ public class InteractionTests
 
         // P3 drops off the player list mid-swing: its slot is then found by its playerID (rubble) or the
         // bounds fault is recovered (the others).
-        log = Capture(() =>
+        log = Host.Capture(() =>
         {
             work.OnInteract(p[2].state);
             p[2].gameObject.SetActive(false);
@@ -309,13 +292,13 @@ public class InteractionTests
         var rubble = Make<Interaction_PlayerClearRubble>();
         rubble.OnInteract(p[3].state);
         UnityEngine.Object.Destroy(p[3].gameObject);
-        string log = Capture(() =>
+        string log = Host.Capture(() =>
         {
             EngineLoop.Step();
             Assert.Empty(Field<System.Collections.Generic.List<PlayerFarming>>(rubble, "activatingPlayers"));
             EngineLoop.Run(1f);
         });
-        Assert.Equal(1, Count(log, "Suppressed Interaction_PlayerClearRubble player-slot bounds exception"));
+        Assert.Equal(1, Host.Count(log, "Suppressed Interaction_PlayerClearRubble player-slot bounds exception"));
     }
 
     [Fact]
@@ -324,7 +307,7 @@ public class InteractionTests
         World(3);
         PlayerFarming stray = Player(6);
         var rubble = Make<Interaction_PlayerClearRubble>();
-        string log = Capture(() =>
+        string log = Host.Capture(() =>
         {
             rubble.OnInteract(stray.state);
             stray.gameObject.SetActive(false);
@@ -341,7 +324,7 @@ public class InteractionTests
         DataManager.Instance = new DataManager();
         Assert.Contains("Ranch furnace safety rewrote Update: CanAddFuel=1, DropOffField=2, SetOnState=1, SetDropOffState=1", Host.LoadLog);
         var animal = Make<Interaction_Ranchable>();
-        string log = Capture(() =>
+        string log = Host.Capture(() =>
         {
             animal.OnInteract(p[2].state);
             EngineLoop.Step();
@@ -362,7 +345,7 @@ public class InteractionTests
         Assert.Null(DataManager.Instance.FollowingPlayerAnimals[2]);
 
         var shrine = Make<Interaction_DLCShrine>();
-        log = Capture(() =>
+        log = Host.Capture(() =>
         {
             shrine.OnInteract(p[2].state);
             EngineLoop.Step();
@@ -393,19 +376,19 @@ public class InteractionTests
         PlayerFarming[] p = World(3);
         var water = Make<WaterInteraction>();
         water.footstepSound = "event:/water";
-        string log = Capture(() => EngineLoop.Step());
+        string log = Host.Capture(() => EngineLoop.Step());
         Assert.Contains("Expanded WaterInteraction.PlayerOldPosition to 4", log);
 
-        Call(water, "OnTriggerEnter2D", p[1].GetComponent<Collider2D>());
-        Call(water, "OnTriggerEnter2D", p[2].GetComponent<Collider2D>());
+        Host.Call(water, "OnTriggerEnter2D", p[1].GetComponent<Collider2D>());
+        Host.Call(water, "OnTriggerEnter2D", p[2].GetComponent<Collider2D>());
         p[2].transform.position = new Vector3(3f, 1f, 0f);
         EngineLoop.Step();
         Assert.Equal(new Vector3(3f, 1f, 0f), water.PlayerOldPosition[2]);
 
-        Call(water, "OnTriggerExit2D", p[1].GetComponent<Collider2D>());
+        Host.Call(water, "OnTriggerExit2D", p[1].GetComponent<Collider2D>());
         Assert.True(water.inTrigger);
         Assert.Equal("event:/water", AudioManager.Instance.playerFootstepOverride);
-        Call(water, "OnTriggerExit2D", p[2].GetComponent<Collider2D>());
+        Host.Call(water, "OnTriggerExit2D", p[2].GetComponent<Collider2D>());
         Assert.False(water.inTrigger);
     }
 
@@ -415,7 +398,7 @@ public class InteractionTests
         Host.Start();
         Assert.Contains("Removed 1 vanilla animal adoration hide diagnostic call(s)", Host.LoadLog);
         var ui = Make<AnimalAdorationUI>();
-        string log = Capture(() => ui.Hide());
+        string log = Host.Capture(() => ui.Hide());
         Assert.DoesNotContain("Hide adoration", log);
         Assert.False(ui.gameObject.activeSelf);
     }

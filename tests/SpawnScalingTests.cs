@@ -34,25 +34,13 @@ public class SpawnScalingTests
         PlayerFarming.Location = location;
     }
 
-    private static string Capture(Action act)
-    {
-        TextWriter console = Console.Out;
-        var log = new StringWriter();
-        Console.SetOut(log);
-        try { act(); }
-        finally { Console.SetOut(console); }
-        return log.ToString();
-    }
-
-    private static int Count(string log, string text) => Regex.Matches(log, Regex.Escape(text)).Count;
-
     /// <summary>The plug-in's next start: its patches come off (one Harmony id) and a new instance wakes on the loader's object.</summary>
     private static string Restart(string cfg)
     {
         File.WriteAllText(CfgPath, cfg);
         new Harmony(Guid).UnpatchAll(Guid);
         Type plugin = Chainloader.PluginInfos[Guid].Instance.GetType();
-        return Capture(() => Chainloader.ManagerObject.AddComponent(plugin));
+        return Host.Capture(() => Chainloader.ManagerObject.AddComponent(plugin));
     }
 
     private static string Edit(string cfg, string key, string value) => Regex.Replace(cfg, "^" + key + " = .*$", key + " = " + value, RegexOptions.Multiline);
@@ -175,26 +163,26 @@ public class SpawnScalingTests
     public void E5_RoundOneStartsANewRoomTokenAndSpawnerHooksOnlyLog()
     {
         World(4);
-        string log = Capture(() => StartRound(1));
+        string log = Host.Capture(() => StartRound(1));
         int token = int.Parse(Regex.Match(log, @"round start 1/3 token=(\d+) newRoomToken=True").Groups[1].Value);
         Transform room = Encounter();
         Health unit = Unit(room, Enemy.Swordsman);
         EngineLoop.Step();
         Assert.Equal(40f, unit.HP);
-        log = Capture(() => { StartRound(2); room.GetComponent<EnemyEncounterChanceEvents>().AssignShieldsAndGroups(); });
+        log = Host.Capture(() => { StartRound(2); room.GetComponent<EnemyEncounterChanceEvents>().AssignShieldsAndGroups(); });
         Assert.Contains($"round start 2/3 token={token} newRoomToken=False", log);
         Assert.Equal(40f, unit.HP);
-        log = Capture(() => { StartRound(1); room.GetComponent<EnemyEncounterChanceEvents>().AssignShieldsAndGroups(); });
+        log = Host.Capture(() => { StartRound(1); room.GetComponent<EnemyEncounterChanceEvents>().AssignShieldsAndGroups(); });
         Assert.Contains($"round start 1/3 token={token + 1} newRoomToken=True", log);
         Assert.Equal(160f, unit.HP);
 
         GameObject prefab = Unit(null, Enemy.Swordsman).gameObject;
         prefab.SetActive(false);
         Transform parent = new GameObject("Spawned").transform;
-        log = Capture(() => EnemySpawner.Create(Vector3.zero, parent, prefab));
+        log = Host.Capture(() => EnemySpawner.Create(Vector3.zero, parent, prefab));
         Assert.Equal(10f, Assert.Single(parent.GetComponentsInChildren<Health>(true)).HP);
-        Assert.Equal(3, Count(log, "[SPAWNSCALE_HOOK_017]"));
-        Assert.Equal(1, Count(log, "[SpawnScale] hook=Init seen"));
+        Assert.Equal(3, Host.Count(log, "[SPAWNSCALE_HOOK_017]"));
+        Assert.Equal(1, Host.Count(log, "[SpawnScale] hook=Init seen"));
     }
 
     [Theory]
@@ -205,7 +193,7 @@ public class SpawnScalingTests
         World(players, location);
         Transform room = Encounter();
         Health unit = Unit(room, Enemy.Swordsman), boss = Unit(room, Enemy.BossSpider, 100f);
-        Assert.Contains("[SpawnScale] skip encounter_gate=" + reason, Capture(() => EngineLoop.Step()));
+        Assert.Contains("[SpawnScale] skip encounter_gate=" + reason, Host.Capture(() => EngineLoop.Step()));
         Assert.Equal((10f, 100f), (unit.HP, boss.HP));
         Assert.Equal(new[] { 1 }, Sizes(Authored(null, new[] { At("Swordsman", 0f) })));
         Assert.Equal(3, RandomRound(new[] { 3, 4, 5 }, "Swordsman", "Archer", "Archer").Length);
@@ -280,7 +268,7 @@ public class SpawnScalingTests
         World(2);
         var rounds = new GameObject("Rounds").AddComponent<EnemyRoundsBase>();
         Health enemy = Unit(null, Enemy.Swordsman);
-        string log = Capture(() =>
+        string log = Host.Capture(() =>
         {
             rounds.AddEnemyToRound(enemy);
             rounds.AddEnemyToRound(enemy);
@@ -295,8 +283,8 @@ public class SpawnScalingTests
             Encounter();
             EngineLoop.Step();
         });
-        Assert.Equal(2, Count(log, "[SpawnScale] hook=AddEnemyToRound seen"));
-        Assert.Equal(2, Count(log, "[SpawnScale] skip encounter_gate=players_le_2"));
+        Assert.Equal(2, Host.Count(log, "[SpawnScale] hook=AddEnemyToRound seen"));
+        Assert.Equal(2, Host.Count(log, "[SpawnScale] skip encounter_gate=players_le_2"));
         Assert.Equal(3, rounds.Enemies.Count);
     }
 }

@@ -141,12 +141,8 @@ public class TarotTests
         Host.Start();
         AccessTools.Field(typeof(TarotAddonPlugin).Assembly.GetType("COTLMultiplayerTarotAddon.TarotPatches"), "_loggedTarotRoomPolicy").SetValue(null, false);
         var generator = new GameObject("BiomeGenerator").AddComponent<BiomeGenerator>();
-        TextWriter console = Console.Out;
-        var log = new StringWriter();
-        Console.SetOut(log);
-        try { generator.Generate(); generator.Generate(); }
-        finally { Console.SetOut(console); }
-        Assert.Single(Regex.Matches(log.ToString(), Regex.Escape("[TarotRoom] Vanilla tarot-room behavior preserved")));
+        string log = Host.Capture(() => { generator.Generate(); generator.Generate(); });
+        Assert.Equal(1, Host.Count(log, "[TarotRoom] Vanilla tarot-room behavior preserved"));
     }
 
     // P4 starting: the preferred vanilla owner (the Lamb when active), then the other extra. Without the

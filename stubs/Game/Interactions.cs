@@ -187,7 +187,26 @@ public partial class Interaction_WeaponSelectionPodium : Interaction
     }
 }
 
-// Work the players share: each swing is a DoBuild coroutine; buttonDown holds, by list index, who swings.
+// Work the players share: each swing is a DoBuild coroutine; buttonDown holds, by list index, who swings,
+// so a third player's index overflows it.
+internal static class WorkSwing
+{
+    public static void Press(bool[] buttonDown, PlayerFarming player) => buttonDown[PlayerFarming.players.IndexOf(player)] = true;
+
+    // The players holding the button stay in the swing.
+    public static void Hold(bool[] buttonDown)
+    {
+        for (int i = 0; i < PlayerFarming.players.Count; i++)
+            if (buttonDown[i]) PlayerFarming.players[i].state.CURRENT_STATE = StateMachine.State.CustomAction1;
+    }
+
+    public static void Release(bool[] buttonDown, PlayerFarming player)
+    {
+        buttonDown[PlayerFarming.players.IndexOf(player)] = false;
+        player.state.CURRENT_STATE = StateMachine.State.Idle;
+    }
+}
+
 public partial class Interaction_PlayerClearRubble : Interaction
 {
     public float HitDuration = 0.5f;
@@ -200,16 +219,11 @@ public partial class Interaction_PlayerClearRubble : Interaction
         base.OnInteract(state);
         if (activatingPlayers.Contains(playerFarming)) return;
         activatingPlayers.Add(playerFarming);
-        buttonDown[PlayerFarming.players.IndexOf(playerFarming)] = true;
+        WorkSwing.Press(buttonDown, playerFarming);
         StartCoroutine(DoBuild(playerFarming));
     }
 
-    // The players holding the button stay in the swing.
-    private void Update()
-    {
-        for (int i = 0; i < PlayerFarming.players.Count; i++)
-            if (buttonDown[i]) PlayerFarming.players[i].state.CURRENT_STATE = StateMachine.State.CustomAction1;
-    }
+    private void Update() => WorkSwing.Hold(buttonDown);
 
     private IEnumerator DoBuild(PlayerFarming player)
     {
@@ -230,21 +244,16 @@ public partial class Interaction_Woodcutting : Interaction
     public override void OnInteract(StateMachine state)
     {
         base.OnInteract(state);
-        buttonDown[PlayerFarming.players.IndexOf(playerFarming)] = true;
+        WorkSwing.Press(buttonDown, playerFarming);
         StartCoroutine(DoBuild(playerFarming));
     }
 
-    private void Update()
-    {
-        for (int i = 0; i < PlayerFarming.players.Count; i++)
-            if (buttonDown[i]) PlayerFarming.players[i].state.CURRENT_STATE = StateMachine.State.CustomAction1;
-    }
+    private void Update() => WorkSwing.Hold(buttonDown);
 
     private IEnumerator DoBuild(PlayerFarming player)
     {
         yield return new WaitForSeconds(HitDuration);
-        buttonDown[PlayerFarming.players.IndexOf(player)] = false;
-        player.state.CURRENT_STATE = StateMachine.State.Idle;
+        WorkSwing.Release(buttonDown, player);
         Hits++;
     }
 }
@@ -258,21 +267,16 @@ public partial class Interaction_WoodcuttingRubble : Interaction
     public override void OnInteract(StateMachine state)
     {
         base.OnInteract(state);
-        buttonDown[PlayerFarming.players.IndexOf(playerFarming)] = true;
+        WorkSwing.Press(buttonDown, playerFarming);
         StartCoroutine(DoBuild(playerFarming));
     }
 
-    private void Update()
-    {
-        for (int i = 0; i < PlayerFarming.players.Count; i++)
-            if (buttonDown[i]) PlayerFarming.players[i].state.CURRENT_STATE = StateMachine.State.CustomAction1;
-    }
+    private void Update() => WorkSwing.Hold(buttonDown);
 
     private IEnumerator DoBuild(PlayerFarming player)
     {
         yield return new WaitForSeconds(HitDuration);
-        buttonDown[PlayerFarming.players.IndexOf(player)] = false;
-        player.state.CURRENT_STATE = StateMachine.State.Idle;
+        WorkSwing.Release(buttonDown, player);
         Hits++;
     }
 }
@@ -286,21 +290,16 @@ public partial class Interaction_Berries : Interaction
     public override void OnInteract(StateMachine state)
     {
         base.OnInteract(state);
-        buttonDown[PlayerFarming.players.IndexOf(playerFarming)] = true;
+        WorkSwing.Press(buttonDown, playerFarming);
         StartCoroutine(DoBuild(playerFarming));
     }
 
-    private void Update()
-    {
-        for (int i = 0; i < PlayerFarming.players.Count; i++)
-            if (buttonDown[i]) PlayerFarming.players[i].state.CURRENT_STATE = StateMachine.State.CustomAction1;
-    }
+    private void Update() => WorkSwing.Hold(buttonDown);
 
     private IEnumerator DoBuild(PlayerFarming player)
     {
         yield return new WaitForSeconds(HitDuration);
-        buttonDown[PlayerFarming.players.IndexOf(player)] = false;
-        player.state.CURRENT_STATE = StateMachine.State.Idle;
+        WorkSwing.Release(buttonDown, player);
         Hits++;
     }
 }
@@ -314,21 +313,16 @@ public partial class Interaction_ClearToxicWaste : Interaction
     public override void OnInteract(StateMachine state)
     {
         base.OnInteract(state);
-        buttonDown[PlayerFarming.players.IndexOf(playerFarming)] = true;
+        WorkSwing.Press(buttonDown, playerFarming);
         StartCoroutine(DoBuild(playerFarming));
     }
 
-    private void Update()
-    {
-        for (int i = 0; i < PlayerFarming.players.Count; i++)
-            if (buttonDown[i]) PlayerFarming.players[i].state.CURRENT_STATE = StateMachine.State.CustomAction1;
-    }
+    private void Update() => WorkSwing.Hold(buttonDown);
 
     private IEnumerator DoBuild(PlayerFarming player)
     {
         yield return new WaitForSeconds(HitDuration);
-        buttonDown[PlayerFarming.players.IndexOf(player)] = false;
-        player.state.CURRENT_STATE = StateMachine.State.Idle;
+        WorkSwing.Release(buttonDown, player);
         Hits++;
     }
 }
