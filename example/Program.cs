@@ -24,7 +24,9 @@ public static class Program
         }
         Chainloader.Start(Paths.PluginPath);
 
-        // The first scene: the co-op manager and the Lamb in slot 0.
+        // The first scene: the camera, the HUD, the co-op manager and the Lamb in slot 0.
+        new GameObject("CameraManager").AddComponent<CameraManager>().CameraRef = new GameObject("Camera").AddComponent<Camera>();
+        new GameObject("HUD").AddComponent<HUD_Manager>();
         new GameObject("CoopManager").AddComponent<CoopManager>().SpawnCoopPlayer(0);
         EngineLoop.Run(1f);
         Console.WriteLine("Plug-ins loaded: " + string.Join(", ", Chainloader.PluginInfos.Keys));

@@ -7,6 +7,7 @@ using COTL_API.CustomSettings;
 using COTL_API.CustomSkins;
 using CustomSpineLoader.SpineLoaderHelper;
 using HarmonyLib;
+using Lamb.UI;
 using Spine;
 using Spine.Unity;
 using UnityEngine;
@@ -61,23 +62,18 @@ public class CustomSpineTests : IDisposable
         return asset;
     }
 
-    /// <summary>The player of a slot with health, state and a Spine child on the given skeleton data.</summary>
-    private static PlayerFarming Body(int slot, bool active = true, SkeletonDataAsset asset = null)
+    /// <summary>The players of slots 0..count-1, spawned by the game's co-op manager.</summary>
+    private static PlayerFarming[] Spawn(int count)
     {
-        var go = new GameObject("Player " + slot);
-        go.SetActive(false);
-        var p = go.AddComponent<PlayerFarming>();
-        (p.playerID, p.isLamb, p.IsGoat) = (slot, slot == 0, slot != 0);
-        p.state = go.AddComponent<StateMachine>();
-        p.health = go.AddComponent<HealthPlayer>();
-        p.health.totalHP = p.health.HP = 4f;
-        var spine = new GameObject("Spine", typeof(MeshRenderer));
-        spine.transform.SetParent(go.transform);
-        p.Spine = spine.AddComponent<SkeletonAnimation>();
+        CoopManager coop = new GameObject("CoopManager").AddComponent<CoopManager>();
+        for (int slot = 0; slot < count; slot++) coop.SpawnCoopPlayer(slot);
+        return Enumerable.Range(0, count).Select(slot => CoopManager.AllPlayerGameObjects[slot].GetComponent<PlayerFarming>()).ToArray();
+    }
+
+    private static void Wear(PlayerFarming p, SkeletonDataAsset asset)
+    {
         p.Spine.skeletonDataAsset = asset;
         p.Spine.Initialize(true);
-        go.SetActive(active);
-        return p;
     }
 
     private static Skin Worn(PlayerFarming p) => p.Spine.skeleton.Skin;
@@ -91,12 +87,8 @@ public class CustomSpineTests : IDisposable
         CustomSkinManager.ChangeSelectedPlayerSpine("Fox/Red", 0);
         CustomSkinManager.ChangeSelectedPlayerSpine("Cat/Black", 1);
         GameManager.NewRun();
-        PlayerFarming lamb = PlayerFarming.Instance = Body(0);
-        CoopManager coop = new GameObject("CoopManager").AddComponent<CoopManager>();
-        coop.PlayerPrefab = Body(1, false).gameObject;
-        EngineLoop.Step();
-        for (int slot = 1; slot < 4; slot++) coop.SpawnCoopPlayer(slot);
-        PlayerFarming p3 = CoopManager.AllPlayerGameObjects[2].GetComponent<PlayerFarming>(), p4 = CoopManager.AllPlayerGameObjects[3].GetComponent<PlayerFarming>();
+        PlayerFarming[] p = Spawn(4);
+        PlayerFarming lamb = p[0], p3 = p[2], p4 = p[3];
         EngineLoop.Step();
         PlayerFarming.RefreshPlayersCount();
 
@@ -150,6 +142,19 @@ public class CustomSpineTests : IDisposable
     }
 
     [Fact]
+    public void TheP3AndP4SettingsRowsOpenAsValueListsAndOtherRowsKeepTheirDisplay()
+    {
+        MMDropdown p4 = Dropdown(4).Row, other = CustomSettingsManager.AddSavedDropdown("Other", "tests", "Other", "a", new[] { "a" }, null).Row;
+        foreach (MMDropdown row in new[] { p4, other })
+        {
+            Traverse.Create(row).Field("_displayType").SetValue(MMDropdown.Display.IconDisplay);
+            row.Open();
+        }
+        Assert.Equal(MMDropdown.Display.ValueDisplay, Traverse.Create(p4).Field("_displayType").GetValue());
+        Assert.Equal(MMDropdown.Display.IconDisplay, Traverse.Create(other).Field("_displayType").GetValue());
+    }
+
+    [Fact]
     public void ASpineChosenForSlot2Or3IsKeptBy003AndNeverReachesTheApisTwoPlayerSelections()
     {
         Register("Fox/Red");
@@ -173,7 +178,8 @@ public class CustomSpineTests : IDisposable
         CustomSkinManager.ChangeSelectedPlayerSpine("Fox/Red", 1);
         CustomSkinManager.PlayerSkinOverride["GOAT"] = "Striped";
         CustomSkinManager.PlayerBleatOverride["GOAT"] = "event:/custom/bleat";
-        PlayerFarming p2 = Body(1), p3 = Body(2);
+        PlayerFarming[] p = Spawn(3);
+        PlayerFarming p2 = p[1], p3 = p[2];
         EngineLoop.Step();
 
         if (throws)
@@ -200,7 +206,10 @@ public class CustomSpineTests : IDisposable
     [Fact]
     public void P1sFleeceStaysOffP3AndItsIndexIsPutBack()
     {
-        PlayerFarming lamb = Body(0, asset: Asset("Lamb", "Fleece3")), p3 = Body(2, asset: Asset("Goat", "Fleece3"));
+        PlayerFarming[] p = Spawn(3);
+        PlayerFarming lamb = p[0], p3 = p[2];
+        Wear(lamb, Asset("Lamb", "Fleece3"));
+        Wear(p3, Asset("Goat", "Fleece3"));
         PlayerSpineLoader.currentFleeceIndexP1 = 3;
         lamb.SetSkin();
         p3.SetSkin();
@@ -219,7 +228,7 @@ public class CustomSpineTests : IDisposable
     {
         Register(spine, spine.Split('/')[1], hurtSkin);
         CustomSkinManager.ChangeSelectedPlayerSpine(spine, 0);
-        PlayerFarming p3 = Body(2);
+        PlayerFarming p3 = Spawn(3)[2];
         EngineLoop.Step();
         (p3.health.HP, p3.health.PLAYER_HEALTH, p3.health.BlackHearts, p3.health.PLAYER_TOTAL_HEALTH) = (hp, hp, blackHearts, totalHealth);
 

@@ -19,58 +19,9 @@ public class HudTests
     private static Color[] Colors(string field) => (Color[])AccessTools.Field(PatchesType.Assembly.GetType("COTLMultiplayerExpansion.Plugin"), field).GetValue(null);
     private static Vector3 Offset(int slot) => ((Vector3[])AccessTools.Field(PatchesType, "SpawnOffsets").GetValue(null))[slot];
 
-    private static GameObject Child(GameObject parent, string name, params Type[] components)
-    {
-        var go = new GameObject(name, components);
-        go.transform.SetParent(parent.transform);
-        return go;
-    }
+    private static HUD_Manager Hud;
 
-    /// <summary>A player's hearts panel: a heart, the co-op icon and faith ammo; set up = its weapon and curse icons exist.</summary>
-    private static HUD_Hearts Panel(PlayerFarming owner, Transform parent = null, bool setUp = true)
-    {
-        var go = new GameObject("HUD_Hearts");
-        go.SetActive(false);
-        go.transform.SetParent(parent);
-        var hearts = go.AddComponent<HUD_Hearts>();
-        hearts.playerFarming = owner;
-        Child(go, "Heart", typeof(HUD_Heart));
-        var icon = Child(go, "CoopIndicatorIcon", typeof(RectTransform), typeof(CoopIndicatorIcon)).GetComponent<CoopIndicatorIcon>();
-        icon.isLambIcon = owner.isLamb;
-        icon.LambImage = Child(icon.gameObject, "Lamb", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
-        icon.GoatImage = Child(icon.gameObject, "Goat", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
-        icon.UserName = Child(icon.gameObject, "UserName", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
-        hearts.faithAmmo = Child(go, "FaithAmmo", typeof(FaithAmmo)).GetComponent<FaithAmmo>();
-        hearts.faithAmmo.playerFarming = owner;
-        if (setUp)
-        {
-            hearts.currentWeapon = Child(go, "Weapon", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
-            hearts.currentCurse = Child(go, "Curse", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
-        }
-        go.SetActive(true);
-        return hearts;
-    }
-
-    /// <summary>A Lamb-like player, inactive: Spine with its mesh, state, spells, camera bone, floating marker, halo and hearts panel.</summary>
-    private static PlayerFarming Body(bool lamb)
-    {
-        var go = new GameObject(lamb ? "Lamb" : "Goat");
-        go.SetActive(false);
-        var p = go.AddComponent<PlayerFarming>();
-        p.isLamb = lamb;
-        p.state = go.AddComponent<StateMachine>();
-        p.playerSpells = go.AddComponent<PlayerSpells>();
-        p.Spine = Child(go, "Spine", typeof(MeshRenderer), typeof(SkeletonAnimation)).GetComponent<SkeletonAnimation>();
-        p.Spine.Initialize(true);
-        p.CameraBone = Child(go, "CameraBone");
-        p.CoopIndicatorGoat = Child(go, "CoopIndicatorGoat", typeof(RectTransform), typeof(SkeletonGraphic));
-        Child(go, "Halo", typeof(SpriteRenderer));
-        p.hudHearts = Panel(p, go.transform);
-        p.playerSpells.faithAmmo = p.hudHearts.faithAmmo;
-        return p;
-    }
-
-    /// <summary>A fresh base scene: game manager, camera, the Lamb (slot 0) and the co-op manager past its Start.</summary>
+    /// <summary>A fresh base scene as the game lays it out: game manager, camera, HUD, the co-op manager and the Lamb (slot 0).</summary>
     private static CoopManager World()
     {
         Host.Start();
@@ -81,21 +32,29 @@ public class HudTests
         Camera camera = new GameObject("Camera").AddComponent<Camera>();
         camera.transform.position = new Vector3(0f, 0f, -10f);
         new GameObject("CameraManager").AddComponent<CameraManager>().CameraRef = camera;
-        Lamb = Body(true);
-        Lamb.hudHearts.coopIndicatorIcon = Lamb.hudHearts.GetComponentInChildren<CoopIndicatorIcon>(true);
-        Lamb.gameObject.SetActive(true);
-        PlayerFarming.Instance = Lamb;
+        Hud = new GameObject("HUD").AddComponent<HUD_Manager>();
         CoopManager coop = new GameObject("CoopManager").AddComponent<CoopManager>();
+        Lamb = Spawn(coop, 0);
         EngineLoop.Step();
         return coop;
     }
 
     private static PlayerFarming Spawn(CoopManager coop, int slot)
     {
-        coop.PlayerPrefab = Body(false).gameObject;
         coop.SpawnCoopPlayer(slot);
         return CoopManager.AllPlayerGameObjects[slot].GetComponent<PlayerFarming>();
     }
+
+    private static HUD_ActiveTrinketsCoOp Trinkets(PlayerFarming owner)
+    {
+        var trinkets = new GameObject("Trinkets").AddComponent<HUD_ActiveTrinketsCoOp>();
+        trinkets.playerFarming = owner;
+        trinkets.CardPrefab = new GameObject("Card").AddComponent<TrinketCard>();
+        trinkets.CardPrefab.CardQuantity = new GameObject("Quantity").AddComponent<TextMeshProUGUI>();
+        return trinkets;
+    }
+
+    private static Image[] Markers() => Hud.GetComponentsInChildren<Image>().Where(i => i.name.StartsWith("PlayerTwoWidget")).ToArray();
 
     private static SpriteRenderer Halo(PlayerFarming p) => p.GetComponentsInChildren<SpriteRenderer>(true).Single(r => r.gameObject.name == "Halo");
 
@@ -136,20 +95,46 @@ public class HudTests
     }
 
     [Fact]
-    public void AJoiningPlayerRecoloursTheExtrasFromTheThirdListEntry()
+    public void M8_P3AndP4GetAHeartsBarOfTheirOwnThatLeavesWithThem()
+    {
+        CoopManager coop = World();
+        PlayerFarming[] p = { Lamb, Spawn(coop, 1), Spawn(coop, 2), Spawn(coop, 3) };
+        EngineLoop.Run(0.5f);
+        HUD_Hearts[] bars = p.Select(player => player.hudHearts).ToArray();
+        Assert.Equal(4, bars.Distinct().Count());
+        foreach (int slot in new[] { 2, 3 })
+        {
+            Assert.Same(p[slot], bars[slot].playerFarming);
+            Assert.Same(p[slot], bars[slot].faithAmmo.playerFarming);
+            Assert.Same(bars[slot].faithAmmo, p[slot].playerSpells.faithAmmo);
+            Assert.Equal(Colors("IndicatorColors")[slot], bars[slot].coopIndicatorIcon.GoatImage.color);
+            Assert.Equal(Colors("GoatColors")[slot].g, p[slot].Spine.skeleton.G); // each goat its own skeleton
+        }
+
+        CoopManager.RemovePlayerFromMenu();
+        Assert.True(p[3] == null && bars[3] == null);
+        Assert.True(bars[2] != null);
+        EngineLoop.Run(2.1f); // the remove guard lets go
+    }
+
+    [Fact]
+    public void ACountRefreshRecoloursTheExtrasFromTheThirdListEntry()
     {
         CoopManager coop = World();
         Spawn(coop, 1);
         PlayerFarming p3 = Spawn(coop, 2);
-        Assert.Equal(Colors("IndicatorColors")[2], p3.hudHearts.coopIndicatorIcon.GoatImage.color);
-        Assert.Equal("3", p3.hudHearts.coopIndicatorIcon.UserName.text);
+        EngineLoop.Run(0.5f);
+        CoopIndicatorIcon icon = p3.hudHearts.coopIndicatorIcon;
+        (icon.GoatImage.color, icon.UserName.text) = (Color.white, "");
+        PlayerFarming.RefreshPlayersCount();
+        Assert.Equal(Colors("IndicatorColors")[2], icon.GoatImage.color);
+        Assert.Equal("3", icon.UserName.text);
     }
 
     [Fact]
     public void M8_WithThreePlayersTheHudMarksOffscreenAndFarPlayersWithTheirOwnMarkers()
     {
         CoopManager coop = World();
-        HUD_Manager hud = new GameObject("HUD").AddComponent<HUD_Manager>();
         PlayerFarming p2 = Spawn(coop, 1), p3 = Spawn(coop, 2), p4 = Spawn(coop, 3);
         EngineLoop.Run(0.5f);
         p2.transform.position = new Vector3(-30f, -20f, 0f);
@@ -157,9 +142,9 @@ public class HudTests
         p4.transform.position = new Vector3(2f, 1f, 0f);
         EngineLoop.Step();
 
-        Assert.False(((Image)AccessTools.Field(typeof(HUD_Manager), "_playerTwoWidget").GetValue(hud)).gameObject.activeSelf);
+        Assert.False(((Image)AccessTools.Field(typeof(HUD_Manager), "_playerTwoWidget").GetValue(Hud)).gameObject.activeSelf);
         Color[] colors = Colors("IndicatorColors");
-        Image[] shown = hud.GetComponentsInChildren<Image>();
+        Image[] shown = Markers();
         Assert.Equal(2, shown.Length);
         Image two = shown.Single(i => i.color == colors[1]), three = shown.Single(i => i.color == colors[2]);
         Assert.Equal(new Vector3(60f, 60f, 0f), two.transform.position);
@@ -172,12 +157,11 @@ public class HudTests
     public void WithTwoPlayersTheGamesOwnPlayerTwoMarkerStays()
     {
         CoopManager coop = World();
-        HUD_Manager hud = new GameObject("HUD").AddComponent<HUD_Manager>();
         PlayerFarming p2 = Spawn(coop, 1);
         EngineLoop.Step();
         p2.transform.position = new Vector3(-30f, 0f, 0f);
         EngineLoop.Step();
-        Assert.Equal("PlayerTwoWidget", hud.GetComponentsInChildren<Image>().Single().gameObject.name);
+        Assert.Equal("PlayerTwoWidget", Markers().Single().gameObject.name);
     }
 
     [Fact]
@@ -288,10 +272,11 @@ public class HudTests
         HUD_Hearts live = p3.hudHearts;
 
         live.SetWeapon(EquipmentType.Sword, 1, null);
-        Panel(p3, setUp: false).SetCurse(EquipmentType.Fireball, 1, p3);
+        HUD_Hearts stale = UnityEngine.Object.Instantiate(live);
+        stale.currentCurse = null;
+        stale.SetCurse(EquipmentType.Fireball, 1, p3);
         Assert.Same(p3, live.playerFarming);
 
-        HUD_Hearts stale = Panel(p3);
         HUD_Heart staleHeart = stale.GetComponentInChildren<HUD_Heart>(), liveHeart = live.GetComponentInChildren<HUD_Heart>();
         staleHeart.SetSprite(1);
         staleHeart.Activate(true);
@@ -300,10 +285,7 @@ public class HudTests
         Assert.Equal(1, liveHeart.EffectsPlayed);
         Assert.Same(live.faithAmmo, p3.playerSpells.faithAmmo);
 
-        var trinkets = new GameObject("Trinkets").AddComponent<HUD_ActiveTrinketsCoOp>();
-        trinkets.playerFarming = Lamb;
-        trinkets.CardPrefab = new GameObject("Card").AddComponent<TrinketCard>();
-        trinkets.CardPrefab.CardQuantity = new GameObject("Quantity").AddComponent<TextMeshProUGUI>();
+        HUD_ActiveTrinketsCoOp trinkets = Trinkets(Lamb);
         p3.RunTrinkets.Add(new TarotCards.TarotCard());
         Host.Call(trinkets, "OnTrinketsChanged", p3);
         Assert.Null(trinkets.CardPrefab.CardQuantity.text);
@@ -312,8 +294,7 @@ public class HudTests
     [Fact]
     public void APanelOfAnotherPlayerTakesTheNewOwnersWeaponAndCurse()
     {
-        World();
-        PlayerFarming goat = Body(false);
+        PlayerFarming goat = Spawn(World(), 1);
         HUD_Hearts panel = Lamb.hudHearts;
         panel.SetWeapon(EquipmentType.Axe, 2, goat);
         panel.SetCurse(EquipmentType.Fireball, 1, goat);
@@ -326,10 +307,7 @@ public class HudTests
     public void TheTrinketCardFallsBackToItsOwnerAndHidesWithoutOne()
     {
         World();
-        var hud = new GameObject("Trinkets").AddComponent<HUD_ActiveTrinketsCoOp>();
-        hud.playerFarming = Lamb;
-        hud.CardPrefab = new GameObject("Card").AddComponent<TrinketCard>();
-        hud.CardPrefab.CardQuantity = new GameObject("Quantity").AddComponent<TextMeshProUGUI>();
+        HUD_ActiveTrinketsCoOp hud = Trinkets(Lamb);
         Lamb.RunTrinkets.Add(new TarotCards.TarotCard());
 
         Host.Call(hud, "OnTrinketsChanged", new object[] { null });

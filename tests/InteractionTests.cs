@@ -3,7 +3,6 @@ using System.Linq;
 using HarmonyLib;
 using Lamb.UI;
 using MMBiomeGeneration;
-using Spine.Unity;
 using UnityEngine;
 using Xunit;
 
@@ -12,28 +11,13 @@ public class InteractionTests
 {
     private static readonly Type PatchesType = typeof(COTLMultiplayerExpansion.Plugin).Assembly.GetType("COTLMultiplayerExpansion.Patches");
 
-    /// <summary>A fresh scene with players in slots 0..count-1 (slot 0 the Lamb).</summary>
+    /// <summary>A fresh scene with players in slots 0..count-1 (slot 0 the Lamb), spawned by the game's co-op manager.</summary>
     private static PlayerFarming[] World(int count)
     {
         Host.Start();
-        return Enumerable.Range(0, count).Select(Player).ToArray();
-    }
-
-    private static PlayerFarming Player(int slot)
-    {
-        var go = new GameObject("Player " + slot);
-        go.SetActive(false);
-        var player = go.AddComponent<PlayerFarming>();
-        player.playerID = slot;
-        player.isLamb = slot == 0;
-        player.IsGoat = slot != 0;
-        player.state = go.AddComponent<StateMachine>();
-        player.Spine = go.AddComponent<SkeletonAnimation>();
-        go.AddComponent<MeshRenderer>();
-        go.AddComponent<Collider2D>();
-        if (slot == 0) PlayerFarming.Instance = player;
-        go.SetActive(true);
-        return player;
+        CoopManager coop = Make<CoopManager>();
+        for (int slot = 0; slot < count; slot++) coop.SpawnCoopPlayer(slot);
+        return Enumerable.Range(0, count).Select(slot => CoopManager.AllPlayerGameObjects[slot].GetComponent<PlayerFarming>()).ToArray();
     }
 
     private static T Make<T>(string name = null, Vector3 position = default) where T : Component
@@ -119,7 +103,7 @@ public class InteractionTests
 
         string log = Host.Capture(() => Host.Call(teleporter, "HandleAnimationStateEvent", new Spine.TrackEntry(), new Spine.Event(new Spine.EventData("hide"))));
         Assert.Contains("Expanded PlayerStencilRT to 4", log);
-        Assert.All(p, x => Assert.True(x.state.LockStateChanges && !x.GetComponent<MeshRenderer>().enabled));
+        Assert.All(p, x => Assert.True(x.state.LockStateChanges && !x.Spine.GetComponent<MeshRenderer>().enabled));
         Assert.Equal(4, Field<Material[]>(teleporter, "PlayerStencilRT").Length);
     }
 
@@ -132,7 +116,7 @@ public class InteractionTests
         AccessTools.Field(typeof(Interaction_BaseTeleporter), "PlayerStencilRT").SetValue(teleporter, new Material[0]);
         string log = Host.Capture(() => Host.Call(teleporter, "HandleAnimationStateEvent", new Spine.TrackEntry(), new Spine.Event(new Spine.EventData("hide"))));
         Assert.Contains("Recovered teleporter player state after stencil bounds exception", log);
-        Assert.All(p, x => Assert.True(!x.state.LockStateChanges && x.GetComponent<MeshRenderer>().enabled && x.Spine.CustomMaterialOverride.Count == 0));
+        Assert.All(p, x => Assert.True(!x.state.LockStateChanges && x.Spine.GetComponent<MeshRenderer>().enabled && x.Spine.CustomMaterialOverride.Count == 0));
     }
 
     [Fact]
@@ -304,8 +288,8 @@ public class InteractionTests
     [Fact]
     public void ClearRubbleFindsAnOffListPlayerByItsIdOnlyForSlotsZeroToThree()
     {
-        World(3);
-        PlayerFarming stray = Player(6);
+        PlayerFarming stray = World(4)[3];
+        stray.playerID = 6;
         var rubble = Make<Interaction_PlayerClearRubble>();
         string log = Host.Capture(() =>
         {
@@ -359,7 +343,8 @@ public class InteractionTests
     [InlineData(5, 5)]
     public void PerPlayerArraysGrowToAtLeastFourOrThePlayerCount(int players, int capacity)
     {
-        World(players);
+        PlayerFarming[] p = World(Math.Min(players, 4));
+        if (players > 4) UnityEngine.Object.Instantiate(p[3].gameObject); // a fifth player beyond the four slots
         DataManager.Instance = new DataManager();
         Make<Interaction_Ranchable>();
         var shrine = Make<Interaction_DLCShrine>();

@@ -5,7 +5,6 @@ using Lamb.UI;
 using MMBiomeGeneration;
 using MMTools;
 using Rewired;
-using Spine.Unity;
 using UnityEngine;
 using Xunit;
 using State = StateMachine.State;
@@ -24,22 +23,6 @@ public class ReviveTests
         private void OnEnable() => MeshShown = GetComponent<PlayerFarming>().Spine.GetComponent<MeshRenderer>().enabled;
     }
 
-    // The player prefab: inactive, 4 HP, and a skeleton whose mesh can hide.
-    private static GameObject Prefab()
-    {
-        var go = new GameObject("Player");
-        go.SetActive(false);
-        var player = go.AddComponent<PlayerFarming>();
-        player.state = go.AddComponent<StateMachine>();
-        player.health = go.AddComponent<HealthPlayer>();
-        player.health.totalHP = player.health.HP = 4f;
-        var spine = new GameObject("Spine", typeof(MeshRenderer));
-        spine.transform.SetParent(go.transform);
-        player.Spine = spine.AddComponent<SkeletonAnimation>();
-        go.AddComponent<EnableProbe>();
-        return go;
-    }
-
     private static BiomeRoom Room(string path) => new BiomeRoom { GameObjectPath = "Assets/Rooms/" + path + ".prefab", Entrance = Door };
 
     // The next scene: what the last one held is gone, its managers wake.
@@ -48,7 +31,7 @@ public class ReviveTests
         EngineLoop.Reset();
         PlayerFarming.Location = location;
         new GameObject("GameManager").AddComponent<GameManager>();
-        new GameObject("CoopManager").AddComponent<CoopManager>().PlayerPrefab = Prefab();
+        new GameObject("CoopManager").AddComponent<CoopManager>();
         new GameObject("BiomeGenerator").AddComponent<BiomeGenerator>();
     }
 
@@ -66,6 +49,7 @@ public class ReviveTests
             if (pad + 1 < players) ReInput.GetPlayer(pad + 1).controllers.AddController(joystick, true);
         }
         for (int slot = 0; slot < players; slot++) CoopManager.Instance.SpawnCoopPlayer(slot, false);
+        foreach (PlayerFarming player in Players()) player.health.totalHP = player.health.HP = 4f;
         EngineLoop.Run(0.5f);
         return Players();
     }
@@ -257,6 +241,7 @@ public class ReviveTests
     public void M23_AnExtraGoatWakingInADungeonIsHiddenUntilPlacedBesideTheLamb(FollowerLocation location, int slot, bool shownAtEnable)
     {
         PlayerFarming lamb = World(slot, location)[0];
+        CoopManager.Instance.PlayerPrefab.AddComponent<EnableProbe>();
         CoopManager.Instance.SpawnCoopPlayer(slot, false);
         PlayerFarming goat = Players()[slot];
         Assert.Equal(shownAtEnable, goat.GetComponent<EnableProbe>().MeshShown);

@@ -24,14 +24,10 @@ public class SpawnScalingTests
     {
         Host.Start();
         EngineLoop.Step(2.5f);
-        for (int i = 0; i < players; i++)
-        {
-            var go = new GameObject("Player" + i);
-            go.SetActive(false);
-            PlayerFarming.players.Add(go.AddComponent<PlayerFarming>());
-        }
-        PlayerFarming.playersCount = players;
         PlayerFarming.Location = location;
+        new GameObject("GameManager").AddComponent<GameManager>();
+        CoopManager coop = new GameObject("CoopManager").AddComponent<CoopManager>();
+        for (int slot = 0; slot < players; slot++) coop.SpawnCoopPlayer(slot);
     }
 
     /// <summary>The plug-in's next start: its patches come off (one Harmony id) and a new instance wakes on the loader's object.</summary>
@@ -132,6 +128,15 @@ public class SpawnScalingTests
         set.gameObject.SetActive(false);
         set.gameObject.SetActive(true);
         Assert.Equal(new[] { 7, 3 }, Sizes(set));
+
+        // Two rooms from one room prefab: each copy gets its own extras, the prefab none.
+        var prefab = new GameObject("Room");
+        prefab.SetActive(false);
+        EnemyRounds authored = Authored(prefab.transform, new[] { second });
+        GameObject[] rooms = { UnityEngine.Object.Instantiate(prefab), UnityEngine.Object.Instantiate(prefab) };
+        foreach (GameObject room in rooms) room.SetActive(true);
+        Assert.All(rooms, room => Assert.Equal(new[] { 3 }, Sizes(room.GetComponentInChildren<EnemyRounds>())));
+        Assert.Equal(new[] { 1 }, Sizes(authored));
     }
 
     [Fact]

@@ -14,22 +14,20 @@ using static InventoryItem.ITEM_TYPE;
 /// <summary>001 tarot addon through the plug-in as the Chainloader loads it: jobs T1-T6, then the rules.</summary>
 public class TarotTests
 {
-    /// <summary>A fresh scene past every chest window an earlier test left, with players in the given slots:
-    /// each has a state machine, its Rewired player, and a pad unless it is the Lamb (who always counts).</summary>
+    /// <summary>A fresh scene past every chest window an earlier test left, with the players of the given slots
+    /// spawned by the game's co-op manager: each reads its Rewired player, which has a pad unless it is the Lamb's
+    /// (who always counts).</summary>
     private static PlayerFarming[] World(params int[] slots)
     {
         Host.Start();
         EngineLoop.Step(11f);
+        new GameObject("GameManager").AddComponent<GameManager>();
+        CoopManager coop = new GameObject("CoopManager").AddComponent<CoopManager>();
         return slots.Select(slot =>
         {
-            var go = new GameObject("Player" + slot);
-            PlayerFarming player = go.AddComponent<PlayerFarming>();
-            player.playerID = slot;
-            player.isLamb = slot == 0;
-            player.state = go.AddComponent<StateMachine>();
-            player.rewiredPlayer = Rewired.ReInput.GetPlayer(slot);
-            if (slot != 0) player.rewiredPlayer.controllers.AddController(new Rewired.Joystick(), false);
-            return player;
+            if (slot != 0) Rewired.ReInput.GetPlayer(slot).controllers.AddController(new Rewired.Joystick(), false);
+            coop.SpawnCoopPlayer(slot);
+            return CoopManager.AllPlayerGameObjects[slot].GetComponent<PlayerFarming>();
         }).ToArray();
     }
 
@@ -157,17 +155,15 @@ public class TarotTests
         Assert.Equal(choosers, Choosers(8f));
     }
 
-    // A goat counts only with a pad or the keyboard on its Rewired player (the Lamb always counts).
-    [Theory]
-    [InlineData(false, new[] { 1, 4 })]
-    [InlineData(true, new[] { 1, 3, 4 })]
-    public void APlayerWithoutUsableInputGetsNoTurn(bool keyboard, int[] choosers)
+    // A goat counts only with a pad or the keyboard on its Rewired player (the Lamb always counts; 003 keeps the
+    // keyboard with the Lamb, so a goat without a pad has no turn).
+    [Fact]
+    public void APlayerWithoutUsableInputGetsNoTurn()
     {
         PlayerFarming[] players = Players(4);
         players[2].rewiredPlayer.controllers.RemoveController(players[2].rewiredPlayer.controllers.Joysticks[0]);
-        players[2].rewiredPlayer.controllers.hasKeyboard = keyboard;
         new GameObject("Tarot").AddComponent<Interaction_Tarot>().OnInteract(players[0].state);
-        Assert.Equal(choosers, Choosers(8f));
+        Assert.Equal(new[] { 1, 4 }, Choosers(8f));
     }
 
     [Fact]

@@ -463,6 +463,18 @@ public static partial class Patches
             }
         }
 
+        // With neither, the extra gets its own bar: a copy of the HUD's hearts bar beside it, cached per slot.
+        if (slotHearts == null && slot >= 2 && HUD_Manager.Instance != null && HUD_Manager.Instance.healthManager != null)
+        {
+            HUD_Hearts template = HUD_Manager.Instance.healthManager;
+            GameObject bar = UnityEngine.Object.Instantiate(template.gameObject, template.transform.parent);
+            slotHearts = bar.GetComponent<HUD_Hearts>();
+            slotHearts.Init(player);
+            player.hudHearts = slotHearts;
+            _extraHeartBars[slot] = bar;
+            CoopManager.Instance.StartCoroutine(ReassignHudHeartsNextFrame(player, slotHearts));
+        }
+
         if (slot >= 2 && slotHearts != null)
         {
             SyncFaithAmmoForOwner(player, slotHearts, $"ApplyVisualDelayed(slot={slot})", true);

@@ -2,6 +2,7 @@
 // points and Rewired binding. Two-player game rules: AllPlayerGameObjects is two long until widened, the
 // co-op player is slot 1, and players are bound to Rewired players by their place in the player list.
 using Lamb.UI;
+using Spine.Unity;
 using Unify.Input;
 using UnityEngine;
 
@@ -13,14 +14,16 @@ public partial class CoopManager
     public bool IsSpawningOrRemovingPlayer;
     public bool LockedAddRemoveCoopPlayer;
 
-    // The player prefab, kept inactive as a prefab is (out of the scene); without one a plain player is built.
+    // The player prefab, kept inactive as a prefab is (out of the scene); every player is a copy of it.
     public GameObject PlayerPrefab;
 
     // Spawns the player of a slot (slot 0 the Lamb) beside the Lamb, driven by Rewired player `slot`. The
-    // player wakes (OnEnable) with its slot already set; a co-op player starts co-op.
+    // player wakes (OnEnable) with its slot and, for slots 0 and 1, its hearts panel already set; a co-op
+    // player starts co-op.
     public void SpawnCoopPlayer(int slot, bool animated = true, float delay = -1f)
     {
-        GameObject go = PlayerPrefab != null ? Instantiate(PlayerPrefab) : NewPlayer();
+        if (PlayerPrefab == null) PlayerPrefab = NewPlayer();
+        GameObject go = Instantiate(PlayerPrefab);
         AllPlayerGameObjects[slot] = go;
         go.name = "PlayerFarming " + slot;
         PlayerFarming player = go.GetComponent<PlayerFarming>();
@@ -30,13 +33,15 @@ public partial class CoopManager
         player.rewiredPlayer = RewiredInputManager.GetPlayer(slot);
         if (player.isLamb) PlayerFarming.Instance = player;
         else if (PlayerFarming.Instance != null) go.transform.position = PlayerFarming.Instance.transform.position;
+        if (HUD_Manager.Instance != null) HUD_Manager.Instance.Bind(player);
         go.SetActive(true);
         if (slot == 0) return;
         CoopActive = true;
         EnableCoopBlockers(true);
     }
 
-    // A player at full health, not yet awake.
+    // The game's player prefab with the parts the game looks up: state, health at full, spells and
+    // controller, a collider, the Spine body with its mesh, the camera bone, the co-op marker and the halo.
     private static GameObject NewPlayer()
     {
         GameObject go = new GameObject("Player");
@@ -45,6 +50,13 @@ public partial class CoopManager
         player.state = go.AddComponent<StateMachine>();
         player.health = go.AddComponent<HealthPlayer>();
         player.health.totalHP = player.health.HP = 2f;
+        player.playerSpells = go.AddComponent<PlayerSpells>();
+        go.AddComponent<PlayerController>();
+        go.AddComponent<Collider2D>();
+        player.Spine = Prefab.Part(go.transform, "Spine", typeof(MeshRenderer), typeof(SkeletonAnimation)).GetComponent<SkeletonAnimation>();
+        player.CameraBone = Prefab.Part(go.transform, "CameraBone");
+        player.CoopIndicatorGoat = Prefab.Part(go.transform, "CoopIndicatorGoat", typeof(RectTransform), typeof(SkeletonGraphic));
+        Prefab.Part(go.transform, "Halo", typeof(SpriteRenderer));
         return go;
     }
 

@@ -84,3 +84,14 @@ public partial class UnitObject
 
     public void RemoveModifier() { }
 }
+
+// The stand-in's way of laying out the game's prefabs: a named child object with its components.
+internal static class Prefab
+{
+    internal static GameObject Part(Transform parent, string name, params System.Type[] components)
+    {
+        GameObject go = new GameObject(name, components);
+        go.transform.SetParent(parent);
+        return go;
+    }
+}

@@ -55,6 +55,7 @@ public class EnemyRoundsBase : MonoBehaviour
 
 public class EnemyRounds : EnemyRoundsBase
 {
+    [System.Serializable]
     public class EnemyAndPosition
     {
         public AssetReferenceGameObject EnemyTarget;
@@ -69,6 +70,7 @@ public class EnemyRounds : EnemyRoundsBase
         }
     }
 
+    [System.Serializable]
     public class RoundsOfEnemies
     {
         public List<EnemyAndPosition> Round = new List<EnemyAndPosition>();
@@ -81,6 +83,7 @@ public class EnemyRounds : EnemyRoundsBase
 
 public class EnemyRoundsRandom : EnemyRoundsBase
 {
+    [System.Serializable]
     public class SpawnPointSet
     {
         public Vector3[] Positions;

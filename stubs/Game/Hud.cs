@@ -19,7 +19,9 @@ public partial class HUD_Manager : MonoBehaviour
 {
     public static HUD_Manager Instance;
 
+    // The hearts panels of the game's two players: healthManager the Lamb's, then player 2's.
     public HUD_Hearts healthManager;
+    private HUD_Hearts _playerTwoHearts;
     // The player-2 marker the HUD prefab carries: its icon and its arrow.
     private Image _playerTwoWidget;
     private RectTransform _playerTwoArrow;
@@ -27,11 +29,24 @@ public partial class HUD_Manager : MonoBehaviour
     private void Awake()
     {
         Instance = this;
+        healthManager = HUD_Hearts.Build(transform);
+        _playerTwoHearts = HUD_Hearts.Build(transform);
         _playerTwoWidget = new GameObject("PlayerTwoWidget", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
         _playerTwoWidget.transform.SetParent(transform);
         _playerTwoWidget.gameObject.SetActive(false);
         _playerTwoArrow = (RectTransform)new GameObject("PlayerTwoArrow", typeof(RectTransform)).transform;
         _playerTwoArrow.SetParent(transform);
+    }
+
+    // Slots 0 and 1 take their panel as they spawn: the panel, its faith ammo and the player's spells are theirs.
+    public void Bind(PlayerFarming player)
+    {
+        if (player.playerID > 1) return;
+        HUD_Hearts hearts = player.playerID == 0 ? healthManager : _playerTwoHearts;
+        hearts.Init(player);
+        hearts.faithAmmo.Init(player);
+        player.hudHearts = hearts;
+        player.playerSpells.faithAmmo = hearts.faithAmmo;
     }
 
     // Player 2 off-screen: the marker is pinned to the screen edge on its side.
@@ -57,12 +72,30 @@ public partial class HUD_Hearts : MonoBehaviour
     public Image currentWeapon;
     public Image currentCurse;
 
+    // The panel shows its owner: the co-op icon takes the owner's kind.
     public void Init(PlayerFarming owner)
     {
         playerFarming = owner;
+        coopIndicatorIcon.isLambIcon = owner.isLamb;
     }
 
     public void ClearHealthEvents() { }
+
+    // The panel as the HUD prefab lays it out: a heart, the co-op icon (Lamb and Goat images, name), the
+    // faith ammo bar and the weapon and curse icons.
+    internal static HUD_Hearts Build(Transform hud)
+    {
+        HUD_Hearts hearts = Prefab.Part(hud, "HUD_Hearts").AddComponent<HUD_Hearts>();
+        Prefab.Part(hearts.transform, "Heart", typeof(HUD_Heart));
+        CoopIndicatorIcon icon = hearts.coopIndicatorIcon = Prefab.Part(hearts.transform, "CoopIndicatorIcon", typeof(RectTransform), typeof(CoopIndicatorIcon)).GetComponent<CoopIndicatorIcon>();
+        icon.LambImage = Prefab.Part(icon.transform, "Lamb", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
+        icon.GoatImage = Prefab.Part(icon.transform, "Goat", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
+        icon.UserName = Prefab.Part(icon.transform, "UserName", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
+        hearts.faithAmmo = Prefab.Part(hearts.transform, "FaithAmmo", typeof(FaithAmmo)).GetComponent<FaithAmmo>();
+        hearts.currentWeapon = Prefab.Part(hearts.transform, "Weapon", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
+        hearts.currentCurse = Prefab.Part(hearts.transform, "Curse", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
+        return hearts;
+    }
 
     // The icon takes the owner's weapon; the owner's kind picks the icon's frame.
     public void SetWeapon(EquipmentType weapon, int level, PlayerFarming playerfarming)

@@ -102,20 +102,24 @@ namespace Spine.Unity
         public SkeletonData GetSkeletonData(bool quiet) => Data;
     }
 
-    // A skeleton renderer in the world: its skeleton, built from its data asset, and the animation state.
+    // A skeleton renderer in the world: its skeleton, built from its data asset when it wakes, and the
+    // animation state (runtime state, so each copy builds its own).
     public partial class SkeletonAnimation : MonoBehaviour
     {
         public SkeletonDataAsset skeletonDataAsset;
-        public Skeleton skeleton;
-        public AnimationState AnimationState = new AnimationState();
+        [System.NonSerialized] public Skeleton skeleton;
+        [System.NonSerialized] public AnimationState AnimationState;
         public float timeScale = 1f;
         public bool UseDeltaTime = true;
         public Dictionary<Material, Material> CustomMaterialOverride = new Dictionary<Material, Material>();
 
+        private void Awake() => Initialize(false);
+
         public void Initialize(bool overwrite)
         {
-            if (skeleton == null || overwrite)
-                skeleton = new Skeleton(skeletonDataAsset != null ? skeletonDataAsset.GetSkeletonData(false) : new SkeletonData());
+            if (skeleton != null && !overwrite) return;
+            skeleton = new Skeleton(skeletonDataAsset != null ? skeletonDataAsset.GetSkeletonData(false) : new SkeletonData());
+            AnimationState = new AnimationState();
         }
 
         public void Update(float deltaTime, bool updateAnimation = true) { }
@@ -123,6 +127,8 @@ namespace Spine.Unity
 
     public partial class SkeletonGraphic : UnityEngine.UI.Graphic
     {
-        public Skeleton Skeleton = new Skeleton(new SkeletonData());
+        [System.NonSerialized] public Skeleton Skeleton;
+
+        private void Awake() => Skeleton = new Skeleton(new SkeletonData());
     }
 }

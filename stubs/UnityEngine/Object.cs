@@ -232,12 +232,38 @@ namespace UnityEngine
                 if (!(copy is Component c) || c is Transform) continue;
                 for (Type t = c.GetType(); t != typeof(Component); t = t.BaseType)
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (f.GetValue(c) is Object v && map.TryGetValue(v, out Object mapped)) f.SetValue(c, mapped);
+                        f.SetValue(c, CloneField(f, f.GetValue(c), map));
             }
             root.transform.position = original.transform.position;
             foreach (Object copy in map.Values)
                 if (copy is Behaviour b && b.gameObject.activeInHierarchy) b.EngineActivate();
             return root;
+        }
+
+        // Unity copies serialized data: a clone gets its own lists, arrays, dictionaries and [Serializable] data
+        // objects, references into the cloned hierarchy point at their copies, and runtime ([NonSerialized])
+        // state starts empty.
+        private static object CloneField(FieldInfo field, object value, Dictionary<Object, Object> map)
+        {
+            if (field.IsNotSerialized) return field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null;
+            return CloneValue(value, map);
+        }
+
+        private static object CloneValue(object value, Dictionary<Object, Object> map)
+        {
+            if (value is Object o) return map.TryGetValue(o, out Object mapped) ? mapped : value;
+            if (value is IDictionary) return Activator.CreateInstance(value.GetType(), value);
+            if (value is IList list)
+            {
+                list = value is Array array ? (IList)array.Clone() : (IList)Activator.CreateInstance(value.GetType(), value);
+                for (int i = 0; i < list.Count; i++) list[i] = CloneValue(list[i], map);
+                return list;
+            }
+            if (value == null || value is string || value is Delegate || !value.GetType().IsClass || !value.GetType().IsDefined(typeof(SerializableAttribute), false)) return value;
+            object copy = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(value, null);
+            foreach (FieldInfo f in value.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                f.SetValue(copy, CloneField(f, f.GetValue(copy), map));
+            return copy;
         }
 
         private static GameObject CloneTree(GameObject source, Transform parent, Dictionary<Object, Object> map, string name)

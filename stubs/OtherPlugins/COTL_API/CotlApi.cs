@@ -7,8 +7,10 @@ using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
+using Lamb.UI;
 using Spine;
 using Spine.Unity;
+using UnityEngine;
 
 namespace COTL_API
 {
@@ -107,7 +109,8 @@ namespace COTL_API.CustomSkins
 
 namespace COTL_API.CustomSettings
 {
-    // A dropdown of the API's settings menu; its value is saved in the API's config file.
+    // A dropdown of the API's settings menu; its value is saved in the API's config file. Its row in the
+    // menu is an object named by its label with the game's dropdown below it.
     public class Dropdown
     {
         private readonly ConfigEntry<string> _saved;
@@ -117,11 +120,16 @@ namespace COTL_API.CustomSettings
         {
             Category = category;
             Label = label;
+            var row = new GameObject(label);
+            UnityEngine.Object.DontDestroyOnLoad(row);
+            Row = new GameObject("Dropdown", typeof(MMDropdown)).GetComponent<MMDropdown>();
+            Row.transform.SetParent(row.transform);
             _saved = saved;
             Options = options;
             _onChanged = onChanged;
         }
 
+        public MMDropdown Row { get; }
         public string Category { get; }
         public string Label { get; }
         public string[] Options { get; set; }
