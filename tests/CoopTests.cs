@@ -201,6 +201,20 @@ public class CoopTests
     }
 
     [Fact]
+    public void RemovalGuard_APausePressItSkipsLeavesTheNextAutomaticCallAutomatic()
+    {
+        Scene(3);
+        Assign(1, 1, 1);
+        LosePads(3);
+        CoopManager.RemovePlayerFromMenu();
+        ReInput.ConnectJoystick(); // a new pad brings back a fourth player
+        Press(new GameObject("PauseMenu").AddComponent<UIPauseMenuController>(), "OnCoopButtonPressed"); // guarded
+        EngineLoop.Run(8.1f, 0.25f);
+        CoopManager.RemovePlayerFromMenu(); // every goat still has its pad
+        Assert.Equal(new[] { 1, 2, 3 }, Goats());
+    }
+
+    [Fact]
     public void M6_KeyboardAndMouseStayWithTheLambAndEachPlayerReadsTheRewiredPlayerOfItsSlot()
     {
         Scene(3);
@@ -248,6 +262,21 @@ public class CoopTests
         Joystick pad = ReInput.ConnectJoystick();
         Assert.Equal(new[] { 1, 2, 3 }, Goats());
         Assert.Equal(new[] { pad }, Slot(2).controllers.Joysticks);
+        EngineLoop.Run(0.5f);
+    }
+
+    [Fact]
+    public void NextFreeSlot_APadBackInTheEmptiedSlotOneGetsItsGoatBack()
+    {
+        Joystick[] pads = Scene(3);
+        Assign(1, 1, 1);
+        ReInput.DisconnectJoystick(pads[0]);
+        CoopManager.RemovePlayerFromMenu(); // the game's automatic removal
+        EngineLoop.Run(2.1f);
+        ReInput.ConnectJoystick(pads[0]); // Rewired gives it back to slot 1, and the assign menu spawns its goat
+        Assign(1, 1, 1);
+        Assert.Equal(new[] { 1, 2, 3 }, Goats());
+        Assert.Equal(new[] { pads[0] }, Slot(1).controllers.Joysticks);
         EngineLoop.Run(0.5f);
     }
 }

@@ -67,12 +67,13 @@ public static partial class Patches
 		return 4;
 	}
 
-	// In co-op a goat slot whose Rewired player still holds a pad belongs to that pad: its goat is
-	// spawning or will be respawned, and removals strip the pads of the slot they free. Outside co-op
-	// pads sit wherever Rewired put them.
+	// In co-op an extra slot (2 or 3) whose Rewired player still holds a pad belongs to that pad: its
+	// goat is spawning or will be respawned, and removals strip the pads of the slot they free. Slot 1
+	// is never respawned, so a pad left there is moved on by the next spawn. Outside co-op pads sit
+	// wherever Rewired put them.
 	private static bool IsSlotReservedByController(int slot)
 	{
-		return CoopManager.CoopActive && slot > 0 && slot < 4 && SlotHasJoystick(slot);
+		return CoopManager.CoopActive && slot >= 2 && slot < 4 && SlotHasJoystick(slot);
 	}
 
 	/// <summary>

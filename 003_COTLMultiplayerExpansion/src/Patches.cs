@@ -681,6 +681,11 @@ public static partial class Patches
 	////////////////////////////////////////////////////////////////////
 	public static bool RemovePlayerFromMenu()
 	{
+		// The manual flag is consumed here. Any call not preceded by the pause-menu button
+		// counts as automatic.
+		bool automatic = !_manualRemoveRequested;
+		_manualRemoveRequested = false;
+
 		// This skips removal for 2 s after any removal, whether it came from the menu or from a
 		// dropout.
 		if (_removingPlayer)
@@ -693,11 +698,6 @@ public static partial class Patches
 		// false, so the original body never runs.
 		if (PlayerFarming.playersCount > 1 && CoopManager.CoopActive)
 		{
-			// The manual flag is consumed here. Any call not preceded by the pause-menu button
-			// counts as automatic.
-			bool automatic = !_manualRemoveRequested;
-			_manualRemoveRequested = false;
-
 			// An automatic removal blocks further automatic ones for 8 s. For example, a removal
 			// at t=100 means automatic calls are ignored until t=108. Manual removals are not
 			// affected.
