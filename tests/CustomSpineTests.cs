@@ -48,6 +48,8 @@ public class CustomSpineTests : IDisposable
 
     private static Dropdown Dropdown(int player) => CustomSettingsManager.Settings.Last(d => d.Label == $"Player {player} custom spine");
 
+    private static MMDropdown Row(string label) => GameObject.Find(label).GetComponentInChildren<MMDropdown>();
+
     private static SkeletonDataAsset Asset(params string[] skins)
     {
         var asset = new SkeletonDataAsset();
@@ -144,7 +146,8 @@ public class CustomSpineTests : IDisposable
     [Fact]
     public void TheP3AndP4SettingsRowsOpenAsValueListsAndOtherRowsKeepTheirDisplay()
     {
-        MMDropdown p4 = Dropdown(4).Row, other = CustomSettingsManager.AddSavedDropdown("Other", "tests", "Other", "a", new[] { "a" }, null).Row;
+        CustomSettingsManager.AddSavedDropdown("Other", "tests", "Other", "a", new[] { "a" }, null);
+        MMDropdown p4 = Row("Player 4 custom spine"), other = Row("Other");
         foreach (MMDropdown row in new[] { p4, other })
         {
             Traverse.Create(row).Field("_displayType").SetValue(MMDropdown.Display.IconDisplay);

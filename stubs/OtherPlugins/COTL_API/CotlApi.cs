@@ -122,14 +122,12 @@ namespace COTL_API.CustomSettings
             Label = label;
             var row = new GameObject(label);
             UnityEngine.Object.DontDestroyOnLoad(row);
-            Row = new GameObject("Dropdown", typeof(MMDropdown)).GetComponent<MMDropdown>();
-            Row.transform.SetParent(row.transform);
+            new GameObject("Dropdown", typeof(MMDropdown)).transform.SetParent(row.transform);
             _saved = saved;
             Options = options;
             _onChanged = onChanged;
         }
 
-        public MMDropdown Row { get; }
         public string Category { get; }
         public string Label { get; }
         public string[] Options { get; set; }
