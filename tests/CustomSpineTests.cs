@@ -85,18 +85,24 @@ public class CustomSpineTests : IDisposable
     [Fact]
     public void M22_P3AndP4WearTheSpinesOfP1AndP2UntintedAndP3sOwnChoiceReachesOnlyP3()
     {
-        SkeletonDataAsset fox = Register("Fox/Red", "Red"), cat = Register("Cat/Black", "Black");
+        SkeletonDataAsset fox = Register("Fox/Red", "Red", "Red_Hurt1"), cat = Register("Cat/Black", "Black");
         CustomSkinManager.ChangeSelectedPlayerSpine("Fox/Red", 0);
         CustomSkinManager.ChangeSelectedPlayerSpine("Cat/Black", 1);
         GameManager.NewRun();
-        PlayerFarming[] p = Spawn(4);
+        PlayerFarming[] p = null;
+        string log = Host.Capture(() =>
+        {
+            p = Spawn(4);
+            EngineLoop.Step();
+        });
         PlayerFarming lamb = p[0], p3 = p[2], p4 = p[3];
-        EngineLoop.Step();
         PlayerFarming.RefreshPlayersCount();
 
         Assert.Same(fox, p3.Spine.skeletonDataAsset);
         Assert.Same(cat, p4.Spine.skeletonDataAsset);
         Assert.Equal("Red", Worn(p3).Name);
+        Assert.DoesNotContain("Red_Hurt1", Worn(p3).Attachments); // full health wears no hurt skin
+        Assert.Contains("Refreshed player 3 animation after spine rebuild", log);
         Assert.Equal(Color.white, Tint(p3));
         Assert.Equal(Color.white, Tint(p4));
 

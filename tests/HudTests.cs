@@ -5,7 +5,6 @@ using BepInEx.Bootstrap;
 using HarmonyLib;
 using MMTools;
 using Spine.Unity;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -45,14 +44,8 @@ public class HudTests
         return CoopManager.AllPlayerGameObjects[slot].GetComponent<PlayerFarming>();
     }
 
-    private static HUD_ActiveTrinketsCoOp Trinkets(PlayerFarming owner)
-    {
-        var trinkets = new GameObject("Trinkets").AddComponent<HUD_ActiveTrinketsCoOp>();
-        trinkets.playerFarming = owner;
-        trinkets.CardPrefab = new GameObject("Card").AddComponent<TrinketCard>();
-        trinkets.CardPrefab.CardQuantity = new GameObject("Quantity").AddComponent<TextMeshProUGUI>();
-        return trinkets;
-    }
+    /// <summary>The HUD's trinket card of slot 0 or 1.</summary>
+    private static HUD_ActiveTrinketsCoOp Trinkets(int slot) => Hud.GetComponentsInChildren<HUD_ActiveTrinketsCoOp>()[slot];
 
     private static Image[] Markers() => Hud.GetComponentsInChildren<Image>().Where(i => i.name.StartsWith("PlayerTwoWidget")).ToArray();
 
@@ -98,8 +91,13 @@ public class HudTests
     public void M8_P3AndP4GetAHeartsBarOfTheirOwnThatLeavesWithThem()
     {
         CoopManager coop = World();
-        PlayerFarming[] p = { Lamb, Spawn(coop, 1), Spawn(coop, 2), Spawn(coop, 3) };
-        EngineLoop.Run(0.5f);
+        PlayerFarming[] p = { Lamb, Spawn(coop, 1), null, null };
+        string log = Host.Capture(() =>
+        {
+            (p[2], p[3]) = (Spawn(coop, 2), Spawn(coop, 3));
+            EngineLoop.Run(0.5f);
+        });
+        Assert.DoesNotContain("Suppressing stale faithAmmo", log);
         HUD_Hearts[] bars = p.Select(player => player.hudHearts).ToArray();
         Assert.Equal(4, bars.Distinct().Count());
         foreach (int slot in new[] { 2, 3 })
@@ -285,7 +283,7 @@ public class HudTests
         Assert.Equal(1, liveHeart.EffectsPlayed);
         Assert.Same(live.faithAmmo, p3.playerSpells.faithAmmo);
 
-        HUD_ActiveTrinketsCoOp trinkets = Trinkets(Lamb);
+        HUD_ActiveTrinketsCoOp trinkets = Trinkets(0);
         p3.RunTrinkets.Add(new TarotCards.TarotCard());
         Host.Call(trinkets, "OnTrinketsChanged", p3);
         Assert.Null(trinkets.CardPrefab.CardQuantity.text);
@@ -307,7 +305,7 @@ public class HudTests
     public void TheTrinketCardFallsBackToItsOwnerAndHidesWithoutOne()
     {
         World();
-        HUD_ActiveTrinketsCoOp hud = Trinkets(Lamb);
+        HUD_ActiveTrinketsCoOp hud = Trinkets(0);
         Lamb.RunTrinkets.Add(new TarotCards.TarotCard());
 
         Host.Call(hud, "OnTrinketsChanged", new object[] { null });

@@ -464,13 +464,18 @@ public static partial class Patches
         }
 
         // With neither, the extra gets its own bar: a copy of the HUD's hearts bar beside it, cached per slot.
+        // The copy is made inactive and first wakes bound to its player, never as the bar it copies.
         if (slotHearts == null && slot >= 2 && HUD_Manager.Instance != null && HUD_Manager.Instance.healthManager != null)
         {
             HUD_Hearts template = HUD_Manager.Instance.healthManager;
+            template.gameObject.SetActive(false);
             GameObject bar = UnityEngine.Object.Instantiate(template.gameObject, template.transform.parent);
+            template.gameObject.SetActive(true);
             slotHearts = bar.GetComponent<HUD_Hearts>();
             slotHearts.Init(player);
+            slotHearts.faithAmmo.Init(player);
             player.hudHearts = slotHearts;
+            bar.SetActive(true);
             _extraHeartBars[slot] = bar;
             CoopManager.Instance.StartCoroutine(ReassignHudHeartsNextFrame(player, slotHearts));
         }

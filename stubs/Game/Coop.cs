@@ -41,7 +41,7 @@ public partial class CoopManager
     }
 
     // The game's player prefab with the parts the game looks up: state, health at full, spells and
-    // controller, a collider, the Spine body with its mesh, the camera bone, the co-op marker and the halo.
+    // controller, a collider, the Spine body with its mesh and animator, the camera bone, the co-op marker and the halo.
     private static GameObject NewPlayer()
     {
         GameObject go = new GameObject("Player");
@@ -49,11 +49,13 @@ public partial class CoopManager
         PlayerFarming player = go.AddComponent<PlayerFarming>();
         player.state = go.AddComponent<StateMachine>();
         player.health = go.AddComponent<HealthPlayer>();
-        player.health.totalHP = player.health.HP = 2f;
+        player.health.totalHP = player.health.HP = player.health.PLAYER_TOTAL_HEALTH = player.health.PLAYER_HEALTH = 2f;
         player.playerSpells = go.AddComponent<PlayerSpells>();
         go.AddComponent<PlayerController>();
         go.AddComponent<Collider2D>();
-        player.Spine = Prefab.Part(go.transform, "Spine", typeof(MeshRenderer), typeof(SkeletonAnimation)).GetComponent<SkeletonAnimation>();
+        GameObject spine = Prefab.Part(go.transform, "Spine", typeof(MeshRenderer), typeof(SkeletonAnimation), typeof(SimpleSpineAnimator));
+        player.Spine = spine.GetComponent<SkeletonAnimation>();
+        player.simpleSpineAnimator = spine.GetComponent<SimpleSpineAnimator>();
         player.CameraBone = Prefab.Part(go.transform, "CameraBone");
         player.CoopIndicatorGoat = Prefab.Part(go.transform, "CoopIndicatorGoat", typeof(RectTransform), typeof(SkeletonGraphic));
         Prefab.Part(go.transform, "Halo", typeof(SpriteRenderer));

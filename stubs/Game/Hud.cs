@@ -22,6 +22,8 @@ public partial class HUD_Manager : MonoBehaviour
     // The hearts panels of the game's two players: healthManager the Lamb's, then player 2's.
     public HUD_Hearts healthManager;
     private HUD_Hearts _playerTwoHearts;
+    // The co-op trinket cards of the game's two players, by slot.
+    private HUD_ActiveTrinketsCoOp[] _trinkets;
     // The player-2 marker the HUD prefab carries: its icon and its arrow.
     private Image _playerTwoWidget;
     private RectTransform _playerTwoArrow;
@@ -31,6 +33,7 @@ public partial class HUD_Manager : MonoBehaviour
         Instance = this;
         healthManager = HUD_Hearts.Build(transform);
         _playerTwoHearts = HUD_Hearts.Build(transform);
+        _trinkets = new[] { HUD_ActiveTrinketsCoOp.Build(transform), HUD_ActiveTrinketsCoOp.Build(transform) };
         _playerTwoWidget = new GameObject("PlayerTwoWidget", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
         _playerTwoWidget.transform.SetParent(transform);
         _playerTwoWidget.gameObject.SetActive(false);
@@ -38,7 +41,8 @@ public partial class HUD_Manager : MonoBehaviour
         _playerTwoArrow.SetParent(transform);
     }
 
-    // Slots 0 and 1 take their panel as they spawn: the panel, its faith ammo and the player's spells are theirs.
+    // Slots 0 and 1 take their panel as they spawn: the panel, its faith ammo, the player's spells and
+    // the trinket card are theirs.
     public void Bind(PlayerFarming player)
     {
         if (player.playerID > 1) return;
@@ -47,6 +51,7 @@ public partial class HUD_Manager : MonoBehaviour
         hearts.faithAmmo.Init(player);
         player.hudHearts = hearts;
         player.playerSpells.faithAmmo = hearts.faithAmmo;
+        _trinkets[player.playerID].playerFarming = player;
     }
 
     // Player 2 off-screen: the marker is pinned to the screen edge on its side.
@@ -144,6 +149,15 @@ public partial class HUD_ActiveTrinketsCoOp : MonoBehaviour
     {
         int count = playerFarming.RunTrinkets.Count;
         CardPrefab.CardQuantity.text = state ? new string('I', count) : count.ToString();
+    }
+
+    // The trinket HUD as the HUD prefab lays it out: the card with its quantity text.
+    internal static HUD_ActiveTrinketsCoOp Build(Transform hud)
+    {
+        HUD_ActiveTrinketsCoOp trinkets = Prefab.Part(hud, "HUD_ActiveTrinketsCoOp", typeof(HUD_ActiveTrinketsCoOp)).GetComponent<HUD_ActiveTrinketsCoOp>();
+        trinkets.CardPrefab = Prefab.Part(trinkets.transform, "TrinketCard", typeof(TrinketCard)).GetComponent<TrinketCard>();
+        trinkets.CardPrefab.CardQuantity = Prefab.Part(trinkets.CardPrefab.transform, "CardQuantity", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
+        return trinkets;
     }
 }
 
