@@ -43,6 +43,10 @@ public static class Host
         PlayerFarming.Location = FollowerLocation.Base;
         CoopManager.CoopActive = false;
         Rewired.ReInput.Reset();
+        // A co-op manager that starts with co-op off makes 003 forget the extra slots the last test wanted.
+        new GameObject("CoopManager").AddComponent<CoopManager>();
+        EngineLoop.Step();
+        EngineLoop.Reset();
     }
 
     /// <summary>What the act printed to the console (the plug-ins' log).</summary>

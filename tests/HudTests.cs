@@ -149,6 +149,17 @@ public class HudTests
         Assert.Equal(Vector3.one * 0.5f, two.transform.localScale);
         Assert.Equal(new Vector3(960f + 16f * 40f, 540f, 0f), three.transform.position);
         Assert.Equal(Vector3.one * (1f - 0.5f * 16f / 30f), three.transform.localScale);
+
+        // Players leaving take their markers along: four to three, then three to two.
+        p4.transform.position = new Vector3(40f, 0f, 0f);
+        EngineLoop.Step();
+        Assert.Equal(3, Markers().Length);
+        coop.RemoveCoopPlayer(p4);
+        EngineLoop.Step();
+        Assert.Equal(new[] { two, three }, Markers());
+        coop.RemoveCoopPlayer(p3);
+        EngineLoop.Step();
+        Assert.Equal("PlayerTwoWidget", Markers().Single().gameObject.name);
     }
 
     [Fact]

@@ -184,6 +184,46 @@ public class ReviveTests
         });
     }
 
+    [Fact]
+    public void M11_ALambWhoseGoatsLeftIsPlacedInTheRunsDungeonOnceTheWaitForThemRunsOut()
+    {
+        World(3);
+        GameManager.NewRun(); // P3's slot is saved for the dungeon
+        CoopManager.CoopActive = false; // the goats leave before it
+        Scene(Dungeon);
+        CoopManager.Instance.SpawnCoopPlayer(0, false);
+        BiomeGenerator.Instance.Rooms.Add(Room("Dungeon1 Room 1"));
+        BiomeGenerator.Instance.Generate();
+        EngineLoop.Run(16f);
+        Assert.Equal(Door, PlayerFarming.Instance.transform.position);
+        CoopManager.CoopActive = true; // the goats are back: the next scene's manager takes up P3's saved slot
+        Scene(FollowerLocation.Base);
+        EngineLoop.Step();
+    }
+
+    [Fact]
+    public void M11_RoomGuardsCutShortByTheSceneEndingRunAgainInTheNextScene()
+    {
+        World(3, Dungeon);
+        BiomeGenerator.Instance.ChangeRoom(Room("Entrance Room Dungeon1"));
+        EngineLoop.Run(0.5f);
+        BiomeGenerator.Instance.ChangeRoom(Room("Dungeon1 Room 2"));
+        EngineLoop.Run(0.5f); // the entrance guard and the room's stabilizer are both under way
+        Scene(Dungeon);
+        for (int slot = 0; slot < 3; slot++) CoopManager.Instance.SpawnCoopPlayer(slot, false);
+        EngineLoop.Step();
+        PlayerFarming[] p = Players();
+        BiomeGenerator.Instance.ChangeRoom(Room("Entrance Room Dungeon1"));
+        p[1].transform.position = Door + new Vector3(0f, -3.5f, 0f);
+        p[1].state.CURRENT_STATE = State.CoopJumpingOutOfLevel;
+        EngineLoop.Run(2.5f);
+        Assert.Equal(Door + new Vector3(1.25f, -0.1f, 0f), p[1].transform.position);
+        BiomeGenerator.Instance.ChangeRoom(Room("Dungeon1 Room 3"));
+        p[2].state.CURRENT_STATE = State.GetCultFollowerHit;
+        EngineLoop.Run(1.5f);
+        Assert.Equal(Door + Vector3.left, p[2].transform.position);
+    }
+
     [Theory]
     [InlineData(false)] // stuck in a hit by the door
     [InlineData(true)]  // left 14 units behind
@@ -232,6 +272,21 @@ public class ReviveTests
         Assert.Equal(new[] { 0, 1 }, Slots()); // P3 has its pad, but slot 3's spawn is pending
         EngineLoop.Run(4f);
         Assert.Equal(new[] { 0, 1, 2, 3 }, Slots());
+    }
+
+    [Fact]
+    public void M12_AnAutoRespawnCutShortByTheSceneEndingDoesNotHoldBackTheNextScenes()
+    {
+        World(3);
+        for (int scene = 0; scene < 2; scene++)
+        {
+            Scene(FollowerLocation.Base); // P3 stays behind; its pad keeps its slot
+            CoopManager.Instance.SpawnCoopPlayer(0, false);
+            CoopManager.Instance.SpawnCoopPlayer(1, false);
+            EngineLoop.Step(); // the manager starts and sets out to bring P3 back
+        }
+        EngineLoop.Run(3f);
+        Assert.Equal(new[] { 0, 1, 2 }, Slots());
     }
 
     [Theory]

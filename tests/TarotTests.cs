@@ -121,6 +121,15 @@ public class TarotTests
         Assert.Empty(players[0].RunTrinkets);
     }
 
+    [Fact]
+    public void TheChoosersPlayerAndStateAreWrittenToAnInteractionThatKeepsThemInFields()
+    {
+        PlayerFarming p3 = Players(3)[2];
+        var room = new GameObject("Tarot").AddComponent<Interaction_Tarot>();
+        AccessTools.Method(typeof(TarotAddonPlugin).Assembly.GetType("COTLMultiplayerTarotAddon.TarotPatches"), "SetInteractionContext").Invoke(null, new object[] { room, p3, p3.state });
+        Assert.Equal((p3, p3.state), (room.playerFarming, room.state));
+    }
+
     [Theory]
     [InlineData(2, TWO_FAVOR_TAROT, 1)]
     [InlineData(3, TWO_FAVOR_TAROT, 2)]
@@ -179,12 +188,12 @@ public class TarotTests
 
     // A later tarot drop gets the bonus from: the chest's own entry (10 s); with the chest gone, the
     // chest-independent copy (6 s, any distance); after another reward, the recent-reward window (8 s,
-    // within 6 units of the chest), or with the chest gone 6 s within 6 units of where it stood.
+    // within 6 units of the chest), or with the chest gone 8 s within 6 units of where it stood.
     [Theory]
     [InlineData(TWO_FAVOR_TAROT, true, 9f, 0f, 3)]
     [InlineData(TWO_FAVOR_TAROT, true, 11f, 0f, 1)]
     [InlineData(TWO_FAVOR_TAROT, false, 5f, 20f, 3)]
-    [InlineData(TWO_FAVOR_TAROT, false, 7f, 0f, 1)]
+    [InlineData(TWO_FAVOR_TAROT, false, 7f, 7f, 1)]
     [InlineData(BLACK_GOLD, true, 7f, 5f, 3)]
     [InlineData(BLACK_GOLD, true, 7f, 7f, 1)]
     [InlineData(BLACK_GOLD, true, 9f, 0f, 1)]

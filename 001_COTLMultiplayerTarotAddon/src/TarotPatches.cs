@@ -565,7 +565,7 @@ namespace COTLMultiplayerTarotAddon
                 RecentChestRewardPositionByChest[chestId] = chestPos;
             }
             RecentChestRewardSourceChestId = chestId;
-            RecentChestRewardAnyExpiry = Time.unscaledTime + ChestTarotFallbackRadius;
+            RecentChestRewardAnyExpiry = Time.unscaledTime + RecentChestRewardWindowSeconds;
 
             InventoryItem.ITEM_TYPE chestReward;
             if (!TryGetChestReward(__instance, out chestReward))
@@ -1546,8 +1546,7 @@ namespace COTLMultiplayerTarotAddon
 
             try
             {
-                Traverse.Create(instance).Field(fieldName).SetValue(value);
-                return true;
+                return Traverse.Create(instance).Field(fieldName).SetValue(value).FieldExists();
             }
             catch
             {
@@ -1564,8 +1563,7 @@ namespace COTLMultiplayerTarotAddon
 
             try
             {
-                Traverse.Create(instance).Property(propertyName).SetValue(value);
-                return true;
+                return Traverse.Create(instance).Property(propertyName).SetValue(value).PropertyExists();
             }
             catch
             {

@@ -248,6 +248,11 @@ public static partial class Patches
         _spawnedExtraWeaponPodiums = false;
         _spawnedExtraSpellPodiums = false;
         _delayedRespawnAfterReviveQueued = false;
+        // The routines behind these flags ran on the last scene's manager and ended with it.
+        _autoRespawnRoutineRunning = false;
+        _startupExtraRespawnDepth = 0;
+        _p2EntranceGuardRunning = false;
+        _dungeonRoomStabilizeRunning = false;
         _nextAutoRespawnHeartbeatAt = 0f;
         _nextDungeonRoomStabilizeCheckAt = 0f;
 

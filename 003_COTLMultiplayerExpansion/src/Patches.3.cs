@@ -61,8 +61,14 @@ namespace COTLMultiplayerExpansion
 
         public static void HUD_Update(HUD_Manager __instance)
         {
-            // With fewer than three players the vanilla P2 marker is left alone.
-            if (PlayerFarming.playersCount < 3) return;
+            // With fewer than three players the vanilla P2 marker is left alone and the clones are hidden.
+            if (PlayerFarming.playersCount < 3)
+            {
+                if (_p2Widget != null) _p2Widget.gameObject.SetActive(false);
+                if (_p3Widget != null) _p3Widget.gameObject.SetActive(false);
+                if (_p4Widget != null) _p4Widget.gameObject.SetActive(false);
+                return;
+            }
             if (LetterBox.IsPlaying) return;
 
             // The game's private marker fields are read by reflection. If either field is not
@@ -107,8 +113,7 @@ namespace COTLMultiplayerExpansion
 
             UpdateExtraPlayerWidget(_p2Widget, _p2Arrow, 1); // P2 = index 1
             UpdateExtraPlayerWidget(_p3Widget, _p3Arrow, 2); // P3 = index 2
-            if (PlayerFarming.playersCount >= 4)
-                UpdateExtraPlayerWidget(_p4Widget, _p4Arrow, 3); // P4 = index 3
+            UpdateExtraPlayerWidget(_p4Widget, _p4Arrow, 3); // P4 = index 3
         }
 
         private static void UpdateExtraPlayerWidget(Image widget, RectTransform arrow, int slot)

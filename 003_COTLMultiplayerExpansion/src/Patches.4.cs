@@ -229,7 +229,7 @@ namespace COTLMultiplayerExpansion
 
         /// <summary>
         /// The running flag stops overlapping routines. Throttle-free callers are also blocked
-        /// until it clears at the end.
+        /// until it clears at the end, or when the next co-op manager starts.
         /// </summary>
         private static IEnumerator AutoRespawnMissingSlotsRoutine(List<int> missingSlots, string reason)
         {

@@ -168,9 +168,10 @@ namespace COTLMultiplayerExpansion
                 waited += 0.25f;
             }
             Plugin.Log.LogInfo($"DeferredPositionAllPlayers: proceeding with {PlayerFarming.playersCount} players after {waited:F1}s");
-            // Cleared before the call so it goes through the prefix like any other call.
-            _positioningDeferred = false;
-            PlayerFarming.PositionAllPlayers(pos, increment);
+            // Cleared after the call, so the prefix lets it through to the original instead of
+            // deferring it again.
+            try { PlayerFarming.PositionAllPlayers(pos, increment); }
+            finally { _positioningDeferred = false; }
         }
 
         // ---------- Dungeon room-type logging ----------

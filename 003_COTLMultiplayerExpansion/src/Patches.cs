@@ -493,15 +493,15 @@ public static partial class Patches
 				break;
 			}
 
-			// If no goat slot still holds this joystick, hand it to Lamb (slot 0).
-			bool alreadyLamb = false;
-			// The flag is set when a goat slot 1-3 still holds the pad. In that case the pad is
-			// left where it is. Otherwise it is moved to slot 0.
+			// Unless only the Lamb (slot 0) holds this joystick already, hand it to the Lamb.
+			bool alreadyLamb = Unify.Input.RewiredInputManager.GetPlayer(0).controllers.ContainsController(joystick);
+			// The flag is cleared when a goat slot 1-3 still holds the pad, so the pad is taken
+			// from that slot too.
 			for (int r = 1; r < 4; r++)
 			{
 				if (Unify.Input.RewiredInputManager.GetPlayer(r).controllers.ContainsController(joystick))
 				{
-					alreadyLamb = true;
+					alreadyLamb = false;
 					break;
 				}
 			}
