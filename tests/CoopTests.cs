@@ -9,7 +9,7 @@ using Unify.Input;
 using UnityEngine;
 using Xunit;
 
-/// <summary>003 co-op to four players (M2-M7): joining and leaving through the game's menus, pads plugged in
+/// <summary>003 co-op to four players: joining and leaving through the game's menus, pads plugged in
 /// and lost, keyboard ownership and the Lamb's controller heal; then the rules they rest on.</summary>
 public class CoopTests
 {
@@ -62,7 +62,7 @@ public class CoopTests
     }
 
     [Fact]
-    public void M2_PauseMenuCoopButtonOpensTheAssignMenuBelowFourAndRemovesTheLastGoatAtFour()
+    public void PauseMenuCoopButtonOpensTheAssignMenuBelowFourAndRemovesTheLastGoatAtFour()
     {
         Scene(3);
         Assign(1, 0, 0);
@@ -100,7 +100,7 @@ public class CoopTests
     }
 
     [Fact]
-    public void M3_AssignMenuSpawnsCoopPadsInTheFreeSlotsShowsOwnersAndDropsAPadMovedToTheLamb()
+    public void AssignMenuSpawnsCoopPadsInTheFreeSlotsShowsOwnersAndDropsAPadMovedToTheLamb()
     {
         Joystick[] pads = Scene(3);
         Assign(1, 1, 1);
@@ -133,7 +133,7 @@ public class CoopTests
     }
 
     [Fact]
-    public void M4_PadPluggedInDuringCoopGetsTheNextFreeSlotAndAGoat()
+    public void PadPluggedInDuringCoopGetsTheNextFreeSlotAndAGoat()
     {
         Scene(1); // plugged in alone: nobody joins
         Assert.Empty(Goats());
@@ -150,7 +150,7 @@ public class CoopTests
     }
 
     [Fact]
-    public void M5_ManualRemovalTakesTheLastGoatAutomaticOnlyOneThatLostItsPadAndTheLastLeavingEndsCoop()
+    public void ManualRemovalTakesTheLastGoatAutomaticOnlyOneThatLostItsPadAndTheLastLeavingEndsCoop()
     {
         Joystick[] pads = Scene(3);
         Assign(1, 1, 1);
@@ -215,7 +215,7 @@ public class CoopTests
     }
 
     [Fact]
-    public void M6_KeyboardAndMouseStayWithTheLambAndEachPlayerReadsTheRewiredPlayerOfItsSlot()
+    public void KeyboardAndMouseStayWithTheLambAndEachPlayerReadsTheRewiredPlayerOfItsSlot()
     {
         Scene(3);
         Assign(1, 1, 1, 1); // the keyboard offered to co-op too
@@ -235,7 +235,7 @@ public class CoopTests
     }
 
     [Fact]
-    public void M7_LambHeartbeatGivesASlotThatLostItsPadAFreeOneAndLeavesTheLambsPad()
+    public void LambHeartbeatGivesASlotThatLostItsPadAFreeOneAndLeavesTheLambsPad()
     {
         Joystick[] pads = Scene(4);
         Assign(-1, 1, 1, 0); // pad 0 with the Lamb, pads 1 and 2 drive goats 1 and 2, pad 3 nobody's

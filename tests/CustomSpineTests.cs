@@ -13,7 +13,7 @@ using Spine.Unity;
 using UnityEngine;
 using Xunit;
 
-/// <summary>003 custom spines for P3/P4 with COTL_API and CustomSpineLoader loaded (M22), then its rules.</summary>
+/// <summary>003 custom spines for P3/P4 with COTL_API and CustomSpineLoader loaded, then its rules.</summary>
 public class CustomSpineTests : IDisposable
 {
     private const string ApiGuid = "io.github.xhayper.COTL_API", LoaderGuid = "InfernoDragon0.cotl.CustomSpineLoader";
@@ -83,7 +83,7 @@ public class CustomSpineTests : IDisposable
     private static Color Tint(PlayerFarming p) => new Color(p.Spine.skeleton.R, p.Spine.skeleton.G, p.Spine.skeleton.B, p.Spine.skeleton.A);
 
     [Fact]
-    public void M22_P3AndP4WearTheSpinesOfP1AndP2UntintedAndP3sOwnChoiceReachesOnlyP3()
+    public void P3AndP4WearTheSpinesOfP1AndP2UntintedAndP3sOwnChoiceReachesOnlyP3()
     {
         SkeletonDataAsset fox = Register("Fox/Red", "Red", "Red_Hurt1"), cat = Register("Cat/Black", "Black");
         CustomSkinManager.ChangeSelectedPlayerSpine("Fox/Red", 0);

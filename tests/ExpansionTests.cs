@@ -8,7 +8,7 @@ using Xunit;
 public class ExpansionTests
 {
     [Fact]
-    public void M1_CoopManagerAwakeWidensThePlayerSlotsToFour()
+    public void CoopManagerAwakeWidensThePlayerSlotsToFour()
     {
         Host.Start();
         new GameObject("CoopManager").AddComponent<CoopManager>();

@@ -9,7 +9,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>003 extra players look right (M8), join the camera (M9), HUD guards (M20), then the rules.</summary>
+/// <summary>003 extra players look right, join the camera, HUD guards, then the rules.</summary>
 public class HudTests
 {
     private static PlayerFarming Lamb;
@@ -52,7 +52,7 @@ public class HudTests
     private static SpriteRenderer Halo(PlayerFarming p) => p.GetComponentsInChildren<SpriteRenderer>(true).Single(r => r.gameObject.name == "Halo");
 
     [Fact]
-    public void M8_ASpawnedExtraIsPlacedTintedNumberedAndHaloed()
+    public void ASpawnedExtraIsPlacedTintedNumberedAndHaloed()
     {
         CoopManager coop = World();
         Lamb.transform.position = new Vector3(5f, 3f, 0f);
@@ -88,7 +88,7 @@ public class HudTests
     }
 
     [Fact]
-    public void M8_P3AndP4GetAHeartsBarOfTheirOwnThatLeavesWithThem()
+    public void P3AndP4GetAHeartsBarOfTheirOwnThatLeavesWithThem()
     {
         CoopManager coop = World();
         PlayerFarming[] p = { Lamb, Spawn(coop, 1), null, null };
@@ -130,7 +130,7 @@ public class HudTests
     }
 
     [Fact]
-    public void M8_WithThreePlayersTheHudMarksOffscreenAndFarPlayersWithTheirOwnMarkers()
+    public void WithThreePlayersTheHudMarksOffscreenAndFarPlayersWithTheirOwnMarkers()
     {
         CoopManager coop = World();
         PlayerFarming p2 = Spawn(coop, 1), p3 = Spawn(coop, 2), p4 = Spawn(coop, 3);
@@ -174,7 +174,7 @@ public class HudTests
     }
 
     [Fact]
-    public void M8_DamageBouncesOnlyTheHurtPlayersOwnIcon()
+    public void DamageBouncesOnlyTheHurtPlayersOwnIcon()
     {
         CoopManager coop = World();
         PlayerFarming p3 = Spawn(coop, 2), p4 = Spawn(coop, 3);
@@ -209,7 +209,7 @@ public class HudTests
     }
 
     [Fact]
-    public void M9_AnExtraJoinsTheCameraGroupOnceNoLetterboxOrConversationPlays()
+    public void AnExtraJoinsTheCameraGroupOnceNoLetterboxOrConversationPlays()
     {
         CoopManager coop = World();
         PlayerFarming p3 = Spawn(coop, 2);
@@ -273,7 +273,7 @@ public class HudTests
     }
 
     [Fact]
-    public void M20_HudGuardsKeepHalfBuiltAndStaleHudsFromActing()
+    public void HudGuardsKeepHalfBuiltAndStaleHudsFromActing()
     {
         CoopManager coop = World();
         PlayerFarming p3 = Spawn(coop, 2);

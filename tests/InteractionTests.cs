@@ -6,7 +6,7 @@ using MMBiomeGeneration;
 using UnityEngine;
 using Xunit;
 
-/// <summary>003 world interactions with players 3 and 4 (jobs M13-M19, M21), through the loaded plug-in, then their rules.</summary>
+/// <summary>003 world interactions with players 3 and 4, through the loaded plug-in, then their rules.</summary>
 public class InteractionTests
 {
     private static readonly Type PatchesType = typeof(COTLMultiplayerExpansion.Plugin).Assembly.GetType("COTLMultiplayerExpansion.Patches");
@@ -32,7 +32,7 @@ public class InteractionTests
     private static void SetStatic(string field, object value) => AccessTools.Field(PatchesType, field).SetValue(null, value);
 
     [Fact]
-    public void M13_CoopPodiumSpawnsAFreeClonePodiumForEachExtraPlayer()
+    public void CoopPodiumSpawnsAFreeClonePodiumForEachExtraPlayer()
     {
         PlayerFarming[] p = World(4);
         Make<BiomeGenerator>().Generate();
@@ -93,7 +93,7 @@ public class InteractionTests
     }
 
     [Fact]
-    public void M14_TeleporterPlacesPlayersThreeAndFourAndWidensTheStencils()
+    public void TeleporterPlacesPlayersThreeAndFourAndWidensTheStencils()
     {
         PlayerFarming[] p = World(4);
         var teleporter = Make<Interaction_BaseTeleporter>("Teleporter", new Vector3(10f, 0f, 0f));
@@ -120,7 +120,7 @@ public class InteractionTests
     }
 
     [Fact]
-    public void M15_FishingStaysTwoPlayer()
+    public void FishingStaysTwoPlayer()
     {
         PlayerFarming[] p = World(4);
         SetStatic("_loggedFishingBoundsSuppressed", false);
@@ -160,7 +160,7 @@ public class InteractionTests
     }
 
     [Fact]
-    public void M16_TempleAltarStagesTwoPlayersAndReleasesTheExtras()
+    public void TempleAltarStagesTwoPlayersAndReleasesTheExtras()
     {
         PlayerFarming[] p = World(4);
         var altar = Make<Interaction_TempleAltar>("Altar", new Vector3(0f, 5f, 0f));
@@ -240,7 +240,7 @@ public class InteractionTests
     [InlineData(typeof(Interaction_WoodcuttingRubble), "Interaction_WoodcuttingRubble.buttonDown", true)]
     [InlineData(typeof(Interaction_Berries), "Interaction_Berries.buttonDown", true)]
     [InlineData(typeof(Interaction_ClearToxicWaste), "Interaction_ClearToxicWaste.buttonDown", true)]
-    public void M17_WorkInteractionsTakePlayerThree(Type type, string array, bool boundsFaultWhenOffTheList)
+    public void WorkInteractionsTakePlayerThree(Type type, string array, bool boundsFaultWhenOffTheList)
     {
         PlayerFarming[] p = World(3);
         var work = (Interaction)new GameObject("Work").AddComponent(type);
@@ -302,7 +302,7 @@ public class InteractionTests
     }
 
     [Fact]
-    public void M18_RanchAnimalsOfPlayerThreeAndTheFurnaceAreSafe()
+    public void RanchAnimalsOfPlayerThreeAndTheFurnaceAreSafe()
     {
         PlayerFarming[] p = World(3);
         DataManager.Instance = new DataManager();
@@ -356,7 +356,7 @@ public class InteractionTests
     }
 
     [Fact]
-    public void M19_WaterKeepsPlayerThreeAndStaysOnWhileAnyoneIsIn()
+    public void WaterKeepsPlayerThreeAndStaysOnWhileAnyoneIsIn()
     {
         PlayerFarming[] p = World(3);
         var water = Make<WaterInteraction>();
@@ -378,7 +378,7 @@ public class InteractionTests
     }
 
     [Fact]
-    public void M21_HidingTheAdorationUiLogsNoError()
+    public void HidingTheAdorationUiLogsNoError()
     {
         Host.Start();
         Assert.Contains("Removed 1 vanilla animal adoration hide diagnostic call(s)", Host.LoadLog);

@@ -8,7 +8,7 @@ using Xunit;
 public class LoaderTests
 {
     [Fact]
-    public void E6_WithoutTheExpansionTheLoaderSkipsSpawnScaling()
+    public void WithoutTheExpansionTheLoaderSkipsSpawnScaling()
     {
         Host.Start();
         var loaded = new Dictionary<string, PluginInfo>(Chainloader.PluginInfos);

@@ -9,7 +9,7 @@ using UnityEngine;
 using Xunit;
 using State = StateMachine.State;
 
-/// <summary>003 revive, respawn, runs and rooms for players 3 and 4 (M10-M12, M23) through the loaded plug-ins.</summary>
+/// <summary>003 revive, respawn, runs and rooms for players 3 and 4 through the loaded plug-ins.</summary>
 public class ReviveTests
 {
     private const FollowerLocation Dungeon = FollowerLocation.Dungeon1_1;
@@ -70,7 +70,7 @@ public class ReviveTests
     [Theory]
     [InlineData(false, 4f)] // sacrificial wake-all at 1 HP: an extra gets at least 2 and at least P2's 4
     [InlineData(true, 6f)]  // a wake with no reviver while a dungeon's revive flow runs: at least 6
-    public void M10_AKnockedOutP3WakesAtTheRulesHealthAndEndsFreeOfTheKnockOut(bool systemWakeInDungeon, float health)
+    public void AKnockedOutP3WakesAtTheRulesHealthAndEndsFreeOfTheKnockOut(bool systemWakeInDungeon, float health)
     {
         PlayerFarming p3 = World(3, systemWakeInDungeon ? Dungeon : FollowerLocation.Base)[2];
         CoopManager.Instance.KnockOutPlayer(p3);
@@ -88,7 +88,7 @@ public class ReviveTests
     }
 
     [Fact]
-    public void M10_ThePromptTheGameShowsAgainAfterARevivedP3StandsIsTakenAway()
+    public void ThePromptTheGameShowsAgainAfterARevivedP3StandsIsTakenAway()
     {
         PlayerFarming[] p = World(3);
         CoopManager.Instance.KnockOutPlayer(p[2]);
@@ -107,7 +107,7 @@ public class ReviveTests
     [InlineData(3f, State.CustomAnimation, true, false)]  // its revive prompt is up
     [InlineData(3f, State.OutOfControl, false, false)]    // held out of control
     [InlineData(3f, State.KnockedOut, false, false)]      // in a knocked-out state
-    public void M10_OnlyAnExtraFalselyShownDownedIsWoken(float hp, State state, bool prompt, bool woken)
+    public void OnlyAnExtraFalselyShownDownedIsWoken(float hp, State state, bool prompt, bool woken)
     {
         PlayerFarming p3 = World(3)[2];
         p3.IsKnockedOut = true;
@@ -120,7 +120,7 @@ public class ReviveTests
     }
 
     [Fact]
-    public void M10_AWakeAllDuringTheReviveSceneBringsBackAMissingExtra()
+    public void AWakeAllDuringTheReviveSceneBringsBackAMissingExtra()
     {
         PlayerFarming[] p = World(4);
         Playing(() =>
@@ -135,7 +135,7 @@ public class ReviveTests
     }
 
     [Fact]
-    public void M11_ANewRunBringsP3AndP4IntoTheDungeonOneSecondApartAndThePlayersArePlacedOnceIn()
+    public void ANewRunBringsP3AndP4IntoTheDungeonOneSecondApartAndThePlayersArePlacedOnceIn()
     {
         World(4);
         GameManager.NewRun();
@@ -166,7 +166,7 @@ public class ReviveTests
     [Theory]
     [InlineData(true, 1.5f, 3f)]
     [InlineData(false, 14.5f, 17f)] // P4 has no pad to come back with: placed after 15 s anyway
-    public void M11_PlacingThePlayersOfANewRunWaitsForTheExtrasAtMostFifteenSeconds(bool p4Pad, float notYet, float placedBy)
+    public void PlacingThePlayersOfANewRunWaitsForTheExtrasAtMostFifteenSeconds(bool p4Pad, float notYet, float placedBy)
     {
         World(4, pads: p4Pad ? 3 : 2);
         GameManager.NewRun();
@@ -185,7 +185,7 @@ public class ReviveTests
     }
 
     [Fact]
-    public void M11_ALambWhoseGoatsLeftIsPlacedInTheRunsDungeonOnceTheWaitForThemRunsOut()
+    public void ALambWhoseGoatsLeftIsPlacedInTheRunsDungeonOnceTheWaitForThemRunsOut()
     {
         World(3);
         GameManager.NewRun(); // P3's slot is saved for the dungeon
@@ -202,7 +202,7 @@ public class ReviveTests
     }
 
     [Fact]
-    public void M11_RoomGuardsCutShortByTheSceneEndingRunAgainInTheNextScene()
+    public void RoomGuardsCutShortByTheSceneEndingRunAgainInTheNextScene()
     {
         World(3, Dungeon);
         BiomeGenerator.Instance.ChangeRoom(Room("Entrance Room Dungeon1"));
@@ -227,7 +227,7 @@ public class ReviveTests
     [Theory]
     [InlineData(false)] // stuck in a hit by the door
     [InlineData(true)]  // left 14 units behind
-    public void M11_EnteringARoomBringsAStuckOrFarAwayP3NextToTheLamb(bool farAway)
+    public void EnteringARoomBringsAStuckOrFarAwayP3NextToTheLamb(bool farAway)
     {
         PlayerFarming[] p = World(3, Dungeon);
         BiomeGenerator.Instance.ChangeRoom(Room("Dungeon1 Room 2"));
@@ -242,7 +242,7 @@ public class ReviveTests
     [InlineData(0f, -3.5f, true, true)]
     [InlineData(0f, -3.5f, false, false)] // free to move: left where it is
     [InlineData(1f, -3f, true, false)]    // 3.16 away: not stuck below
-    public void M11_InTheEntranceRoomAP2StuckBelowTheLambIsMovedBesideIt(float dx, float dy, bool jumping, bool moved)
+    public void InTheEntranceRoomAP2StuckBelowTheLambIsMovedBesideIt(float dx, float dy, bool jumping, bool moved)
     {
         PlayerFarming[] p = World(2, Dungeon);
         BiomeGenerator.Instance.ChangeRoom(Room("Entrance Room Dungeon1"));
@@ -257,7 +257,7 @@ public class ReviveTests
     [Theory]
     [InlineData(false, 12f)]
     [InlineData(true, 6f)] // the slot's object is there without its player
-    public void M12_TheHeartbeatRespawnsMissingExtrasOnceAStalePendingSlotIsCleared(bool objectLeft, float staleAfter)
+    public void TheHeartbeatRespawnsMissingExtrasOnceAStalePendingSlotIsCleared(bool objectLeft, float staleAfter)
     {
         World(3, pads: 3); // P4's pad is plugged in, nobody's yet
         UICoopAssignController menu = MonoSingleton<UIManager>.Instance.ShowCoopAssignMenu();
@@ -275,7 +275,7 @@ public class ReviveTests
     }
 
     [Fact]
-    public void M12_AnAutoRespawnCutShortByTheSceneEndingDoesNotHoldBackTheNextScenes()
+    public void AnAutoRespawnCutShortByTheSceneEndingDoesNotHoldBackTheNextScenes()
     {
         World(3);
         for (int scene = 0; scene < 2; scene++)
@@ -293,7 +293,7 @@ public class ReviveTests
     [InlineData(Dungeon, 2, false)]
     [InlineData(FollowerLocation.Base, 2, true)]
     [InlineData(Dungeon, 1, true)]
-    public void M23_AnExtraGoatWakingInADungeonIsHiddenUntilPlacedBesideTheLamb(FollowerLocation location, int slot, bool shownAtEnable)
+    public void AnExtraGoatWakingInADungeonIsHiddenUntilPlacedBesideTheLamb(FollowerLocation location, int slot, bool shownAtEnable)
     {
         PlayerFarming lamb = World(slot, location)[0];
         CoopManager.Instance.PlayerPrefab.AddComponent<EnableProbe>();

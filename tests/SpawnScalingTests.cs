@@ -11,7 +11,7 @@ using UnityEngine.AddressableAssets;
 using Xunit;
 using Spawn = EnemyRounds.EnemyAndPosition;
 
-/// <summary>002 enemy spawn scaling through the plug-in as the Chainloader loads it: jobs E1-E5, then the rules.</summary>
+/// <summary>002 enemy spawn scaling through the plug-in as the Chainloader loads it, then the rules.</summary>
 public class SpawnScalingTests
 {
     private const string Guid = "com.cotlmp.enemyspawnscaling";
@@ -90,7 +90,7 @@ public class SpawnScalingTests
     }
 
     [Fact]
-    public void E1_SettingsAreWrittenWithDefaultsAndAnEditIsReadClampedAtTheNextStart()
+    public void SettingsAreWrittenWithDefaultsAndAnEditIsReadClampedAtTheNextStart()
     {
         World(3);
         string defaults = File.ReadAllText(CfgPath);
@@ -111,7 +111,7 @@ public class SpawnScalingTests
     }
 
     [Fact]
-    public void E2_AuthoredRoundsGetDelayedCornerCopiesOncePerInstance()
+    public void AuthoredRoundsGetDelayedCornerCopiesOncePerInstance()
     {
         World(4);
         Spawn sword = At("Swordsman", 0f, 0.5f), archer = At("Archer", 2f), turret = At("Turret", 4f, 1f), second = At("Swordsman", 10f);
@@ -140,7 +140,7 @@ public class SpawnScalingTests
     }
 
     [Fact]
-    public void E3_RandomRoundsGrowOnlyToTheSizeOfAnAuthoredSpawnPointSet()
+    public void RandomRoundsGrowOnlyToTheSizeOfAnAuthoredSpawnPointSet()
     {
         World(4);
         // Four players want two extras from the regular enemies in turn; only a set of the larger size lets them in.
@@ -150,7 +150,7 @@ public class SpawnScalingTests
     }
 
     [Fact]
-    public void E4_StaticEncounterHealthTakesTheExtraEnemiesAndBossesDouble()
+    public void StaticEncounterHealthTakesTheExtraEnemiesAndBossesDouble()
     {
         World(4);
         Transform room = Encounter();
@@ -165,7 +165,7 @@ public class SpawnScalingTests
     }
 
     [Fact]
-    public void E5_RoundOneStartsANewRoomTokenAndSpawnerHooksOnlyLog()
+    public void RoundOneStartsANewRoomTokenAndSpawnerHooksOnlyLog()
     {
         World(4);
         string log = Host.Capture(() => StartRound(1));

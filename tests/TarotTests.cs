@@ -11,7 +11,7 @@ using UnityEngine;
 using Xunit;
 using static InventoryItem.ITEM_TYPE;
 
-/// <summary>001 tarot addon through the plug-in as the Chainloader loads it: jobs T1-T6, then the rules.</summary>
+/// <summary>001 tarot addon through the plug-in as the Chainloader loads it, then the rules.</summary>
 public class TarotTests
 {
     /// <summary>A fresh scene past every chest window an earlier test left, with the players of the given slots
@@ -71,7 +71,7 @@ public class TarotTests
     [InlineData(3, 0, new[] { 1, 3 })]
     [InlineData(4, 0, new[] { 1, 3, 4 })]
     [InlineData(4, 2, new[] { 3, 1, 4 })]
-    public void T1_TarotRoomGivesEveryPlayerACardWithTheChooserHoldingTheInput(int count, int starter, int[] choosers)
+    public void TarotRoomGivesEveryPlayerACardWithTheChooserHoldingTheInput(int count, int starter, int[] choosers)
     {
         PlayerFarming[] players = Players(count);
         new GameObject("Tarot").AddComponent<Interaction_Tarot>().OnInteract(players[starter].state);
@@ -82,7 +82,7 @@ public class TarotTests
     [Theory]
     [InlineData(3)]
     [InlineData(4)]
-    public void T2_WhileAnExtraPlayerDrawsItsPartnersDiscardIsAWaitOfDelayPlusAFifth(int count)
+    public void WhileAnExtraPlayerDrawsItsPartnersDiscardIsAWaitOfDelayPlusAFifth(int count)
     {
         PlayerFarming[] players = Players(count);
         PlayerFarming extra = players[count - 1];
@@ -97,7 +97,7 @@ public class TarotTests
     [Theory]
     [InlineData(3, new[] { 1, 3 })]
     [InlineData(4, new[] { 1, 3, 4 })]
-    public void T3_RandomTarotShrineChainsThroughDrawCardRoutine(int count, int[] choosers)
+    public void RandomTarotShrineChainsThroughDrawCardRoutine(int count, int[] choosers)
     {
         PlayerFarming[] players = Players(count);
         var shrine = new GameObject("Shrine").AddComponent<Shrines>();
@@ -110,7 +110,7 @@ public class TarotTests
     [Theory]
     [InlineData(3)]
     [InlineData(4)]
-    public void T4_ASingleCardGoesToThePlayerWhoPickedItUp(int count)
+    public void ASingleCardGoesToThePlayerWhoPickedItUp(int count)
     {
         PlayerFarming[] players = Players(count);
         PlayerFarming.Instance = players[0];
@@ -135,7 +135,7 @@ public class TarotTests
     [InlineData(3, TWO_FAVOR_TAROT, 2)]
     [InlineData(4, TWO_FAVOR_TAROT, 3)]
     [InlineData(4, BLACK_GOLD, 0)]
-    public void T5_AChestRollingTwoFavorTarotDropsACardMorePerPlayerPastTwo(int count, InventoryItem.ITEM_TYPE reward, int cards)
+    public void AChestRollingTwoFavorTarotDropsACardMorePerPlayerPastTwo(int count, InventoryItem.ITEM_TYPE reward, int cards)
     {
         PlayerFarming[] players = Players(count);
         Chest(reward).OnInteract(players[0].state);
@@ -143,7 +143,7 @@ public class TarotTests
     }
 
     [Fact]
-    public void T6_DungeonGenerationLogsTheTarotRoomPolicyOnce()
+    public void DungeonGenerationLogsTheTarotRoomPolicyOnce()
     {
         Host.Start();
         AccessTools.Field(typeof(TarotAddonPlugin).Assembly.GetType("COTLMultiplayerTarotAddon.TarotPatches"), "_loggedTarotRoomPolicy").SetValue(null, false);
