@@ -18,7 +18,7 @@ public static class Program
         foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
         {
             string name = Path.GetFileName(file);
-            bool plugin = name.StartsWith("00") || name.StartsWith("COTL_API") || name.StartsWith("CustomSpineLoader");
+            bool plugin = name.StartsWith("COTLMultiplayer") || name.StartsWith("COTL_API") || name.StartsWith("CustomSpineLoader");
             if (plugin && name.EndsWith(".dll") || name.EndsWith(".png"))
                 File.Copy(file, Path.Combine(Paths.PluginPath, name), true);
         }

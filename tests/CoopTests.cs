@@ -9,7 +9,7 @@ using Unify.Input;
 using UnityEngine;
 using Xunit;
 
-/// <summary>003 co-op to four players: joining and leaving through the game's menus, pads plugged in
+/// <summary>The expansion's co-op to four players: joining and leaving through the game's menus, pads plugged in
 /// and lost, keyboard ownership and the Lamb's controller heal; then the rules they rest on.</summary>
 public class CoopTests
 {

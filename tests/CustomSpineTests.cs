@@ -13,7 +13,7 @@ using Spine.Unity;
 using UnityEngine;
 using Xunit;
 
-/// <summary>003 custom spines for P3/P4 with COTL_API and CustomSpineLoader loaded, then its rules.</summary>
+/// <summary>The expansion's custom spines for P3/P4 with COTL_API and CustomSpineLoader loaded, then its rules.</summary>
 public class CustomSpineTests : IDisposable
 {
     private const string ApiGuid = "io.github.xhayper.COTL_API", LoaderGuid = "InfernoDragon0.cotl.CustomSpineLoader";

@@ -34,7 +34,7 @@ public static class Host
         {
             _loaded = true;
             Paths.ConfigPath = PluginFolder("config");
-            LoadLog = Capture(() => Chainloader.Start(PluginFolder("plugins", "00", "COTL_API", "CustomSpineLoader")));
+            LoadLog = Capture(() => Chainloader.Start(PluginFolder("plugins", "COTLMultiplayer", "COTL_API", "CustomSpineLoader")));
         }
         EngineLoop.Reset();
         PlayerFarming.players.Clear();
@@ -43,7 +43,7 @@ public static class Host
         PlayerFarming.Location = FollowerLocation.Base;
         CoopManager.CoopActive = false;
         Rewired.ReInput.Reset();
-        // A co-op manager that starts with co-op off makes 003 forget the extra slots the last test wanted.
+        // A co-op manager that starts with co-op off makes the expansion forget the extra slots the last test wanted.
         new GameObject("CoopManager").AddComponent<CoopManager>();
         EngineLoop.Step();
         EngineLoop.Reset();

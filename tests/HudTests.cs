@@ -9,7 +9,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>003 extra players look right, join the camera, HUD guards, then the rules.</summary>
+/// <summary>The expansion's extra players look right, join the camera, HUD guards, then the rules.</summary>
 public class HudTests
 {
     private static PlayerFarming Lamb;

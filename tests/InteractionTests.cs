@@ -6,7 +6,7 @@ using MMBiomeGeneration;
 using UnityEngine;
 using Xunit;
 
-/// <summary>003 world interactions with players 3 and 4, through the loaded plug-in, then their rules.</summary>
+/// <summary>The expansion's world interactions with players 3 and 4, through the loaded plug-in, then their rules.</summary>
 public class InteractionTests
 {
     private static readonly Type PatchesType = typeof(COTLMultiplayerExpansion.Plugin).Assembly.GetType("COTLMultiplayerExpansion.Patches");

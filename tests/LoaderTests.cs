@@ -14,7 +14,7 @@ public class LoaderTests
         var loaded = new Dictionary<string, PluginInfo>(Chainloader.PluginInfos);
         try
         {
-            Chainloader.Start(Host.PluginFolder("only002", "002_"));
+            Chainloader.Start(Host.PluginFolder("spawnScalingAlone", "COTLMultiplayerEnemySpawnScaling"));
             Assert.False(Chainloader.PluginInfos.ContainsKey("com.cotlmp.enemyspawnscaling"));
         }
         finally

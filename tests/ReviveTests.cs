@@ -9,7 +9,7 @@ using UnityEngine;
 using Xunit;
 using State = StateMachine.State;
 
-/// <summary>003 revive, respawn, runs and rooms for players 3 and 4 through the loaded plug-ins.</summary>
+/// <summary>The expansion's revive, respawn, runs and rooms for players 3 and 4 through the loaded plug-ins.</summary>
 public class ReviveTests
 {
     private const FollowerLocation Dungeon = FollowerLocation.Dungeon1_1;

@@ -11,7 +11,7 @@ using UnityEngine.AddressableAssets;
 using Xunit;
 using Spawn = EnemyRounds.EnemyAndPosition;
 
-/// <summary>002 enemy spawn scaling through the plug-in as the Chainloader loads it, then the rules.</summary>
+/// <summary>Enemy spawn scaling through the plug-in as the Chainloader loads it, then the rules.</summary>
 public class SpawnScalingTests
 {
     private const string Guid = "com.cotlmp.enemyspawnscaling";

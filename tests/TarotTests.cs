@@ -11,7 +11,7 @@ using UnityEngine;
 using Xunit;
 using static InventoryItem.ITEM_TYPE;
 
-/// <summary>001 tarot addon through the plug-in as the Chainloader loads it, then the rules.</summary>
+/// <summary>The tarot addon through the plug-in as the Chainloader loads it, then the rules.</summary>
 public class TarotTests
 {
     /// <summary>A fresh scene past every chest window an earlier test left, with the players of the given slots
@@ -164,7 +164,7 @@ public class TarotTests
         Assert.Equal(choosers, Choosers(8f));
     }
 
-    // A goat counts only with a pad or the keyboard on its Rewired player (the Lamb always counts; 003 keeps the
+    // A goat counts only with a pad or the keyboard on its Rewired player (the Lamb always counts; the expansion keeps the
     // keyboard with the Lamb, so a goat without a pad has no turn).
     [Fact]
     public void APlayerWithoutUsableInputGetsNoTurn()

@@ -44,7 +44,7 @@ public partial class Interaction_Tarot : Interaction
 }
 
 // A single card lying in the room: the game hands it to the main player (PlayerFarming.Instance) rather
-// than to the one who picked it up (001 rebinds it "even when the game passes another player").
+// than to the one who picked it up (the tarot addon rebinds it "even when the game passes another player").
 public partial class Interaction_TarotCard : Interaction
 {
     public bool Activated;
