@@ -226,8 +226,7 @@ namespace COTLMultiplayerEnemySpawnScaling
                     // renderers and modifiers are not duplicated.
                     GameObject clone = UnityEngine.Object.Instantiate(template.gameObject, template.transform.parent);
                     clone.name = template.gameObject.name + "_SpawnScale";
-                    var marker = clone.AddComponent<SpawnScaleCloneMarker>();
-                    marker.RoomToken = _roomToken;
+                    clone.AddComponent<SpawnScaleCloneMarker>().RoomToken = _roomToken;
                     SanitizeClone(clone);
                     _scaledSpawnInstanceIds.Add(clone.GetInstanceID());
                     clone.transform.position = GetNearbySpawnPoint(template.transform.position, positionOffset + added);

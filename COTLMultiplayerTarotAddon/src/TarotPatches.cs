@@ -61,13 +61,13 @@ namespace COTLMultiplayerTarotAddon
 
         public static void BiomeGenerator_Generate_Prefix(MMBiomeGeneration.BiomeGenerator __instance)
         {
-            EnsureClauneckTarotRoomsOnly(__instance, "BiomeGenerator.Generate");
+            LogTarotRoomPolicy(__instance, "BiomeGenerator.Generate");
         }
 
         /// <summary>
         /// Only logs the policy, once per session, via _loggedTarotRoomPolicy.
         /// </summary>
-        internal static void EnsureClauneckTarotRoomsOnly(MMBiomeGeneration.BiomeGenerator biomeGenerator, string reason)
+        internal static void LogTarotRoomPolicy(MMBiomeGeneration.BiomeGenerator biomeGenerator, string reason)
         {
             try
             {
@@ -1306,8 +1306,7 @@ namespace COTLMultiplayerTarotAddon
                 // Ignore lookup failures and fallback to Instance.
             }
 
-            resolved = PlayerFarming.Instance;
-            return resolved;
+            return PlayerFarming.Instance;
         }
 
         /// <summary>
