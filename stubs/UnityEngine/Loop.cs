@@ -106,8 +106,7 @@ namespace UnityEngine
                     if (_stack.Count == 0) { Stop(); return; }
                     continue;
                 }
-                object y = top.Current;
-                switch (y)
+                switch (top.Current)
                 {
                     case IEnumerator nested:
                         _stack.Push(nested);
