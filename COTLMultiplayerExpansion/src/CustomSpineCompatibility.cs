@@ -243,7 +243,7 @@ namespace COTLMultiplayerExpansion
                 return false;
             }
 
-            var state = new SelectionRouteState();
+            SelectionRouteState state;
             // Run the route prefix by hand, because this call is not going through the patched
             // Start. SelectedSpine then holds this player's selection while the API Start patch
             // runs, and the finally block undoes it.
@@ -540,8 +540,8 @@ namespace COTLMultiplayerExpansion
             }
             // Only the first '/' splits. "Default/Goat" gives "Goat", "A/B/C" gives "B/C", and a
             // name without '/' is returned whole.
-            var separator = selection.Split(new[] { '/' }, 2);
-            return separator.Length == 2 ? separator[1] : selection;
+            var parts = selection.Split(new[] { '/' }, 2);
+            return parts.Length == 2 ? parts[1] : selection;
         }
 
         private static bool IsVanillaHurtCompatibleSkin(string skinName)

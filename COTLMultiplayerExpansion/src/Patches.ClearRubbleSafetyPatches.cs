@@ -20,14 +20,14 @@ namespace COTLMultiplayerExpansion
                 return;
             }
             // Walks backwards so RemoveAt does not shift entries that have not been visited yet.
-            for (int num = list.Count - 1; num >= 0; num--)
+            for (int i = list.Count - 1; i >= 0; i--)
             {
-                PlayerFarming player = list[num];
+                PlayerFarming player = list[i];
                 // Drops destroyed players (Unity == null) and players no longer in
                 // PlayerFarming.players.
                 if (player == null || GetPlayerListIndex(player) < 0)
                 {
-                    list.RemoveAt(num);
+                    list.RemoveAt(i);
                 }
             }
         }
@@ -74,7 +74,7 @@ namespace COTLMultiplayerExpansion
 
         private static void RecoverClearRubblePlayer(PlayerFarming player)
         {
-            if (!(player == null))
+            if (player != null)
             {
                 try
                 {
@@ -83,8 +83,7 @@ namespace COTLMultiplayerExpansion
                     {
                         player.state.CURRENT_STATE = StateMachine.State.Idle;
                     }
-                    Action onCrownReturn = player.OnCrownReturn;
-                    onCrownReturn?.Invoke();
+                    player.OnCrownReturn?.Invoke();
                 }
                 catch
                 {
@@ -94,7 +93,7 @@ namespace COTLMultiplayerExpansion
 
         private static void RecoverPlayerWorkPlayer(PlayerFarming player)
         {
-            if (!(player == null))
+            if (player != null)
             {
                 try
                 {
@@ -104,8 +103,7 @@ namespace COTLMultiplayerExpansion
                     {
                         player.state.CURRENT_STATE = StateMachine.State.Idle;
                     }
-                    Action onCrownReturn = player.OnCrownReturn;
-                    onCrownReturn?.Invoke();
+                    player.OnCrownReturn?.Invoke();
                 }
                 catch
                 {

@@ -305,7 +305,7 @@ namespace COTLMultiplayerExpansion
                 // A slot whose player is active counts as done even if a spawn operation is still
                 // reported as running.
                 bool activePlayerReady = FindActivePlayerBySlot(slot) != null;
-                bool lambPlayerObjectActive = CoopManager.AllPlayerGameObjects != null
+                bool slotPlayerObjectActive = CoopManager.AllPlayerGameObjects != null
                     && slot < CoopManager.AllPlayerGameObjects.Length
                     && CoopManager.AllPlayerGameObjects[slot] != null
                     && CoopManager.AllPlayerGameObjects[slot].activeInHierarchy;
@@ -335,7 +335,7 @@ namespace COTLMultiplayerExpansion
 
                 float age = now - firstSeenAt;
                 // Even when the player object exists but Farming isn't ready, waiting too long means something broke.
-                float staleThreshold = lambPlayerObjectActive ? 6f : 12f;
+                float staleThreshold = slotPlayerObjectActive ? 6f : 12f;
                 if (age < staleThreshold) continue;
 
                 if (staleSpawns == null) staleSpawns = new List<int>();
@@ -803,7 +803,7 @@ namespace COTLMultiplayerExpansion
             // Keep this wide enough for all staggered revive finalization.
             try
             {
-                float newUntil = Time.unscaledTime + 7.0f;
+                float newUntil = Time.unscaledTime + SacrificialReviveWindowSeconds;
                 // Overlapping revives can only extend the window, never shorten it.
                 if (newUntil > _sacrificialReviveWindowUntil)
                 {
@@ -813,7 +813,7 @@ namespace COTLMultiplayerExpansion
             }
             catch
             {
-                _sacrificialReviveWindowUntil = 7.0f;
+                _sacrificialReviveWindowUntil = SacrificialReviveWindowSeconds;
             }
         }
 

@@ -274,10 +274,10 @@ namespace COTLMultiplayerExpansion
                 // True once the grace window set by TryQueueDungeonRoomStabilize has ended. Until
                 // then no distance-based repair happens: 0.65s after entering a normal room, 2.5s
                 // after the entrance room.
-                bool recentlyIdle = Time.unscaledTime >= _roomEntryDistanceRepositionGraceUntil;
+                bool graceOver = Time.unscaledTime >= _roomEntryDistanceRepositionGraceUntil;
 
-                bool tooClose = distance > 6.0f || Mathf.Abs(off.x) > 7.5f || off.y < -2.25f;
-                tooClose = recentlyIdle &&
+                bool tooFar = distance > 6.0f || Mathf.Abs(off.x) > 7.5f || off.y < -2.25f;
+                tooFar = graceOver &&
                     (isEntranceRoom
                         ? (distance > 10.5f || Mathf.Abs(off.x) > 12f || off.y < -4.5f)
                         : (distance > 7.5f || Mathf.Abs(off.x) > 8.75f || (off.y < -4.75f && distance > 5.5f)));
@@ -305,10 +305,10 @@ namespace COTLMultiplayerExpansion
                 bool falseDowned = IsFalseKnockedOutState(other);
                 bool hardStuck = distance > 10.5f || Mathf.Abs(off.x) > 12f || (off.y < -6f && distance > 6.5f);
 
-                // A distance-only repair needs both tooClose and hardStuck, so the hardStuck
-                // limits decide. For example, a player 9 units from the lamb passes tooClose (over
+                // A distance-only repair needs both tooFar and hardStuck, so the hardStuck
+                // limits decide. For example, a player 9 units from the lamb passes tooFar (over
                 // 7.5) but fails hardStuck (not over 10.5), so it is not moved.
-                bool shouldRepair = (tooClose && hardStuck) || suspectedStuckState || falseDowned;
+                bool shouldRepair = (tooFar && hardStuck) || suspectedStuckState || falseDowned;
                 if (!shouldRepair) continue;
 
                 int pid = other.playerID;

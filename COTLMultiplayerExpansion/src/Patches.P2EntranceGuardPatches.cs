@@ -33,14 +33,14 @@ namespace COTLMultiplayerExpansion
                     PlayerFarming leader = PlayerFarming.Instance;
                     // Slot 1 is the second player.
                     PlayerFarming p2 = FindActivePlayerBySlot(1);
-                    if (!(leader == null) && !(p2 == null) && leader.gameObject != null && p2.gameObject != null && leader.gameObject.activeInHierarchy && p2.gameObject.activeInHierarchy)
+                    if (leader != null && p2 != null && leader.gameObject != null && p2.gameObject != null && leader.gameObject.activeInHierarchy && p2.gameObject.activeInHierarchy)
                     {
-                        Vector3 delta = ((Component)p2).transform.position - ((Component)leader).transform.position;
-                        float flatDistance = delta.magnitude;
+                        Vector3 delta = p2.transform.position - leader.transform.position;
+                        float distance = delta.magnitude;
                         // Requires P2 to be more than 2.8 lower on y, within 4.5 on x, and more
                         // than 3.2 away in full 3D distance. Example: delta (0, -3.5, 0)
                         // qualifies; delta (1, -3, 0) has distance about 3.16 and does not.
-                        bool aboveLeader = delta.y < -2.8f && Mathf.Abs(delta.x) < 4.5f && flatDistance > 3.2f;
+                        bool belowLeader = delta.y < -2.8f && Mathf.Abs(delta.x) < 4.5f && distance > 3.2f;
                         bool stuckByState = false;
                         bool falseDowned = IsFalseKnockedOutState(p2);
                         try
@@ -56,11 +56,11 @@ namespace COTLMultiplayerExpansion
                         }
                         // Position alone is not enough; P2 must also be in a stuck state or
                         // falsely knocked out.
-                        if (aboveLeader && (stuckByState || falseDowned))
+                        if (belowLeader && (stuckByState || falseDowned))
                         {
                             // Placed 1.25 to the right of the leader and 0.1 lower.
-                            Vector3 nearLeader = ((Component)leader).transform.position + new Vector3(1.25f, -0.1f, 0f);
-                            ((Component)p2).transform.position = nearLeader;
+                            Vector3 nearLeader = leader.transform.position + new Vector3(1.25f, -0.1f, 0f);
+                            p2.transform.position = nearLeader;
                             // Each recovery step has its own try, so one failure does not skip the
                             // later steps.
                             try
@@ -86,7 +86,7 @@ namespace COTLMultiplayerExpansion
                             {
                             }
                             p2.IsKnockedOut = false;
-                            Plugin.Log.LogWarning(string.Format("[MP] P2 entrance unstuck applied (dy={0:0.00}, dist={1:0.00}, stateLocked={2}, falseDowned={3})", delta.y, flatDistance, stuckByState, falseDowned));
+                            Plugin.Log.LogWarning(string.Format("[MP] P2 entrance unstuck applied (dy={0:0.00}, dist={1:0.00}, stateLocked={2}, falseDowned={3})", delta.y, distance, stuckByState, falseDowned));
                             // Applied at most once per run.
                             break;
                         }

@@ -11,56 +11,56 @@ namespace COTLMultiplayerExpansion
         // -- PodiumPatches --
         public static void WeaponPodium_SetWeapon_Postfix(Interaction_WeaponSelectionPodium __instance)
         {
-            FieldInfo fieldInfo = typeof(Interaction_WeaponSelectionPodium).GetField("isCoopPodium", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            FieldInfo isCoopPodiumField = typeof(Interaction_WeaponSelectionPodium).GetField("isCoopPodium", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             // Runs only on the co-op podium and only until the extra weapon podiums have been
             // spawned.
-            if (fieldInfo == null || !(bool)fieldInfo.GetValue(__instance) || _spawnedExtraWeaponPodiums)
+            if (isCoopPodiumField == null || !(bool)isCoopPodiumField.GetValue(__instance) || _spawnedExtraWeaponPodiums)
             {
                 return;
             }
-            List<int> list = GetActiveExtraSlotsForPodiums();
+            List<int> extraSlots = GetActiveExtraSlotsForPodiums();
             // Fallback when no extra player is present yet: take _podiumExtraCount slots starting
             // at 2, capped below 4. Example: a count of 1 gives [2], a count of 5 gives [2,3].
-            if (list.Count == 0 && _podiumExtraCount > 0)
+            if (extraSlots.Count == 0 && _podiumExtraCount > 0)
             {
                 for (int i = 2; i < 2 + _podiumExtraCount && i < 4; i++)
                 {
-                    list.Add(i);
+                    extraSlots.Add(i);
                 }
             }
-            if (list.Count == 0)
+            if (extraSlots.Count == 0)
             {
                 return;
             }
             // The flag is set only once there is something to spawn, so an empty call leaves a
             // later call free to spawn.
             _spawnedExtraWeaponPodiums = true;
-            Plugin.Log.LogInfo("WeaponPodium_SetWeapon_Postfix: spawning weapon podiums for slots [" + string.Join(",", list) + "]");
-            SpawnExtraPodiumsOfType(__instance, list, fieldInfo, "Weapon");
+            Plugin.Log.LogInfo("WeaponPodium_SetWeapon_Postfix: spawning weapon podiums for slots [" + string.Join(",", extraSlots) + "]");
+            SpawnExtraPodiumsOfType(__instance, extraSlots, isCoopPodiumField, "Weapon");
         }
         public static void WeaponPodium_SetCurse_Postfix(Interaction_WeaponSelectionPodium __instance)
         {
-            FieldInfo fieldInfo = typeof(Interaction_WeaponSelectionPodium).GetField("isCoopPodium", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            FieldInfo isCoopPodiumField = typeof(Interaction_WeaponSelectionPodium).GetField("isCoopPodium", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             // Same rules as the weapon postfix, tracked by a separate flag for spells.
-            if (fieldInfo == null || !(bool)fieldInfo.GetValue(__instance) || _spawnedExtraSpellPodiums)
+            if (isCoopPodiumField == null || !(bool)isCoopPodiumField.GetValue(__instance) || _spawnedExtraSpellPodiums)
             {
                 return;
             }
-            List<int> list = GetActiveExtraSlotsForPodiums();
-            if (list.Count == 0 && _podiumExtraCount > 0)
+            List<int> extraSlots = GetActiveExtraSlotsForPodiums();
+            if (extraSlots.Count == 0 && _podiumExtraCount > 0)
             {
                 for (int i = 2; i < 2 + _podiumExtraCount && i < 4; i++)
                 {
-                    list.Add(i);
+                    extraSlots.Add(i);
                 }
             }
-            if (list.Count == 0)
+            if (extraSlots.Count == 0)
             {
                 return;
             }
             _spawnedExtraSpellPodiums = true;
-            Plugin.Log.LogInfo("WeaponPodium_SetCurse_Postfix: spawning spell podiums for slots [" + string.Join(",", list) + "]");
-            SpawnExtraPodiumsOfType(__instance, list, fieldInfo, "Spell");
+            Plugin.Log.LogInfo("WeaponPodium_SetCurse_Postfix: spawning spell podiums for slots [" + string.Join(",", extraSlots) + "]");
+            SpawnExtraPodiumsOfType(__instance, extraSlots, isCoopPodiumField, "Spell");
         }
         private static List<int> GetActiveExtraSlotsForPodiums()
         {
@@ -69,7 +69,7 @@ namespace COTLMultiplayerExpansion
             {
                 // Only slots 2 and 3 are collected, each once, and the Lamb is excluded. Sorting
                 // gives a stable spawn order.
-                if (!(player == null) && !player.isLamb && player.playerID >= 2 && player.playerID < 4 && !list.Contains(player.playerID))
+                if (player != null && !player.isLamb && player.playerID >= 2 && player.playerID < 4 && !list.Contains(player.playerID))
                 {
                     list.Add(player.playerID);
                 }
@@ -93,38 +93,37 @@ namespace COTLMultiplayerExpansion
         private static bool TryInferPodiumOwnerSlotFromName(Interaction_WeaponSelectionPodium podium, out int slot)
         {
             slot = -1;
-            if (podium == null || string.IsNullOrEmpty(((UnityEngine.Object)podium).name))
+            if (podium == null || string.IsNullOrEmpty(podium.name))
             {
                 return false;
             }
             // Reads the digits after the last "_P", ignoring case, as a 1-based player number.
             // Example: "Podium_P3(Clone)" yields 3, which becomes slot 2.
-            int num = ((UnityEngine.Object)podium).name.LastIndexOf("_P", StringComparison.OrdinalIgnoreCase);
-            if (num < 0)
+            int markerIndex = podium.name.LastIndexOf("_P", StringComparison.OrdinalIgnoreCase);
+            if (markerIndex < 0)
             {
                 return false;
             }
-            int num2 = num + 2;
-            int num3 = 0;
-            bool flag = false;
-            while (num2 < ((UnityEngine.Object)podium).name.Length && char.IsDigit(((UnityEngine.Object)podium).name[num2]))
+            int charIndex = markerIndex + 2;
+            int playerNumber = 0;
+            bool foundDigit = false;
+            while (charIndex < podium.name.Length && char.IsDigit(podium.name[charIndex]))
             {
-                flag = true;
-                // 48 is the character code of '0'.
-                num3 = num3 * 10 + (((UnityEngine.Object)podium).name[num2] - 48);
-                num2++;
+                foundDigit = true;
+                playerNumber = playerNumber * 10 + (podium.name[charIndex] - '0');
+                charIndex++;
             }
-            if (!flag)
+            if (!foundDigit)
             {
                 return false;
             }
-            int num4 = num3 - 1;
+            int parsedSlot = playerNumber - 1;
             // Only player numbers 3 and 4 (slots 2 and 3) are accepted.
-            if (num4 < 2 || num4 >= 4)
+            if (parsedSlot < 2 || parsedSlot >= 4)
             {
                 return false;
             }
-            slot = num4;
+            slot = parsedSlot;
             return true;
         }
         private static bool TryGetPodiumOwnerSlot(Interaction_WeaponSelectionPodium podium, out int slot)
@@ -134,7 +133,7 @@ namespace COTLMultiplayerExpansion
             {
                 return false;
             }
-            int instanceID = ((UnityEngine.Object)podium).GetInstanceID();
+            int instanceID = podium.GetInstanceID();
             // Both explicit assignments and name-inferred slots are cached by instance ID. A
             // failed inference is not cached and is parsed again on the next call.
             if (_podiumOwnerSlotByInstanceId.TryGetValue(instanceID, out slot))
@@ -146,7 +145,7 @@ namespace COTLMultiplayerExpansion
                 return false;
             }
             _podiumOwnerSlotByInstanceId[instanceID] = slot;
-            Plugin.Log.LogInfo(string.Format("[MP] Inferred podium owner slot {0} from clone name '{1}'", slot, ((UnityEngine.Object)podium).name));
+            Plugin.Log.LogInfo(string.Format("[MP] Inferred podium owner slot {0} from clone name '{1}'", slot, podium.name));
             return true;
         }
         private static void RelaxPodiumAffinityFor3PlusPlayers(Interaction_WeaponSelectionPodium podium)
@@ -156,23 +155,22 @@ namespace COTLMultiplayerExpansion
             {
                 return;
             }
-            ((Interaction)podium).LambOnly = false;
-            ((Interaction)podium).GoatOnly = false;
-            Interaction_WeaponSelectionPodium result = null;
+            podium.LambOnly = false;
+            podium.GoatOnly = false;
+            Interaction_WeaponSelectionPodium twinPodium = null;
             try
             {
                 // If the twin cannot be read, only this podium is relaxed.
-                object value = _twinPodiumField?.GetValue(podium);
-                result = value as Interaction_WeaponSelectionPodium;
+                twinPodium = _twinPodiumField?.GetValue(podium) as Interaction_WeaponSelectionPodium;
             }
             catch
             {
-                result = null;
+                twinPodium = null;
             }
-            if (result != null)
+            if (twinPodium != null)
             {
-                ((Interaction)result).LambOnly = false;
-                ((Interaction)result).GoatOnly = false;
+                twinPodium.LambOnly = false;
+                twinPodium.GoatOnly = false;
             }
         }
         private static void EnsurePodiumCloneOwner(Interaction_WeaponSelectionPodium podium, int slot, PlayerFarming owner, bool forceInteractable)
@@ -182,32 +180,32 @@ namespace COTLMultiplayerExpansion
             {
                 return;
             }
-            FieldInfo fieldInfo = typeof(Interaction).GetField("playerFarming", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            FieldInfo fieldInfo2 = typeof(Interaction_WeaponSelectionPodium).GetField("activated", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            FieldInfo playerFarmingField = typeof(Interaction).GetField("playerFarming", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            FieldInfo activatedField = typeof(Interaction_WeaponSelectionPodium).GetField("activated", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             // Clears the stored player, through the reflected field when it exists and otherwise
             // through the member directly.
-            if (fieldInfo != null)
+            if (playerFarmingField != null)
             {
-                fieldInfo.SetValue(podium, null);
+                playerFarmingField.SetValue(podium, null);
             }
             else
             {
-                ((Interaction)podium).playerFarming = null;
+                podium.playerFarming = null;
             }
-            ((Interaction)podium).LambOnly = false;
-            ((Interaction)podium).GoatOnly = false;
+            podium.LambOnly = false;
+            podium.GoatOnly = false;
             RelaxPodiumAffinityFor3PlusPlayers(podium);
             // A podium whose weapon has been taken is never reset to interactable.
             if (forceInteractable && !podium.WeaponTaken)
             {
-                if (fieldInfo2 != null)
+                if (activatedField != null)
                 {
-                    fieldInfo2.SetValue(podium, false);
+                    activatedField.SetValue(podium, false);
                 }
-                ((Interaction)podium).Interactable = true;
-                ((Interaction)podium).SecondaryInteractable = true;
-                ((Behaviour)podium).enabled = true;
-                ((Interaction)podium).HasChanged = true;
+                podium.Interactable = true;
+                podium.SecondaryInteractable = true;
+                podium.enabled = true;
+                podium.HasChanged = true;
             }
         }
         /// <summary>
@@ -217,9 +215,9 @@ namespace COTLMultiplayerExpansion
         private static IEnumerator DeferredEnsurePodiumOwner(Interaction_WeaponSelectionPodium podium, int slot)
         {
             float waited = 0f;
-            while (waited < 3f && !(podium == null))
+            while (waited < 3f && podium != null)
             {
-                if (!((Component)podium).gameObject.activeInHierarchy)
+                if (!podium.gameObject.activeInHierarchy)
                 {
                     yield return new WaitForSeconds(0.1f);
                     waited += 0.1f;
@@ -267,12 +265,12 @@ namespace COTLMultiplayerExpansion
             {
                 return true;
             }
-            PlayerFarming component = ((Component)state).GetComponent<PlayerFarming>();
-            if (component == null)
+            PlayerFarming player = state.GetComponent<PlayerFarming>();
+            if (player == null)
             {
                 return true;
             }
-            EnsurePodiumCloneOwner(__instance, slot, component, forceInteractable: true);
+            EnsurePodiumCloneOwner(__instance, slot, player, forceInteractable: true);
             return true;
         }
         /// <summary>

@@ -25,14 +25,14 @@ namespace COTLMultiplayerExpansion
             {
                 return;
             }
-            if (_interactionPlayerFarmingField.GetValue(__instance) as PlayerFarming != null || ((Interaction)__instance).state == null)
+            if (_interactionPlayerFarmingField.GetValue(__instance) as PlayerFarming != null || __instance.state == null)
             {
                 return;
             }
-            PlayerFarming component = ((Component)((Interaction)__instance).state).GetComponent<PlayerFarming>();
-            if (component != null)
+            PlayerFarming player = __instance.state.GetComponent<PlayerFarming>();
+            if (player != null)
             {
-                _interactionPlayerFarmingField.SetValue(__instance, component);
+                _interactionPlayerFarmingField.SetValue(__instance, player);
             }
         }
         /// <summary>
@@ -61,13 +61,13 @@ namespace COTLMultiplayerExpansion
             {
                 return;
             }
-            StructuresData.Ranchable_Animal[] array = new StructuresData.Ranchable_Animal[requiredPlayerCapacity];
+            StructuresData.Ranchable_Animal[] expanded = new StructuresData.Ranchable_Animal[requiredPlayerCapacity];
             if (followingPlayerAnimals != null)
             {
-                Array.Copy(followingPlayerAnimals, array, Mathf.Min(followingPlayerAnimals.Length, array.Length));
+                Array.Copy(followingPlayerAnimals, expanded, Mathf.Min(followingPlayerAnimals.Length, expanded.Length));
             }
-            instance.FollowingPlayerAnimals = array;
-            Plugin.Log.LogInfo(string.Format("[MP] Expanded FollowingPlayerAnimals from {0} to {1}", followingPlayerAnimals != null ? followingPlayerAnimals.Length : 0, array.Length));
+            instance.FollowingPlayerAnimals = expanded;
+            Plugin.Log.LogInfo(string.Format("[MP] Expanded FollowingPlayerAnimals from {0} to {1}", followingPlayerAnimals != null ? followingPlayerAnimals.Length : 0, expanded.Length));
         }
         /// <summary>
         /// Same grow-only rule for the shrine's per-player int array. New entries start at 0.
@@ -78,19 +78,19 @@ namespace COTLMultiplayerExpansion
             {
                 return;
             }
-            int[] array = _dlcShrinePlayerAnimsSetField.GetValue(__instance) as int[];
+            int[] current = _dlcShrinePlayerAnimsSetField.GetValue(__instance) as int[];
             int requiredPlayerCapacity = GetRequiredPlayerCapacity();
-            if (array != null && array.Length >= requiredPlayerCapacity)
+            if (current != null && current.Length >= requiredPlayerCapacity)
             {
                 return;
             }
-            int[] array2 = new int[requiredPlayerCapacity];
-            if (array != null)
+            int[] expanded = new int[requiredPlayerCapacity];
+            if (current != null)
             {
-                Array.Copy(array, array2, Mathf.Min(array.Length, array2.Length));
+                Array.Copy(current, expanded, Mathf.Min(current.Length, expanded.Length));
             }
-            _dlcShrinePlayerAnimsSetField.SetValue(__instance, array2);
-            Plugin.Log.LogInfo(string.Format("[MP] Expanded Interaction_DLCShrine.playerAnimsSet to {0}", array2.Length));
+            _dlcShrinePlayerAnimsSetField.SetValue(__instance, expanded);
+            Plugin.Log.LogInfo(string.Format("[MP] Expanded Interaction_DLCShrine.playerAnimsSet to {0}", expanded.Length));
         }
     }
 }

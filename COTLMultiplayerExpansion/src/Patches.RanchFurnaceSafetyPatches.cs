@@ -17,54 +17,54 @@ namespace COTLMultiplayerExpansion
             // receiver the instance call or field load already had on the stack, so the stack
             // shape stays the same.
             List<CodeInstruction> list = new List<CodeInstruction>(instructions);
-            MethodInfo methodInfo = AccessTools.Method(typeof(Interaction_DLCFurnace), "CanAddFuel", Type.EmptyTypes, null);
-            FieldInfo fieldInfo = AccessTools.Field(typeof(Interaction_DLCFurnace), nameof(Interaction_DLCFurnace.dropOffAnimalFurnace));
-            MethodInfo methodInfo2 = AccessTools.Method(typeof(Interaction_DropOffItem), "SetOnState", new Type[] { typeof(bool) }, null);
-            MethodInfo methodInfo3 = AccessTools.Method(typeof(Interaction_DropOffItem), "SetDropOffState", new Type[] { typeof(bool), typeof(bool) }, null);
-            MethodInfo value = AccessTools.Method(typeof(Patches), nameof(RanchFurnaceCanAddFuelSafe), null, null);
-            MethodInfo value2 = AccessTools.Method(typeof(Patches), nameof(GetRanchFurnaceDropOffSafe), null, null);
-            MethodInfo value3 = AccessTools.Method(typeof(Patches), nameof(RanchDropOffSetOnStateSafe), null, null);
-            MethodInfo value4 = AccessTools.Method(typeof(Patches), nameof(RanchDropOffSetDropOffStateSafe), null, null);
-            int num = 0;
-            int num2 = 0;
-            int num3 = 0;
-            int num4 = 0;
+            MethodInfo canAddFuel = AccessTools.Method(typeof(Interaction_DLCFurnace), "CanAddFuel", Type.EmptyTypes, null);
+            FieldInfo dropOffField = AccessTools.Field(typeof(Interaction_DLCFurnace), nameof(Interaction_DLCFurnace.dropOffAnimalFurnace));
+            MethodInfo setOnState = AccessTools.Method(typeof(Interaction_DropOffItem), "SetOnState", new Type[] { typeof(bool) }, null);
+            MethodInfo setDropOffState = AccessTools.Method(typeof(Interaction_DropOffItem), "SetDropOffState", new Type[] { typeof(bool), typeof(bool) }, null);
+            MethodInfo canAddFuelSafe = AccessTools.Method(typeof(Patches), nameof(RanchFurnaceCanAddFuelSafe), null, null);
+            MethodInfo dropOffGetterSafe = AccessTools.Method(typeof(Patches), nameof(GetRanchFurnaceDropOffSafe), null, null);
+            MethodInfo setOnStateSafe = AccessTools.Method(typeof(Patches), nameof(RanchDropOffSetOnStateSafe), null, null);
+            MethodInfo setDropOffStateSafe = AccessTools.Method(typeof(Patches), nameof(RanchDropOffSetDropOffStateSafe), null, null);
+            int canAddFuelCount = 0;
+            int dropOffFieldCount = 0;
+            int setOnStateCount = 0;
+            int setDropOffStateCount = 0;
             for (int i = 0; i < list.Count; i++)
             {
-                CodeInstruction codeInstruction = list[i];
+                CodeInstruction instruction = list[i];
                 // The else-if chain lets each instruction match at most one rule.
-                if (methodInfo != null && value != null && codeInstruction.Calls(methodInfo))
+                if (canAddFuel != null && canAddFuelSafe != null && instruction.Calls(canAddFuel))
                 {
-                    codeInstruction.opcode = OpCodes.Call;
-                    codeInstruction.operand = value;
-                    num++;
+                    instruction.opcode = OpCodes.Call;
+                    instruction.operand = canAddFuelSafe;
+                    canAddFuelCount++;
                 }
-                else if (fieldInfo != null && value2 != null && codeInstruction.LoadsField(fieldInfo))
+                else if (dropOffField != null && dropOffGetterSafe != null && instruction.LoadsField(dropOffField))
                 {
-                    codeInstruction.opcode = OpCodes.Call;
-                    codeInstruction.operand = value2;
-                    num2++;
+                    instruction.opcode = OpCodes.Call;
+                    instruction.operand = dropOffGetterSafe;
+                    dropOffFieldCount++;
                 }
-                else if (methodInfo2 != null && value3 != null && codeInstruction.Calls(methodInfo2) && HasRecentRanchDropOffGetter(list, i, value2, 2))
+                else if (setOnState != null && setOnStateSafe != null && instruction.Calls(setOnState) && HasRecentRanchDropOffGetter(list, i, dropOffGetterSafe, 2))
                 {
-                    codeInstruction.opcode = OpCodes.Call;
-                    codeInstruction.operand = value3;
-                    num3++;
+                    instruction.opcode = OpCodes.Call;
+                    instruction.operand = setOnStateSafe;
+                    setOnStateCount++;
                 }
-                else if (methodInfo3 != null && value4 != null && codeInstruction.Calls(methodInfo3) && HasRecentRanchDropOffGetter(list, i, value2, 3))
+                else if (setDropOffState != null && setDropOffStateSafe != null && instruction.Calls(setDropOffState) && HasRecentRanchDropOffGetter(list, i, dropOffGetterSafe, 3))
                 {
-                    codeInstruction.opcode = OpCodes.Call;
-                    codeInstruction.operand = value4;
-                    num4++;
+                    instruction.opcode = OpCodes.Call;
+                    instruction.operand = setDropOffStateSafe;
+                    setDropOffStateCount++;
                 }
             }
             Plugin.Log.LogInfo(string.Format("[MP] Ranch furnace safety rewrote {0}: CanAddFuel={1}, DropOffField={2}, SetOnState={3}, SetDropOffState={4}", new object[]
             {
                 __originalMethod != null ? __originalMethod.Name : "unknown",
-                num,
-                num2,
-                num3,
-                num4
+                canAddFuelCount,
+                dropOffFieldCount,
+                setOnStateCount,
+                setDropOffStateCount
             }));
             return list;
         }

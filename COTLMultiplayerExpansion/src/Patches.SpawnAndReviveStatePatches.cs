@@ -358,8 +358,8 @@ public static partial class Patches
         // can move players.
         if (slot >= 2 && inDungeon)
         {
-            float guard2 = 0f;
-            while (guard2 < 8f)
+            float guard = 0f;
+            while (guard < 8f)
             {
                 if (player.state == null ||
                     (!player.state.LockStateChanges &&
@@ -369,7 +369,7 @@ public static partial class Patches
                     break;
                 }
                 yield return new WaitForSeconds(0.1f);
-                guard2 += 0.1f;
+                guard += 0.1f;
             }
             yield return null;
             if (!useAnimatedSpawn || !inDungeon)
@@ -384,8 +384,8 @@ public static partial class Patches
         {
             // Outside a dungeon, this waits at most 2 s for the first player to leave InActive
             // before placing the extra.
-            float guard2 = 0f;
-            while (guard2 < 2f)
+            float guard = 0f;
+            while (guard < 2f)
             {
                 if (PlayerFarming.Instance != null &&
                     PlayerFarming.Instance.state != null &&
@@ -394,7 +394,7 @@ public static partial class Patches
                     break;
                 }
                 yield return new WaitForSeconds(0.1f);
-                guard2 += 0.1f;
+                guard += 0.1f;
             }
             yield return null;
             if (slot < SpawnOffsets.Length && PlayerFarming.Instance != null)
@@ -459,11 +459,11 @@ public static partial class Patches
             // stored back on the player.
             if (_extraHeartBars.TryGetValue(slot, out var barCandidate) && barCandidate != null)
             {
-                var fastHeart = barCandidate.GetComponent<HUD_Hearts>();
-                if (fastHeart != null && fastHeart.playerFarming == player)
+                var cachedHearts = barCandidate.GetComponent<HUD_Hearts>();
+                if (cachedHearts != null && cachedHearts.playerFarming == player)
                 {
-                    slotHearts = fastHeart;
-                    player.hudHearts = fastHeart;
+                    slotHearts = cachedHearts;
+                    player.hudHearts = cachedHearts;
                 }
             }
         }
@@ -501,8 +501,7 @@ public static partial class Patches
         if (GameManager.IsDungeon(PlayerFarming.Location)) return true;
         try
         {
-            Scene active = SceneManager.GetActiveScene();
-            string sceneName = active.name;
+            string sceneName = SceneManager.GetActiveScene().name;
             if (!string.IsNullOrEmpty(sceneName) && sceneName.IndexOf("Dungeon", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 return true;
@@ -661,15 +660,14 @@ public static partial class Patches
 
     /// <summary>
     /// Any one of four signals is enough, and here HP at or below zero counts, unlike in the
-    /// false-downed checks. The non-short-circuit | evaluates every signal. The local CurrentHP is
-    /// a bool, not the HP value.
+    /// false-downed checks. The non-short-circuit | evaluates every signal.
     /// </summary>
     private static bool NeedsWakeRecovery(PlayerFarming player)
     {
         if (player == null || player.health == null) return false;
 
-        bool CurrentHP = player.health.CurrentHP <= 0f;
-        bool KO = player.IsKnockedOut;
+        bool hpDepleted = player.health.CurrentHP <= 0f;
+        bool knockedOut = player.IsKnockedOut;
 
         bool hasCoopReviveInteraction = false;
         try
@@ -688,7 +686,7 @@ public static partial class Patches
             }
         }
         catch { }
-        return CurrentHP | KO | hasCoopReviveInteraction | stateKnockedOut;
+        return hpDepleted | knockedOut | hasCoopReviveInteraction | stateKnockedOut;
     }
 
     /// <summary>
@@ -866,7 +864,7 @@ public static partial class Patches
     private static void ArmPostReviveRaceGuard(int slot)
     {
         if (slot < 1 || slot >= 4) return;
-        float until = Time.unscaledTime + 4f;
+        float until = Time.unscaledTime + PostReviveRaceGuardSeconds;
         if (!_postReviveRaceGuardUntil.TryGetValue(slot, out float currentUntil) || currentUntil <= until)
         {
             _postReviveRaceGuardUntil[slot] = Mathf.Max(currentUntil, until);

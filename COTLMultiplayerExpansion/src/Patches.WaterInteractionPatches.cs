@@ -63,25 +63,25 @@ namespace COTLMultiplayerExpansion
             {
                 return;
             }
-            Vector3[] array = new Vector3[requiredPlayerCapacity];
+            Vector3[] expanded = new Vector3[requiredPlayerCapacity];
             if (playerOldPosition != null)
             {
-                Array.Copy(playerOldPosition, array, Mathf.Min(playerOldPosition.Length, array.Length));
+                Array.Copy(playerOldPosition, expanded, Mathf.Min(playerOldPosition.Length, expanded.Length));
             }
-            waterInteraction.PlayerOldPosition = array;
-            Plugin.Log.LogInfo(string.Format("[MP] Expanded WaterInteraction.PlayerOldPosition to {0}", array.Length));
+            waterInteraction.PlayerOldPosition = expanded;
+            Plugin.Log.LogInfo(string.Format("[MP] Expanded WaterInteraction.PlayerOldPosition to {0}", expanded.Length));
         }
         /// <summary>
         /// Never below 4. Example: 3 players gives 4, 5 players gives 5.
         /// </summary>
         private static int GetRequiredPlayerCapacity()
         {
-            int num = 4;
+            int required = 4;
             if (PlayerFarming.players != null)
             {
-                num = Mathf.Max(num, PlayerFarming.players.Count);
+                required = Mathf.Max(required, PlayerFarming.players.Count);
             }
-            return Mathf.Max(num, PlayerFarming.playersCount);
+            return Mathf.Max(required, PlayerFarming.playersCount);
         }
     }
 }

@@ -153,7 +153,7 @@ public static partial class Patches
 			// This swaps the static reference. Any code that read the old array earlier still
 			// holds the short one.
 			typeof(CoopManager).GetField("AllPlayerGameObjects", BindingFlags.Static | BindingFlags.Public).SetValue(null, expanded);
-			Plugin.Log.LogInfo((object)string.Format("AllPlayerGameObjects expanded to {0}", 4));
+			Plugin.Log.LogInfo(string.Format("AllPlayerGameObjects expanded to {0}", 4));
 		}
 	}
 
@@ -178,7 +178,7 @@ public static partial class Patches
 		// Rewired ids.
 		foreach (Joystick j in ReInput.controllers.Joysticks)
 		{
-			if (((Controller)j).id == args.controllerId)
+			if (j.id == args.controllerId)
 			{
 				controller = j;
 				break;
@@ -227,7 +227,7 @@ public static partial class Patches
 	{
 		if (PlayerFarming.playersCount < 4)
 		{
-			Plugin.Log.LogInfo((object)string.Format("AddPlayerFromMenu: players={0}, opening assign menu", PlayerFarming.playersCount));
+			Plugin.Log.LogInfo(string.Format("AddPlayerFromMenu: players={0}, opening assign menu", PlayerFarming.playersCount));
 			// On close, the additional user is set to user 1 only if co-op ended up active.
 			var ctrl = MonoSingleton<UIManager>.Instance.ShowCoopAssignMenu();
 			ctrl.OnHidden += delegate
@@ -248,18 +248,18 @@ public static partial class Patches
 	////////////////////////////////////////////////////////////////////
 	public static bool OnCoopButtonPressed(UIPauseMenuController __instance)
 	{
-		Plugin.Log.LogInfo((object)string.Format("OnCoopButtonPressed: players={0}, coopActive={1}", PlayerFarming.playersCount, CoopManager.CoopActive));
+		Plugin.Log.LogInfo(string.Format("OnCoopButtonPressed: players={0}, coopActive={1}", PlayerFarming.playersCount, CoopManager.CoopActive));
 		// Below four players the button adds a player. At four it removes one, and if co-op is
 		// inactive at four the original handler runs.
 		if (PlayerFarming.playersCount < 4)
 		{
-			((UIMenuBase)__instance).Hide(true);
+			__instance.Hide(true);
 			CoopManager.AddPlayerFromMenu();
 			return false;
 		}
 		if (CoopManager.CoopActive)
 		{
-			((UIMenuBase)__instance).Hide(false);
+			__instance.Hide(false);
 			// This flag must be set before the call. RemovePlayerFromMenu reads it to choose
 			// manual removal, which takes the last active goat whatever its controller state.
 			_manualRemoveRequested = true;
@@ -319,7 +319,7 @@ public static partial class Patches
 		// If reflection fails, returning true lets the original confirm handler run instead.
 		if (fieldDGP == null || fieldKBO == null)
 		{
-			Plugin.Log.LogError((object)"Reflection failed");
+			Plugin.Log.LogError("Reflection failed");
 			return true;
 		}
 
@@ -358,7 +358,7 @@ public static partial class Patches
 		{
 			nextSlot = 1;
 		}
-		Plugin.Log.LogInfo((object)string.Format("ConfirmSpawnButtonPress: nextSlot={0}, players={1}", nextSlot, PlayerFarming.playersCount));
+		Plugin.Log.LogInfo(string.Format("ConfirmSpawnButtonPress: nextSlot={0}, players={1}", nextSlot, PlayerFarming.playersCount));
 
 		// NOTE: keyboard always stays on Lamb (slot 0), coop never takes keyboard.
 		EnforceKeyboardOwnership();
@@ -483,10 +483,10 @@ public static partial class Patches
 					CoopManager.RefreshCoopPlayerRewired();
 				}
 
-				GameManager.GetInstance().WaitForSeconds(2f, (Action)delegate
+				GameManager.GetInstance().WaitForSeconds(2f, delegate
 				{
 					_removingPlayer = false;
-					Plugin.Log.LogInfo((object)"Dropout remove guard released");
+					Plugin.Log.LogInfo("Dropout remove guard released");
 				});
 
 				// At most one goat is removed for each Lamb-side option.
@@ -516,7 +516,7 @@ public static partial class Patches
 				{
 					Unify.Input.RewiredInputManager.GetPlayer(0).controllers.AddController(joystick, true);
 				}
-				Plugin.Log.LogInfo((object)string.Format("Joystick [{0}] assigned to Lamb (slot 0)", i));
+				Plugin.Log.LogInfo(string.Format("Joystick [{0}] assigned to Lamb (slot 0)", i));
 			}
 		}
 
@@ -594,7 +594,7 @@ public static partial class Patches
 
 			Unify.Input.RewiredInputManager.GetPlayer(nextSlot).controllers.AddController(joystick, true);
 
-			Plugin.Log.LogInfo((object)string.Format("Joystick [{0}] -> new goat slot {1}", i, nextSlot));
+			Plugin.Log.LogInfo(string.Format("Joystick [{0}] -> new goat slot {1}", i, nextSlot));
 
 			MarkDesiredExtraSlot(nextSlot, true);
 			if (nextSlot >= 2)
@@ -611,9 +611,9 @@ public static partial class Patches
 			nextSlot = GetNextAvailableCoopSlot();
 		}
 
-		Plugin.Log.LogInfo((object)"Spawn complete");
+		Plugin.Log.LogInfo("Spawn complete");
 
-		((UIMenuBase)__instance).Hide(false);
+		__instance.Hide(false);
 		// Returning false skips the original handler. The menu has already been hidden here.
 		return false;
 	}
@@ -690,7 +690,7 @@ public static partial class Patches
 		// dropout.
 		if (_removingPlayer)
 		{
-			Plugin.Log.LogInfo((object)"Remove guard active, skipping");
+			Plugin.Log.LogInfo("Remove guard active, skipping");
 			return false;
 		}
 
@@ -704,7 +704,7 @@ public static partial class Patches
 			if (automatic && Time.unscaledTime < _autoRemoveSuppressedUntil)
 			{
 				float suppressionLeft = Math.Max(0f, _autoRemoveSuppressedUntil - Time.unscaledTime);
-				Plugin.Log.LogInfo((object)$"Auto remove suppressed ({suppressionLeft:0.00}s left)");
+				Plugin.Log.LogInfo($"Auto remove suppressed ({suppressionLeft:0.00}s left)");
 				return false;
 			}
 
@@ -739,11 +739,11 @@ public static partial class Patches
 				{
 					// This is reached when a removal is triggered but every goat still has a pad,
 					// so nobody is removed.
-					Plugin.Log.LogInfo((object)"Auto remove ignored: no goat slot lost joystick ownership");
+					Plugin.Log.LogInfo("Auto remove ignored: no goat slot lost joystick ownership");
 				}
 				else
 				{
-					Plugin.Log.LogWarning((object)"No Goat found to remove");
+					Plugin.Log.LogWarning("No Goat found to remove");
 				}
 				return false;
 			}
@@ -765,7 +765,7 @@ public static partial class Patches
 			if (_cachedHaloSprites.ContainsKey(goatSlotId)) _cachedHaloSprites.Remove(goatSlotId);
 			_haloLogged.Remove(goatSlotId);
 
-			Plugin.Log.LogInfo((object)$"Removing playerID {goatSlotId} ({(automatic ? "auto-disconnect" : "manual")})");
+			Plugin.Log.LogInfo($"Removing playerID {goatSlotId} ({(automatic ? "auto-disconnect" : "manual")})");
 
 			UnhookVanillaCoopDelegates();
 			CoopManager.Instance.RemoveCoopPlayer(goatToRemove, handleCameraFocus: true, handleBuildings: false, ignoreOnPlayerRemoved: true);
@@ -818,13 +818,13 @@ public static partial class Patches
 			{
 				// The cooldown is only armed by automatic removals.
 				_autoRemoveSuppressedUntil = Time.unscaledTime + AutoRemoveSuppressSeconds;
-				Plugin.Log.LogInfo((object)$"Auto remove cooldown armed for {AutoRemoveSuppressSeconds:0.0}s");
+				Plugin.Log.LogInfo($"Auto remove cooldown armed for {AutoRemoveSuppressSeconds:0.0}s");
 			}
 
-			GameManager.GetInstance().WaitForSeconds(2f, (Action)delegate
+			GameManager.GetInstance().WaitForSeconds(2f, delegate
 			{
 				_removingPlayer = false;
-				Plugin.Log.LogInfo((object)"Remove guard released");
+				Plugin.Log.LogInfo("Remove guard released");
 			});
 		}
 		return false;

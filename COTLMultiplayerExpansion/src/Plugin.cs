@@ -181,7 +181,7 @@ public class Plugin : BaseUnityPlugin
 			prefix: nameof(Patches.DLCShrine_PlayerCapacity_Prefix));
 		PatchIfFound(AccessTools.Method(typeof(Interaction_DLCShrine), "OnInteract", new[] { typeof(StateMachine) }), "Interaction_DLCShrine.OnInteract(StateMachine)",
 			prefix: nameof(Patches.DLCShrine_PlayerCapacity_Prefix));
-		PatchIfFound(AccessTools.Method(typeof(AnimalAdorationUI), "Hide"), "AnimalAdorationUI.Hide", transpiler: nameof(Patches.AnimationAdorationUI_Hide_Transpiler));
+		PatchIfFound(AccessTools.Method(typeof(AnimalAdorationUI), "Hide"), "AnimalAdorationUI.Hide", transpiler: nameof(Patches.AnimalAdorationUI_Hide_Transpiler));
 
 		// Water.
 		PatchIfFound(AccessTools.Method(typeof(WaterInteraction), "Update", Type.EmptyTypes), "WaterInteraction.Update()",
